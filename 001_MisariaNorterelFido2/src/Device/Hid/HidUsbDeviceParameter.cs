@@ -1,0 +1,6 @@
+using HidSharp;
+using Misaria.Norterel.Fido2.Network.Data;
+
+namespace Misaria.Norterel.Fido2.Device.Hid
+{
+}
