@@ -31,9 +31,9 @@ namespace Misaria.Norterel.FidoStandalone.Cli.Modules
                 // サブディレクトリごと削除（logs は除外）
                 foreach (string dir in Directory.EnumerateDirectories(BaseDir))
                 {
-                    // Only a direct child whose name ends in "\logs" is kept; files directly in
-                    // the base folder are all removed.
-                    if (dir.EndsWith(@"\logs", System.StringComparison.OrdinalIgnoreCase))
+                    // Only a direct child named "logs" is kept; files directly in the base folder
+                    // are all removed.
+                    if (Path.GetFileName(dir).Equals("logs", System.StringComparison.OrdinalIgnoreCase))
                     {
                         logger.Info("Skip logs dir: " + dir);
                         continue;
