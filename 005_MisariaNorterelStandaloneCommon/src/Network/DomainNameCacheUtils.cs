@@ -247,7 +247,7 @@ namespace Misaria.Norterel.Standalone.Common.Network
         /// <returns>正式短縮ドメイン名</returns>
         public static string GetDomainFullName(string flatName)
         {
-            logger.Debug("start GetDomainShortName(" + flatName + ")");
+            logger.Debug("start GetDomainFullName(" + flatName + ")");
 
             return ConvertDomain(
                 flatName,
@@ -398,7 +398,7 @@ namespace Misaria.Norterel.Standalone.Common.Network
                     logger.Warn("convertTask failed.", taskExcp);
                     if (taskExcp is Win32Exception)
                     {
-                        errorCode = ((Win32Exception)taskExcp).ErrorCode;
+                        errorCode = ((Win32Exception)taskExcp).NativeErrorCode;
                     }
                     else if (taskExcp is ActiveDirectoryConnectionException)
                     {

@@ -243,10 +243,10 @@ namespace Misaria.Norterel.Standalone.Common.Serialize
 			// 読み込んだデータが入るストリーム。
 			using (var inms = new MemoryStream())
 			{
-				do
+				while (readLen < length)
 				{
-					// Reads in chunks of up to 8192 bytes until exactly length bytes arrive. A
-					// stream that ends early throws EndOfStreamException.
+					// Reads in chunks of up to 8192 bytes until exactly length bytes arrive (none for
+					// length 0). A stream that ends early throws EndOfStreamException.
 					int readedLen = stream.Read(incomingDataBytes, 0, Math.Min(incomingDataBytes.Length, length - readLen));
 					if (readedLen <= 0)
 					{
@@ -256,7 +256,6 @@ namespace Misaria.Norterel.Standalone.Common.Serialize
 					readLen += readedLen;
 					inms.Write(incomingDataBytes, 0, readedLen);
 				}
-				while (readLen < length);
 
 				return inms.ToArray();
 			}

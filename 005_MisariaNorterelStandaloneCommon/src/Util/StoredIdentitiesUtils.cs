@@ -93,11 +93,9 @@ namespace Misaria.Norterel.Standalone.Common.Util
                     }
                 } while (status == NetUserUtils.ERROR_MORE_DATA);
 
-                // Per-user details are queried for the entries in arr, that is, those from the
-                // last NetUserEnum call.
-                if (arr != null)
+                // Per-user details are queried for the entries of every NetUserEnum call.
                 {
-                    foreach (var user in arr)
+                    foreach (var user in users)
                     {
                         var ptrUserGetInfo = IntPtr.Zero;
                         try

@@ -23,10 +23,10 @@ namespace Misaria.Norterel.Standalone.Common.YubiKey.Data
         public byte[] PrivateId => plainData.Take(6).ToArray();
         public ushort UsageCounter => BitConverter.ToUInt16(plainData, 6);
         /// <summary>
-        /// The 24-bit timestamp is the low two bytes plus byte 10 times 256, so bytes 01 02 03 give
-        /// 0x030201.
+        /// The 24-bit timestamp is the low two bytes plus byte 10 shifted by 16, so bytes 01 02 03
+        /// give 0x030201.
         /// </summary>
-        public uint Timestamp => BitConverter.ToUInt16(plainData, 8) + (plainData[10] * 0x100u);
+        public uint Timestamp => BitConverter.ToUInt16(plainData, 8) + ((uint)plainData[10] << 16);
         public byte SessionCounter => plainData[11];
         public ushort Random => BitConverter.ToUInt16(plainData, 12);
         public ushort CheckSum => BitConverter.ToUInt16(plainData, 14);

@@ -139,6 +139,46 @@ namespace Windows.Win32
 			}
 		}
 
+		/// <inheritdoc cref="WebAuthNAuthenticatorGetAssertion(HWND, PCWSTR, WEBAUTHN_CLIENT_DATA*, WEBAUTHN_AUTHENTICATOR_GET_ASSERTION_OPTIONS*, WEBAUTHN_ASSERTION**)"/>
+		internal static unsafe HRESULT WebAuthNAuthenticatorGetAssertion(HWND hWnd, string pwszRpId, in WEBAUTHN_CLIENT_DATA pWebAuthNClientData, WEBAUTHN_AUTHENTICATOR_GET_ASSERTION_OPTIONS? pWebAuthNGetAssertionOptions, out WEBAUTHN_ASSERTION* ppWebAuthNAssertion)
+		{
+			fixed (WEBAUTHN_ASSERTION** ppWebAuthNAssertionLocal = &ppWebAuthNAssertion)
+			{
+				fixed (WEBAUTHN_CLIENT_DATA* pWebAuthNClientDataLocal = &pWebAuthNClientData)
+				{
+					fixed (char* pwszRpIdLocal = pwszRpId)
+					{
+						WEBAUTHN_AUTHENTICATOR_GET_ASSERTION_OPTIONS pWebAuthNGetAssertionOptionsLocal = pWebAuthNGetAssertionOptions ?? default(WEBAUTHN_AUTHENTICATOR_GET_ASSERTION_OPTIONS);
+						HRESULT __result = PInvoke.WebAuthNAuthenticatorGetAssertion(hWnd, pwszRpIdLocal, pWebAuthNClientDataLocal, pWebAuthNGetAssertionOptions.HasValue ? &pWebAuthNGetAssertionOptionsLocal : null, ppWebAuthNAssertionLocal);
+						return __result;
+					}
+				}
+			}
+		}
+
+		/// <inheritdoc cref="WebAuthNAuthenticatorMakeCredential(HWND, WEBAUTHN_RP_ENTITY_INFORMATION*, WEBAUTHN_USER_ENTITY_INFORMATION*, WEBAUTHN_COSE_CREDENTIAL_PARAMETERS*, WEBAUTHN_CLIENT_DATA*, WEBAUTHN_AUTHENTICATOR_MAKE_CREDENTIAL_OPTIONS*, WEBAUTHN_CREDENTIAL_ATTESTATION**)"/>
+		internal static unsafe HRESULT WebAuthNAuthenticatorMakeCredential(HWND hWnd, in WEBAUTHN_RP_ENTITY_INFORMATION pRpInformation, in WEBAUTHN_USER_ENTITY_INFORMATION pUserInformation, in WEBAUTHN_COSE_CREDENTIAL_PARAMETERS pPubKeyCredParams, in WEBAUTHN_CLIENT_DATA pWebAuthNClientData, WEBAUTHN_AUTHENTICATOR_MAKE_CREDENTIAL_OPTIONS? pWebAuthNMakeCredentialOptions, out WEBAUTHN_CREDENTIAL_ATTESTATION* ppWebAuthNCredentialAttestation)
+		{
+			fixed (WEBAUTHN_CREDENTIAL_ATTESTATION** ppWebAuthNCredentialAttestationLocal = &ppWebAuthNCredentialAttestation)
+			{
+				fixed (WEBAUTHN_CLIENT_DATA* pWebAuthNClientDataLocal = &pWebAuthNClientData)
+				{
+					fixed (WEBAUTHN_COSE_CREDENTIAL_PARAMETERS* pPubKeyCredParamsLocal = &pPubKeyCredParams)
+					{
+						fixed (WEBAUTHN_USER_ENTITY_INFORMATION* pUserInformationLocal = &pUserInformation)
+						{
+							fixed (WEBAUTHN_RP_ENTITY_INFORMATION* pRpInformationLocal = &pRpInformation)
+							{
+								WEBAUTHN_AUTHENTICATOR_MAKE_CREDENTIAL_OPTIONS pWebAuthNMakeCredentialOptionsLocal = pWebAuthNMakeCredentialOptions ?? default(WEBAUTHN_AUTHENTICATOR_MAKE_CREDENTIAL_OPTIONS);
+								HRESULT __result = PInvoke.WebAuthNAuthenticatorMakeCredential(hWnd, pRpInformationLocal, pUserInformationLocal, pPubKeyCredParamsLocal, pWebAuthNClientDataLocal, pWebAuthNMakeCredentialOptions.HasValue ? &pWebAuthNMakeCredentialOptionsLocal : null, ppWebAuthNCredentialAttestationLocal);
+								return __result;
+							}
+						}
+					}
+				}
+			}
+		}
+
 		/// <summary>Perform WebAuthN Operation</summary>
 		/// <param name="pbCredentialId">Credential Id to be deleted by the platform.</param>
 		/// <returns>

@@ -575,10 +575,10 @@ namespace Misaria.Norterel.WinWebAuthnApi
                     }
                 }
             }
-            catch (EntryPointNotFoundException e)
+            catch (Exception e) when (e is EntryPointNotFoundException || e is DllNotFoundException)
             {
-                // Older systems lacking these entry points surface as not supported instead of a
-                // loader error.
+                // Older systems lacking webauthn.dll or these entry points surface as not supported
+                // instead of a loader error.
                 throw new WinWebAuthnNotSupportedException("api not found.", e);
             }
             finally

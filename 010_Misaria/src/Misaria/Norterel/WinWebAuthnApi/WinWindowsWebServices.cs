@@ -76,6 +76,15 @@ namespace Misaria.Norterel.WinWebAuthnApi
         public string? Icon { get; set; }
     }
     #endregion
+    #region public class WinWebAuthnUserEntityInfo
+    public class WinWebAuthnUserEntityInfo
+    {
+        public byte[]? Id { get; set; }
+        public string? Name { get; set; }
+        public string? Icon { get; set; }
+        public string? DisplayName { get; set; }
+    }
+    #endregion
     #region public class WinWebAuthnCredentialParameter
     public class WinWebAuthnCredentialParameter
     {

@@ -1,0 +1,12 @@
+// Written by hand in the form Microsoft.Windows.CsWin32 generates (the generator is not available here).
+using global::System;
+using global::Windows.Win32.Foundation;
+
+namespace Windows.Win32.Networking.WindowsWebServices;
+
+internal struct WEBAUTHN_COSE_CREDENTIAL_PARAMETER
+{
+    internal uint dwVersion;
+    internal PCWSTR pwszCredentialType;
+    internal int lAlg;
+}

@@ -1,0 +1,14 @@
+// Written by hand in the form Microsoft.Windows.CsWin32 generates (the generator is not available here).
+using global::System;
+using global::Windows.Win32.Foundation;
+
+namespace Windows.Win32.Networking.WindowsWebServices;
+
+internal struct WEBAUTHN_CREDENTIAL_EX
+{
+    internal uint dwVersion;
+    internal uint cbId;
+    internal unsafe byte* pbId;
+    internal PCWSTR pwszCredentialType;
+    internal uint dwTransports;
+}

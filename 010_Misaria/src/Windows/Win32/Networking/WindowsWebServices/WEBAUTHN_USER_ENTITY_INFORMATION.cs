@@ -1,0 +1,15 @@
+// Written by hand in the form Microsoft.Windows.CsWin32 generates (the generator is not available here).
+using global::System;
+using global::Windows.Win32.Foundation;
+
+namespace Windows.Win32.Networking.WindowsWebServices;
+
+internal struct WEBAUTHN_USER_ENTITY_INFORMATION
+{
+    internal uint dwVersion;
+    internal uint cbId;
+    internal unsafe byte* pbId;
+    internal PCWSTR pwszName;
+    internal PCWSTR pwszIcon;
+    internal PCWSTR pwszDisplayName;
+}
