@@ -51,7 +51,7 @@ namespace Misaria.Norterel.Fido2.Extensions
         /// name with a registered module may add a CBOR entry, and unknown names are skipped. The
         /// result is null, not an empty map, when nothing was added or extensionParam is null.
         /// </summary>
-        public static CBORObject GetRegisterExtensionCbor(DeviceRegisterParameter regPrm, Dictionary<string, object> extensionParam, ICtapCommunicatable ctapCommunicator, IDeviceInfoProvider deviceInfoProvider, Ctap2AuthenticatorInfo authenticatorInfo)
+        public static CBORObject GetRegisterExtensionCbor(DeviceRegisterParameter regPrm, Dictionary<string, object> extensionParam, ICtapCommunicatable ctapCommunicator, IDeviceInfoProvider deviceInfoProvider, Ctap2AuthenticatorInfo authenticatorInfo = null)
         {
             if (extensionParam == null)
             {
@@ -90,7 +90,7 @@ namespace Misaria.Norterel.Fido2.Extensions
         /// Modules are still called when their entry is missing, because some build a result from
         /// the request model alone.
         /// </summary>
-        public static Dictionary<string, object> GetRegisterResponseExtensionObject(Dictionary<string, object> extensionParam, CBORObject extensionResult)
+        public static Dictionary<string, object> GetRegisterResponseExtensionObject(Dictionary<string, object> extensionParam, CBORObject extensionResult = null)
         {
             if (extensionParam == null)
             {
@@ -126,7 +126,7 @@ namespace Misaria.Norterel.Fido2.Extensions
         /// <summary>
         /// This follows the same rules as GetRegisterExtensionCbor, without a register parameter.
         /// </summary>
-        public static CBORObject GetAuthenticateExtensionCbor(Dictionary<string, object> extensionParam, ICtapCommunicatable ctapCommunicator, IDeviceInfoProvider deviceInfoProvider, Ctap2AuthenticatorInfo authenticatorInfo)
+        public static CBORObject GetAuthenticateExtensionCbor(Dictionary<string, object> extensionParam, ICtapCommunicatable ctapCommunicator, IDeviceInfoProvider deviceInfoProvider, Ctap2AuthenticatorInfo authenticatorInfo = null)
         {
             if (extensionParam == null)
             {
@@ -160,7 +160,7 @@ namespace Misaria.Norterel.Fido2.Extensions
         /// This follows the same rules as GetRegisterResponseExtensionObject: request-driven, and
         /// null when nothing was produced.
         /// </summary>
-        public static Dictionary<string, object> GetAuthenticateResponseExtensionObject(Dictionary<string, object> extensionParam, CBORObject extensionResult)
+        public static Dictionary<string, object> GetAuthenticateResponseExtensionObject(Dictionary<string, object> extensionParam, CBORObject extensionResult = null)
         {
             if (extensionParam == null)
             {

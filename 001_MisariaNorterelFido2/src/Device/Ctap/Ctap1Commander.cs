@@ -598,11 +598,6 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                     throw;
                 }
                 var hidResponse = HidResponseTelem.CreateHidResponseTelem(raw);
-                // A reply that is not a message response returns null instead of throwing.
-                if (!(hidResponse is HidMessageCommandResponseTelem))
-                {
-                    return null;
-                }
                 if (!(hidResponse is HidMessageCommandResponseTelem hidMessage))
                 {
                     throw new Fido2Exception($"Invalid response.");

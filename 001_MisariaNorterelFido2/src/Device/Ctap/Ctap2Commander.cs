@@ -15,10 +15,8 @@ using Misaria.Norterel.Fido2.Network;
 using Misaria.Norterel.Fido2.Network.Data;
 using Misaria.Norterel.Fido2.Utils;
 using Misaria.Norterel.Fido2.Utils.Cbor;
-using Misaria.Norterel.Fido2.Utils.Cbor.Extensions;
 using Misaria.Norterel.Fido2.Utils.Crypto;
 using Misaria.Norterel.Fido2.Utils.Encoding;
-using Misaria.Norterel.Fido2.Utils.HidCommunication;
 using PeterO.Cbor;
 using log4net;
 
@@ -346,7 +344,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                         {
                             try
                             {
-                                responseTelem = this.ctapCommunicator.SendCtapAndReceive(requestTelem, retry: true);
+                                responseTelem = this.ctapCommunicator.SendCtapAndReceive(requestTelem, withRetryException: true);
                             }
                             catch (Fido2RetryException fre)
                             {
@@ -370,7 +368,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                             // permission tokens was used.
                             if (result == CtapResult.Ctap2ErrCredentialExcluded) throw new Fido2AlreadyRegisteredException("already registered.", skipAccount);
 
-                            if (result == CtapResult.Ctap2ErrOk)
+                            if (result == CtapResult.Success)
                             {
                                 break;
                             }
@@ -535,10 +533,10 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                         // GetInfo, and sends without transport retries.
                         requestTelem.Data = devAuthParam.ToCtap2Cbor(this.authenticatorInfo, this.ctapCommunicator, this.deviceInfoProvider);
 
-                        var responseTelem = this.ctapCommunicator.SendCtapAndReceive(requestTelem, retry: false);
+                        var responseTelem = this.ctapCommunicator.SendCtapAndReceive(requestTelem, withRetryException: false);
 
                         var ctapResult = responseTelem.GetCtapResult();
-                        if (ctapResult == CtapResult.Ctap2ErrOk)
+                        if (ctapResult == CtapResult.Success)
                         {
                             _Log.Debug("Registered descriptor found.");
                             return descriptor;
@@ -820,7 +818,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                         {
                             try
                             {
-                                responseTelem = this.ctapCommunicator.SendCtapAndReceive(requestTelem, retry: true);
+                                responseTelem = this.ctapCommunicator.SendCtapAndReceive(requestTelem, withRetryException: true);
                             }
                             catch (Fido2RetryException fre)
                             {
@@ -838,7 +836,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
 
                             var result = responseTelem.GetCtapResult();
 
-                            if (result == CtapResult.Ctap2ErrOk)
+                            if (result == CtapResult.Success)
                             {
                                 break;
                             }
@@ -1028,7 +1026,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                 {
                     try
                     {
-                        responseTelem = this.ctapCommunicator.SendCtapAndReceive(requestTelem, retry: true);
+                        responseTelem = this.ctapCommunicator.SendCtapAndReceive(requestTelem, withRetryException: true);
                         break;
                     }
                     catch (Fido2RetryException fre)
@@ -1047,7 +1045,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                 }
 
                 var result = responseTelem.GetCtapResult();
-                if (result != CtapResult.Ctap2ErrOk)
+                if (result != CtapResult.Success)
                 {
                     throw new Fido2CtapResultException($"ResultCode isn't Ok. {result.ToString()}({responseTelem?.ResultCode})/{responseTelem?.Response}", result);
                 }
@@ -1167,7 +1165,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                     {
                         try
                         {
-                            responseTelem = this.ctapCommunicator.SendCtapAndReceive(requestTelem, retry: true);
+                            responseTelem = this.ctapCommunicator.SendCtapAndReceive(requestTelem, withRetryException: true);
                         }
                         catch (Fido2RetryException fre)
                         {
@@ -1189,7 +1187,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                         }
 
                         var result = responseTelem.GetCtapResult();
-                        if (result != CtapResult.Ctap2ErrOk)
+                        if (result != CtapResult.Success)
                         {
                             if (result == CtapResult.Ctap2ErrUserActionTimeout)
                             {

@@ -1,6 +1,4 @@
 using Misaria.Norterel.Fido2.Data;
-using Misaria.Norterel.Fido2.Data.Validation;
-using Misaria.Norterel.Fido2.Exceptions;
 using Misaria.Norterel.Fido2.Network.Data;
 using Misaria.Norterel.Fido2.Utils.Network;
 using System.Collections.Generic;

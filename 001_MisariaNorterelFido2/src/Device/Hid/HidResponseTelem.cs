@@ -2,7 +2,6 @@ using System.Linq;
 using PeterO.Cbor;
 using Misaria.Norterel.Fido2.Utils.Network;
 using Misaria.Norterel.Fido2.Utils.Serialize;
-using Misaria.Norterel.Fido2.Exceptions;
 using Misaria.Norterel.Fido2.Device.Telem;
 using Org.BouncyCastle.Utilities;
 

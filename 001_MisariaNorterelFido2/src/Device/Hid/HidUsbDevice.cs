@@ -5,7 +5,6 @@ using System.Threading;
 using System.Security.Cryptography;
 using log4net;
 using HidSharp;
-using CBOR;
 using Misaria.Norterel.Fido2.Utils.Network;
 using Misaria.Norterel.Fido2.Utils.Encoding;
 using Misaria.Norterel.Fido2.Network.Data;

@@ -1,4 +1,3 @@
-using Misaria.Norterel.Fido2.Utils.Array;
 using Misaria.Norterel.Fido2.Utils.Serialize;
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,12 @@ using Misaria.Norterel.Fido2.Device.Pin.Data;
 using Misaria.Norterel.Fido2.Device.Telem;
 using Misaria.Norterel.Fido2.Network.Data;
 using Misaria.Norterel.Fido2.Utils.Cbor;
+using Misaria.Norterel.Fido2.Utils.Crypto;
 using Misaria.Norterel.Fido2.Utils.Encoding;
+using Org.BouncyCastle.Asn1.Nist;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -65,19 +70,22 @@ namespace Misaria.Norterel.Fido2.Device.Pin
         {
             SharedSecretInfo secretInfo = new SharedSecretInfo();
 
-            // A new CNG key is created on every call. The secret therefore changes per operation,
-            // and a token must be decrypted with the secret from the same call.
-            CngKey authenticatorKey = CngKey.Create(CngAlgorithm.ECDiffieHellmanP256);
-            // The exported public blob has an 8-byte header, then X (32 bytes), then Y (32 bytes).
+            // A new P-256 key pair (BouncyCastle) is created on every call. The secret therefore
+            // changes per operation, and a token must be decrypted with the secret from the same call.
+            var curve = NistNamedCurves.GetByName("P-256");
+            var keyGen = new ECKeyPairGenerator();
+            keyGen.Init(new ECKeyGenerationParameters(new ECDomainParameters(curve.Curve, curve.G, curve.N, curve.H), new SecureRandom()));
+            var authenticatorKey = keyGen.GenerateKeyPair();
+            // The uncompressed point is 0x04, then X (32 bytes), then Y (32 bytes).
             // The Skip/Take offsets below depend on that layout.
-            var pub = authenticatorKey.Export(CngKeyBlobFormat.EccPublicBlob);
+            var pub = ((ECPublicKeyParameters)authenticatorKey.Public).Q.GetEncoded(false);
             EccKey keyAgreement = new EccKey()
             {
                 KeyType = 2,
                 Algorithm = Algorithm.ECDH_ES_HKDF256,
                 Crv = 1,
-                X = pub.Skip(8).Take(32).ToArray(),
-                Y = pub.Skip(8 + 32).Take(32).ToArray(),
+                X = pub.Skip(1).Take(32).ToArray(),
+                Y = pub.Skip(1 + 32).Take(32).ToArray(),
             };
 
             secretInfo.KeyAgreement = keyAgreement;
@@ -114,7 +122,7 @@ namespace Misaria.Norterel.Fido2.Device.Pin
                 }
 
                 var getKaResCode = getKaResTelem.GetCtapResult();
-                if (getKaResCode == CtapResult.Ok)
+                if (getKaResCode == CtapResult.Success)
                 {
                     try
                     {
@@ -150,22 +158,17 @@ namespace Misaria.Norterel.Fido2.Device.Pin
 
             // pubkey export
             List<byte> pubkey = new List<byte>();
-            // A fixed 8-byte header goes in front of X and Y so the device key matches the
-            // EccPublicBlob layout that CngKey.Import expects. X and Y must each be 32 bytes or
-            // the import fails.
-            pubkey.AddRange(new byte[] { 0x45, 0x43, 0x4B, 0x31, 0x20, 0x00, 0x00, 0x00 });
+            // 0x04 goes in front of X and Y so the device key is an uncompressed SEC1 point.
+            // X and Y must each be 32 bytes or the point does not decode.
+            pubkey.Add(0x04);
             pubkey.AddRange(x);
             pubkey.AddRange(map);
 
             // ecdh
-            using (var platformEcdh = new ECDiffieHellmanCng(authenticatorKey))
-            using (var cngKey = CngKey.Import(pubkey.ToArray(), CngKeyBlobFormat.EccPublicBlob))
-            {
-                // With ECDiffieHellmanCng defaults, DeriveKeyMaterial returns the SHA-256 hash of
-                // the shared point, which gives 32 bytes. That size matches the 256-bit AES key
-                // set in GetAes.
-                secretInfo.Secret = platformEcdh.DeriveKeyMaterial(cngKey);
-            }
+            // The secret is the SHA-256 hash of the shared X coordinate left-padded to 32 bytes,
+            // which gives 32 bytes. That size matches the 256-bit AES key set in GetAes.
+            var sharedX = EcdhUtils.GetEcdh(((ECPrivateKeyParameters)authenticatorKey.Private).D.ToByteArrayUnsigned(), pubkey.ToArray());
+            secretInfo.Secret = Fido2HashUtils.BytesToHash(new byte[32 - sharedX.Length].Concat(sharedX).ToArray());
             return secretInfo;
         }
 
@@ -219,7 +222,7 @@ namespace Misaria.Norterel.Fido2.Device.Pin
             }
 
             var pinTokenCode = pinTokenRes.GetCtapResult();
-            if (pinTokenCode != CtapResult.Ok)
+            if (pinTokenCode != CtapResult.Success)
             {
                 // This check must stay ahead of the generic invalid-PIN check. Otherwise a device
                 // that demands a PIN change would be reported as a plain wrong PIN.
@@ -306,7 +309,7 @@ namespace Misaria.Norterel.Fido2.Device.Pin
 
                 var pinTokenCode = pinTokenRes.GetCtapResult();
 
-                if (pinTokenCode != CtapResult.Ok)
+                if (pinTokenCode != CtapResult.Success)
                 {
                     // Unlike the PIN-based variant, invalid-parameter and permission errors here
                     // surface as Fido2CtapResultException carrying the code, not as
@@ -406,7 +409,7 @@ namespace Misaria.Norterel.Fido2.Device.Pin
 
                 var pinTokenCode = pinTokenRes.GetCtapResult();
 
-                if (pinTokenCode != CtapResult.Ok)
+                if (pinTokenCode != CtapResult.Success)
                 {
                     // Invalid-parameter and permission errors become ArgumentException here. The
                     // CTAP code is not kept, so callers only see the message.
@@ -495,7 +498,7 @@ namespace Misaria.Norterel.Fido2.Device.Pin
             }
 
             var code = res.GetCtapResult();
-            if (code != CtapResult.Ok)
+            if (code != CtapResult.Success)
             {
                 throw new Fido2CtapResultException("ResultCode isn't Ok. " + code.ToString() + "(" + res?.ResultCode.ToString() + ")/" + res?.Response,
                     code);

@@ -104,7 +104,7 @@ namespace Misaria.Norterel.Fido2.Network.Data
         /// </summary>
         public static Algorithm FromCbor(CBORObject cbor)
         {
-            if (cbor.Type == CBORType.Number)
+            if (cbor.IsNumber)
             {
                 return Decode(cbor.GetInt());
             }

@@ -35,8 +35,8 @@ namespace Misaria.Norterel.Fido2.Network.Data
 
         /// <summary>
         /// Shared parser for subclasses: T lets a derived response reuse these label lookups.
-        /// Authenticator data and signature must be present, while user and number of credentials
-        /// may be absent and stay null.
+        /// Authenticator data and signature must be present, while credential, user and number of
+        /// credentials may be absent and stay null.
         /// </summary>
         protected static T FromCbor<T, TUser>(CBORObject cbor) 
             where T : AuthenticatorAssertionResponse, new() 
@@ -47,7 +47,7 @@ namespace Misaria.Norterel.Fido2.Network.Data
                 AuthenticatorData = AuthenticatorData.Decode(CborObjectExt.GetByteArray(cbor[AuthenticatorDataLabel])),
                 Signature = CborObjectExt.GetByteArray(cbor[SignatureLabel]),
                 User = cbor.ContainsKey(UserLabel) ? new TUser().ReadUserCbor(cbor[UserLabel]) : null,
-                Credential = PublicKeyCredentialDescriptor.FromCbor(cbor[CredentialLabel]),
+                Credential = cbor.ContainsKey(CredentialLabel) ? PublicKeyCredentialDescriptor.FromCbor(cbor[CredentialLabel]) : null,
                 NumberOfCredentials = cbor.ContainsKey(NumberOfCredentialsLabel) ? cbor[NumberOfCredentialsLabel].GetInt() : (int?)null
             };
             return res;

@@ -18,7 +18,7 @@ namespace Misaria.Norterel.Fido2.Network.Data
         /// <summary>
         /// AttestationDataFlags
         /// </summary>
-        private const byte AttestationDataFlag = 0x40;
+        public const byte ATTESTATION_DATA_FLAG = 0x40;
 
         /// <summary>
         /// ExtensionsFlag
@@ -28,7 +28,7 @@ namespace Misaria.Norterel.Fido2.Network.Data
         /// <summary>
         /// UserPresentFlag
         /// </summary>
-        private const byte UserPresentFlag = 0x01;
+        public const byte USER_PRESENCE_FLAG = 0x01;
 
         /// <summary>
         /// UserVerifiedFlag
@@ -92,7 +92,7 @@ namespace Misaria.Norterel.Fido2.Network.Data
             get
             {
                 // Flag bit 0x40 (bit 6) says attestation data follows the 37-byte header.
-                return (Flags & AttestationDataFlag) != 0;
+                return (Flags & ATTESTATION_DATA_FLAG) != 0;
             }
         }
 
@@ -115,7 +115,7 @@ namespace Misaria.Norterel.Fido2.Network.Data
         {
             get
             {
-                return (Flags & UserPresentFlag) != 0;
+                return (Flags & USER_PRESENCE_FLAG) != 0;
             }
         }
 
@@ -150,7 +150,7 @@ namespace Misaria.Norterel.Fido2.Network.Data
             int pointer = 37;
 
             AttestationData attData = null;
-            if ((flags & AttestationDataFlag) != 0)
+            if ((flags & ATTESTATION_DATA_FLAG) != 0)
             {
                 _Log.Debug("AttestationDataFlag exists.");
                 // Attestation data is handed everything after the header, because its own length

@@ -238,8 +238,8 @@ namespace Misaria.Norterel.Fido2.Network.Data
                 PinProtocols = cbor.GetArray(0x06, (itemCbor) => { return itemCbor.GetInt(); }),
                 IsPlatformDevice = options.GetBool("plat", false),
                 IsResidentKey = options.GetBool("rk", false),
-                ClientPin = options["clientPin"] == null ? ClientPinStatus.NotSupport :
-                                                           options.GetBool("clientPin") ? ClientPinStatus.AlreadySet : ClientPinStatus.IsNotSet,
+                ClientPin = options["clientPin"] == null ? ClientPinStatus.NotSupported :
+                                                           options.GetBool("clientPin") ? ClientPinStatus.Required : ClientPinStatus.NotSet,
                 UserPresence = options.GetBool("up", true),
                 UserVerification = options.GetBool("uv", false),
                 PinUvAuthToken = options.GetBool("pinUvAuthToken", false),

@@ -1,5 +1,9 @@
 using Misaria.Norterel.Fido2.Utils.Cbor;
 using Misaria.Norterel.Fido2.Utils.Encoding;
+using Org.BouncyCastle.Asn1.Nist;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Math;
 using PeterO.Cbor;
 using System;
 using System.Collections.Generic;
@@ -94,10 +98,14 @@ namespace Misaria.Norterel.Fido2.Network.Data
         /// <returns>valid.</returns>
         public override bool VerifySignature(byte[] message, byte[] signature)
         {
-            // The authenticator sends a DER-encoded signature, but ECDsa.VerifyData expects raw
-            // r||s, so the signature is converted first. The message is hashed with SHA-256
-            // whatever Algorithm holds.
-            return this.GetECDsaObject().VerifyData(message, SignatureUtils.ConvertAsn1DerToEcdsaSigValue(signature), HashAlgorithmName.SHA256);
+            // The authenticator sends a DER-encoded signature; it is converted to raw r||s first and
+            // checked with BouncyCastle on P-256. The message is hashed with SHA-256 whatever
+            // Algorithm holds.
+            var rs = SignatureUtils.ConvertAsn1DerToEcdsaSigValue(signature);
+            var curve = NistNamedCurves.GetByName("P-256");
+            var signer = new ECDsaSigner();
+            signer.Init(false, new ECPublicKeyParameters(curve.Curve.CreatePoint(new BigInteger(1, X), new BigInteger(1, Y)), new ECDomainParameters(curve.Curve, curve.G, curve.N, curve.H)));
+            return signer.VerifySignature(Fido2HashUtils.BytesToHash(message), new BigInteger(1, rs, 0, 32), new BigInteger(1, rs, 32, 32));
         }
 
         /// <summary>

@@ -163,4 +163,20 @@ namespace Misaria.Norterel.Fido2.Network.Data
         // RFC 8032
         EdDSA,
     }
+
+    /// <summary>
+    /// COSE key type (kty).
+    /// </summary>
+    public enum CoseKeyType
+    {
+        EC2 = 2,
+    }
+
+    /// <summary>
+    /// COSE elliptic curve (crv).
+    /// </summary>
+    public enum CoseCurve
+    {
+        P256 = 1,
+    }
 }

@@ -41,7 +41,8 @@ namespace Misaria.Norterel.Fido2.Network.Data
 
 
         /// <summary>
-        /// Same x5c handling as U2F; alg and ecdaaKeyId are optional.
+        /// Same x5c handling as U2F, except that x5c may be absent (self attestation); alg and
+        /// ecdaaKeyId are optional.
         /// </summary>
         public static PackedAttestationStatement FromCbor(CBORObject attStmt)
         {
@@ -49,7 +50,7 @@ namespace Misaria.Norterel.Fido2.Network.Data
 
             stmt.Signature = attStmt[SignatureLabel].GetByteArray();
             var certs = attStmt[X5CLabel].GetArray(cbor => cbor.GetByteArray());
-            if (certs.Length >= 1)
+            if (certs != null && certs.Length >= 1)
             {
                 // Attestation Certification
                 stmt.AttestationCertificate = certs[0];

@@ -8,17 +8,17 @@ namespace Misaria.Norterel.Fido2.Utils.Network
         /// <summary>
         /// Big-endian (network order) bytes: Serialize(1) gives 00 00 00 01.
         /// </summary>
-        public static byte[] Serialize(int value)
+        public static byte[] Serialize(this int value)
         {
             return ReverseIfNeeded(BitConverter.GetBytes(value));
         }
 
-        public static byte[] Serialize(short value)
+        public static byte[] Serialize(this short value)
         {
             return ReverseIfNeeded(BitConverter.GetBytes(value));
         }
 
-        public static byte[] Serialize(long value)
+        public static byte[] Serialize(this long value)
         {
             return ReverseIfNeeded(BitConverter.GetBytes(value));
         }
@@ -27,17 +27,17 @@ namespace Misaria.Norterel.Fido2.Utils.Network
         /// Needs at least 8 bytes. The reverse runs over the whole array, so a longer input is read
         /// from its tail end.
         /// </summary>
-        public static long ToLong(byte[] bytes)
+        public static long ToLong(this byte[] bytes)
         {
             return BitConverter.ToInt64(ReverseIfNeeded(bytes), 0);
         }
 
-        public static int ToInt32(byte[] bytes)
+        public static int ToInt32(this byte[] bytes)
         {
             return BitConverter.ToInt32(ReverseIfNeeded(bytes), 0);
         }
 
-        public static short ToInt16(byte[] bytes)
+        public static short ToInt16(this byte[] bytes)
         {
             return BitConverter.ToInt16(ReverseIfNeeded(bytes), 0);
         }
