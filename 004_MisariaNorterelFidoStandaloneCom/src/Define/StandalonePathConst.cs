@@ -20,7 +20,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Define
         /// <summary>ベースパス</summary>
         public static readonly string BaseDir =
             Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData),
                 "NorteRel",
                 "FidoStandalone");
 

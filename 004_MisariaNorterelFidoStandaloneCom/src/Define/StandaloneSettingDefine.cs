@@ -129,6 +129,11 @@ namespace Misaria.Norterel.FidoStandalone.Common.Define
                 // サービス未起動／未導入 → 直接書込む
                 Save(settings);
             }
+            catch (System.Net.Sockets.SocketException ex) when (ex.SocketErrorCode == System.Net.Sockets.SocketError.ConnectionRefused)
+            {
+                // Mono の NetTcp ではサービス未起動が EndpointNotFoundException でなく接続拒否で届く → 直接書込む
+                Save(settings);
+            }
             finally
             {
                 // The client is closed even when the call threw.

@@ -3,6 +3,7 @@ using PeterO.Cbor;
 using Misaria.Norterel.Fido2.Utils.Encoding;
 using Misaria.Norterel.FidoStandalone.Common.Define;
 using Misaria.Norterel.FidoStandalone.Common.Security;
+using Misaria.Norterel.Standalone.Common.Security;
 using System;
 using System.Collections.Generic;
 using System.IO;

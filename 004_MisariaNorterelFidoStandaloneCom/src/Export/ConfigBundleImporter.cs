@@ -456,6 +456,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Export
 				IsSecureModeEnabled      = source.IsSecureModeEnabled,
 				IsRemoveLockEnabled      = source.IsRemoveLockEnabled,
 				IsUninstallProtected     = source.IsUninstallProtected,
+				ForceFidoRegistrationOnFirstLogon = source.ForceFidoRegistrationOnFirstLogon,
 				AllowLogonWithoutCredential = source.AllowLogonWithoutCredential,
 				CacheLogonDays           = source.CacheLogonDays,
 				RequireAdminAuth         = source.RequireAdminAuth,

@@ -20,6 +20,19 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
         public const string LogName = "Application";
 
         /// <summary>
+        /// WriteFidoAuthFailure の eventId（NorteRelEventIds の FIDO 認証失敗 ID）。
+        /// </summary>
+        public static class Fido2EventCode
+        {
+            public const int ErrorPin = NorteRelEventIds.FidoAuthFailWrongPin;
+            public const int ErrorCanceled = NorteRelEventIds.FidoAuthFailCanceled;
+            public const int ResultTimeout = NorteRelEventIds.FidoAuthFailTimeout;
+            public const int ErrorUnregistered = NorteRelEventIds.FidoAuthFailNotRegistered;
+            public const int ResultAbnormalReturn = NorteRelEventIds.FidoAuthFailServiceUnavailable;
+            public const int OtherError = NorteRelEventIds.FidoAuthFailOther;
+        }
+
+        /// <summary>
         /// Receives entries that could not reach the event log, so an event is not silently lost
         /// when the event log rejects the write.
         /// </summary>
