@@ -19,6 +19,10 @@ namespace Misaria.Norterel.FidoStandalone.Administrate
         {
             base.OnStartup(e);
 
+            // ログ設定は exe と同じフォルダの Conf\Log4net.Config.xml から読み込む。
+            log4net.Config.XmlConfigurator.Configure(
+                new System.IO.FileInfo(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"Conf\Log4net.Config.xml")));
+
             // Initialized before any dialog or message box is created so they appear in the
             // startup language.
             LocalizationManager.Instance.Initialize();

@@ -1,5 +1,6 @@
 using MahApps.Metro.Controls;
 using Misaria.Norterel.FidoStandalone.Administrate.Localization;
+using Misaria.Norterel.FidoStandalone.Administrate.ViewModels;
 using Misaria.Norterel.FidoStandalone.Administrate.Views;
 using System.Windows.Controls;
 
@@ -15,6 +16,8 @@ namespace Misaria.Norterel.FidoStandalone.Administrate
         public MainWindow()
         {
             InitializeComponent();
+            // 各タブの ViewModel をまとめる MainViewModel を画面全体の DataContext にする。
+            DataContext = new MainViewModel();
             // 起動時の表示言語に合わせて言語選択を初期化する。
             _suppressLanguageChange = true;
             // Index 1 is the "ja" item and 0 the "en" item, so this depends on the ComboBox item

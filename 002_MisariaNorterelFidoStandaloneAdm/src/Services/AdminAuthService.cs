@@ -171,7 +171,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.Services
             var clientData = new WinWebAuthnClientData
             {
                 ClientDataJSON = clientDataJson,
-                HashAlgId = WinWebAuthnHashAlgorithm.SHA256
+                HashAlgId = WinWebAuthnHashAlgorithm.Sha256
             };
 
             // Devices with an empty CredentialId are left out; if all are left out, the allow list
@@ -180,7 +180,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.Services
                 .Where(d => !string.IsNullOrEmpty(d.CredentialId))
                 .Select(d => new WinWebAuthnCredential
                 {
-                    CredentialType = WinWebAuthnPublicKeyCredentialType.PUBLIC_KEY,
+                    CredentialType = WinWebAuthnPublicKeyCredentialType.PublicKey,
                     Id = WebSafeBase64Converter.Decode(d.CredentialId)
                 })
                 .ToArray();
@@ -191,8 +191,8 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.Services
             {
                 TimeoutMilliseconds = 120 * 1000,
                 CredentialList = allowCredentials,
-                AuthenticatorAttachment = WinWebAuthnAuthenticatorAttachment.CROSS_PLATFORM,
-                UserVerificationRequirement = WinWebAuthnUserVerificationRequirement.REQUIRED,
+                AuthenticatorAttachment = WinWebAuthnAuthenticatorAttachment.CrossPlatform,
+                UserVerificationRequirement = WinWebAuthnUserVerificationRequirement.Required,
                 Extensions = new WinWebAuthnExtension[] { }
             };
 

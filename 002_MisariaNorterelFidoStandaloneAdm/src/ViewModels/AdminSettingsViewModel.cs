@@ -6,7 +6,6 @@ using Misaria.Norterel.FidoStandalone.Common.Define;
 using Misaria.Norterel.FidoStandalone.Common.Environment;
 using Misaria.Norterel.FidoStandalone.Common.Store;
 using Misaria.Norterel.WinWebAuthnApi;
-using MahApps.Metro.Controls.Dialogs;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -491,7 +490,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
             var clientData = new WinWebAuthnClientData
             {
                 ClientDataJSON = clientDataJson,
-                HashAlgId = WinWebAuthnHashAlgorithm.SHA256
+                HashAlgId = WinWebAuthnHashAlgorithm.Sha256
             };
 
             var rpInfo = new WinWebAuthnRpEntityInfo

@@ -27,7 +27,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
         /// Until Load runs the tab treats the licence as absent, so RefreshDisplay before Load
         /// falls through to the not-configured branch.
         /// </summary>
-        private LicenseCheckResult _result = new LicenseCheckResult(LicenseStatus.FileNotFound);
+        private LicenseCheckResult _result = new LicenseCheckResult(LicenseStatus.NotConfigured);
 
         private string _statusText;
         private Brush _statusBrush;
@@ -235,13 +235,13 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
             // rejected file never replaces the installed licence.
             var result = LicenseValidator.Check(filePath);
             logger.Info($"License verification result={result.Status}");
-            // Valid, ExpiringSoon and Temporary are not listed, so they fall through to the copy
+            // Valid, ExpiringSoon and TemporaryValid are not listed, so they fall through to the copy
             // below and are imported.
             switch (result.Status)
             {
                 // A missing file writes no event-log entry; the other rejections each record a
                 // failed import.
-                case LicenseStatus.FileNotFound:
+                case LicenseStatus.NotConfigured:
                     logger.Warn("License import: file not found");
                     ImportStatusMessage = AdminStrings.LicenseMsgFileNotFound;
                     return;
@@ -389,7 +389,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
                     WarningMessage = string.Format(AdminStrings.LicenseWarnExpiringSoon, _result.DaysRemaining);
                     DaysRemainingText = string.Format(AdminStrings.LicenseDaysRemainingValue, _result.DaysRemaining);
                     break;
-                case LicenseStatus.Temporary:
+                case LicenseStatus.TemporaryValid:
                     StatusText = string.Format(AdminStrings.LicenseStatusTemporary, _result.DaysRemaining);
                     StatusBrush = Brushes.RoyalBlue;
                     WarningVisibility = Visibility.Visible;
@@ -428,8 +428,8 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
                     WarningMessage = AdminStrings.LicenseWarnInvalid;
                     DaysRemainingText = "－";
                     break;
-                // Any status not listed above, including FileNotFound, is shown as not configured.
-                default: // FileNotFound
+                // Any status not listed above, including NotConfigured, is shown as not configured.
+                default: // NotConfigured
                     StatusText = AdminStrings.LicenseStatusNotConfigured;
                     StatusBrush = Brushes.Gray;
                     WarningVisibility = Visibility.Visible;

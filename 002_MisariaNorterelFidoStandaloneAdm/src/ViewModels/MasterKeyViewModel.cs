@@ -336,7 +336,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
                     var errMsg = LocalizeMasterRegisterError(regResult);
                     // Only these three error kinds show a dialog. Every failure, with or without a
                     // dialog, also sets the status line.
-                    if (regResult?.ErrorKind == MasterRegisterErrorKind.UvFlagNotSet)
+                    if (regResult?.ErrorKind == MasterRegisterErrorKind.UvNotPresent)
                     {
                         MessageBox.Show(
                             AdminStrings.MasterDlgUvNotPresentBody,
@@ -344,7 +344,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
                             MessageBoxButton.OK,
                             MessageBoxImage.Warning);
                     }
-                    else if (regResult?.ErrorKind == MasterRegisterErrorKind.MaxCountReached)
+                    else if (regResult?.ErrorKind == MasterRegisterErrorKind.MaxCountExceeded)
                     {
                         MessageBox.Show(
                             string.Format(AdminStrings.MasterMsgMaxCountSimple, MaxDeviceCount),
@@ -352,7 +352,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
                             MessageBoxButton.OK,
                             MessageBoxImage.Warning);
                     }
-                    else if (regResult?.ErrorKind == MasterRegisterErrorKind.Duplicate)
+                    else if (regResult?.ErrorKind == MasterRegisterErrorKind.DuplicateCredential)
                     {
                         MessageBox.Show(
                             AdminStrings.MasterDlgDuplicateBody,
@@ -395,11 +395,11 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
             {
                 // The limit is written here as the literal 3 because this method is static and
                 // cannot read MaxDeviceCount. Both must change together.
-                case MasterRegisterErrorKind.MaxCountReached: return string.Format(AdminStrings.MasterMsgMaxCountSimple, 3);
-                case MasterRegisterErrorKind.Duplicate: return AdminStrings.MasterDlgDuplicateBody;
-                case MasterRegisterErrorKind.UvFlagNotSet: return AdminStrings.MasterDlgUvNotPresentBody;
+                case MasterRegisterErrorKind.MaxCountExceeded: return string.Format(AdminStrings.MasterMsgMaxCountSimple, 3);
+                case MasterRegisterErrorKind.DuplicateCredential: return AdminStrings.MasterDlgDuplicateBody;
+                case MasterRegisterErrorKind.UvNotPresent: return AdminStrings.MasterDlgUvNotPresentBody;
                 case MasterRegisterErrorKind.AttestationInvalid: return AdminStrings.MasterMsgErrAttestationInvalid;
-                case MasterRegisterErrorKind.WriteFailed: return AdminStrings.MasterMsgErrWriteFailed;
+                case MasterRegisterErrorKind.IOError: return AdminStrings.MasterMsgErrWriteFailed;
                 default: return result?.ErrorMessage ?? AdminStrings.MasterMsgServiceResponseInvalid;
             }
         }
@@ -519,7 +519,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
                 case CpLogonGuard.AutoDisableResult.Disabled:
                     msg += AdminStrings.MasterMsgCpDisabledAppend;
                     break;
-                case CpLogonGuard.AutoDisableResult.Failed:
+                case CpLogonGuard.AutoDisableResult.RegistryFailed:
                     msg += AdminStrings.MasterMsgCpDisableFailedAppend;
                     break;
             }

@@ -452,9 +452,9 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
         {
             switch (preview.LoadErrorKind)
             {
-                case ImportLoadErrorKind.FileRead:
+                case ImportLoadErrorKind.FileReadFailed:
                     return string.Format(AdminStrings.SysImportErrFileRead, preview.LoadErrorDetail);
-                case ImportLoadErrorKind.InvalidBundle:
+                case ImportLoadErrorKind.EmptyOrInvalid:
                     return AdminStrings.SysImportErrEmptyOrInvalid;
                 case ImportLoadErrorKind.UnsupportedVersion:
                     return string.Format(AdminStrings.SysImportErrUnsupportedVersion, preview.LoadErrorDetail);

@@ -8,7 +8,6 @@ using System.Windows;
 using log4net;
 using PeterO.Cbor;
 using Misaria.Norterel.Fido2.Network.Data;
-using Misaria.Norterel.Fido2.Network.Data.Serialization;
 using Misaria.Norterel.Fido2.Utils.Encoding;
 using Misaria.Norterel.FidoStandalone.Administrate.Helpers;
 using Misaria.Norterel.FidoStandalone.Administrate.Properties;
@@ -17,7 +16,6 @@ using Misaria.Norterel.FidoStandalone.Common.Environment;
 using Misaria.Norterel.FidoStandalone.Common.Store;
 using Misaria.Norterel.FidoStandalone.Common.Wcf;
 using Misaria.Norterel.FidoStandalone.Common.Logging;
-using Misaria.Norterel.FidoStandalone.Common.WebAuthn;
 using Misaria.Norterel.WinWebAuthnApi;
 
 namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
@@ -549,7 +547,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
                 case CpLogonGuard.AutoDisableResult.Disabled:
                     StatusMessage = AdminStrings.UserMsgCpDisabledNoCredential;
                     break;
-                case CpLogonGuard.AutoDisableResult.Failed:
+                case CpLogonGuard.AutoDisableResult.RegistryFailed:
                     StatusMessage = AdminStrings.UserMsgCpDisableRegistryFailed;
                     break;
             }

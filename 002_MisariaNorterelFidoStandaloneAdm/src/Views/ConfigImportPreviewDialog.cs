@@ -53,11 +53,11 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.Views
         {
             // ヘッダ
             SourceMachineText.Text = Preview.Bundle?.ExportedFrom?.MachineName ?? AdminStrings.ImportUnknown;
-            // ExportedAt is nullable and may be UTC, so it is converted to local time before
-            // formatting; a missing bundle or timestamp shows the unknown text.
+            // ExportedAt may be UTC, so it is converted to local time before formatting; a
+            // missing bundle shows the unknown text.
             SourceDateText.Text = Preview.Bundle?.ExportedAt == null
                 ? AdminStrings.ImportUnknown
-                : Preview.Bundle.ExportedAt.Value.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
+                : Preview.Bundle.ExportedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
             SourceVersionText.Text = Preview.Bundle?.ExportedFrom?.ProductVersion ?? AdminStrings.ImportUnknown;
 
             // 管理者クレデンシャル要約
@@ -137,7 +137,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.Views
             AddBoolRow(rows, AdminStrings.SysSecureModeToggle, current?.IsSecureModeEnabled ?? false, inc.IsSecureModeEnabled);
             AddBoolRow(rows, AdminStrings.SysRemoveLockToggle, current?.IsRemoveLockEnabled ?? false, inc.IsRemoveLockEnabled);
             AddBoolRow(rows, AdminStrings.SysUninstallProtectToggle, current?.IsUninstallProtected ?? false, inc.IsUninstallProtected);
-            // This setting is stored as a string mode; only RemovableCredentialOnly, compared
+            // This setting is stored as a string mode; only Allowed, compared
             // case-insensitively, counts as on, and null or any other value counts as off.
             AddBoolRow(
                 rows,
@@ -166,7 +166,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.Views
         {
             return string.Equals(
                 value,
-                AllowLogonWithoutCredentialMode.RemovableCredentialOnly.ToString(),
+                AllowLogonWithoutCredentialMode.Allowed.ToString(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
