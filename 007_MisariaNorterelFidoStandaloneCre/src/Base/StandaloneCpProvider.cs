@@ -106,6 +106,23 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Base
                     return HRESULT.S_OK;
                 }
 
+                return BuildUserTiles(users);
+            }
+            catch (Exception ex)
+            {
+                logger.Warn("SetUserArray failed", ex);
+            }
+            return HRESULT.S_OK;
+        }
+
+        /// <summary>
+        /// SetUserArray after its license check: one tile per user, chosen by the settings and
+        /// stores, plus the unbound tile at logon.
+        /// </summary>
+        internal int BuildUserTiles(ICredentialProviderUserArray users)
+        {
+            try
+            {
                 var cfg = Norterel.FidoStandalone.Common.Define.StandaloneSettingDefine.Load();
                 bool allowMasterPassword = cfg.AllowLogonWithoutCredential == "Allowed";
                 // Forced registration needs the password fallback to be allowed; on its own the
@@ -423,7 +440,23 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Base
                 // license leaves the other providers visible.
                 bool isSecureMode = cfg.IsCpEnabled && cfg.IsSecureModeEnabled && licenseOk;
                 logger.Info($"Filter: cpus={cpus}, cProviders={cProviders}, SecureMode={isSecureMode}, licenseOk={licenseOk}");
+                return FilterProviders(cpus, isSecureMode, rgclsidProviders, rgbAllow, cProviders);
+            }
+            catch (Exception ex)
+            {
+                logger.Warn("Filter failed", ex);
+                return HRESULT.E_FAIL;
+            }
+        }
 
+        /// <summary>
+        /// Filter after its settings and license check: in secure mode only this provider stays
+        /// allowed at logon and unlock.
+        /// </summary>
+        internal unsafe int FilterProviders(_CREDENTIAL_PROVIDER_USAGE_SCENARIO cpus, bool isSecureMode, Guid* rgclsidProviders, int* rgbAllow, uint cProviders)
+        {
+            try
+            {
                 // Must equal this class's Guid attribute, otherwise secure mode also hides this
                 // provider.
                 var standaloneCpGuid = new Guid("C1D2E3F4-A5B6-4789-0A1B-2C3D4E5F6789");

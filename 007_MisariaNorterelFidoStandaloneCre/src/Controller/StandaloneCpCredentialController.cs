@@ -2,7 +2,6 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
 {
     using Misaria.Norterel.FidoStandalone.Common.Define;
     using Misaria.Norterel.FidoStandalone.Common.Environment;
-    using Misaria.Norterel.FidoStandalone.Common.FailureHistory;
     using Misaria.Norterel.FidoStandalone.Common.Logging;
     using Misaria.Norterel.FidoStandalone.Common.Security;
     using Misaria.Norterel.FidoStandalone.Common.Store;
@@ -14,12 +13,10 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
     using Misaria.Norterel.Fido2.Device.Hid;
     using Misaria.Norterel.Fido2.Extensions.Modules;
     using Misaria.Norterel.Fido2.Network.Data;
-    using Misaria.Norterel.Fido2.Network.DataType;
     using Misaria.Norterel.Fido2.Utils;
     using Misaria.Norterel.Fido2.Utils.Encoding;
-    using Misaria.Norterel.Fido2.Utils.Security.Cryptographic;
     using Misaria.Norterel.Fido2.Utils.Serialize;
-    using Misaria.Norterel.Fido2.Network.Serialize;
+    using Misaria.Norterel.Standalone.Common.Security;
     using Misaria.Norterel.WinWebAuthnApi;
     using System;
     using System.Collections.Generic;
@@ -399,11 +396,11 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
             var authenticatorName = resolvedAuthenticatorName;
             if (result.IsMasterKey)
             {
-                NorteRelEventLogger.WriteMasterKeyAuthSuccess(accountName, sessionId, masterKeyName: authenticatorName, deviceKey: authResponse.DeviceKey, remoteClientName: "local", targetUserId: userId);
+                NorteRelEventLogger.WriteMasterKeyAuthSuccess(accountName, sessionId, masterDeviceName: authenticatorName, deviceKey: authResponse.DeviceKey, fromClient: "local", sid: userId);
             }
             else
             {
-                NorteRelEventLogger.WriteFidoAuthSuccess(accountName, sessionId, authenticatorName, authResponse.DeviceKey, "local", targetUserId: userId);
+                NorteRelEventLogger.WriteFidoAuthSuccess(accountName, sessionId, authenticatorName, authResponse.DeviceKey, "local", sid: userId);
             }
 
             // 認証成功をサービスに通知（キー取外し検知用）
@@ -545,7 +542,7 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
                 var clientData = new WinWebAuthnClientData
                 {
                     ClientDataJSON = clientDataJson,
-                    HashAlgId = WinWebAuthnHashAlgorithm.SHA256
+                    HashAlgId = WinWebAuthnHashAlgorithm.Sha256
                 };
 
                 // サーバー発行 AllowCredentials（base64url 文字列）を WinWebAuthnCredential に写像
@@ -658,11 +655,11 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
             var authenticatorName = resolvedAuthenticatorName;
             if (result.IsMasterKey)
             {
-                NorteRelEventLogger.WriteMasterKeyAuthSuccess(accountName, sessionId, masterKeyName: authenticatorName, deviceKey: null, remoteClientName: remoteClientName, targetUserId: userId);
+                NorteRelEventLogger.WriteMasterKeyAuthSuccess(accountName, sessionId, masterDeviceName: authenticatorName, deviceKey: null, fromClient: remoteClientName, sid: userId);
             }
             else
             {
-                NorteRelEventLogger.WriteFidoAuthSuccess(accountName, sessionId, authenticatorName, deviceKey: null, remoteClientName: remoteClientName, targetUserId: userId);
+                NorteRelEventLogger.WriteFidoAuthSuccess(accountName, sessionId, authenticatorName, deviceKey: null, fromClient: remoteClientName, sid: userId);
             }
 
             // 認証応答から hmac-secret 拡張値を取得する
@@ -1011,14 +1008,14 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
             catch (Exception ex)
             {
                 logger.Error("StartRegister failed", ex);
-                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "service not running", remoteClientName: remoteClientName, targetUserId: userId);
+                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "service not running", fromClient: remoteClientName, sid: userId);
                 throw new InvalidOperationException(CpStrings.ServiceConnectionFailed, ex);
             }
 
             if (!paramResponse.Success)
             {
                 logger.Warn($"StartRegister failure response: {paramResponse.ErrorMessage}");
-                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, paramResponse.ErrorMessage, remoteClientName: remoteClientName, targetUserId: userId);
+                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, paramResponse.ErrorMessage, fromClient: remoteClientName, sid: userId);
                 throw new InvalidOperationException(string.Format(CpStrings.RegistrationStartFailed, paramResponse.ErrorMessage));
             }
 
@@ -1053,33 +1050,33 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
                 }
                 catch (Fido2AbortException)
                 {
-                    NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "canceled", remoteClientName: remoteClientName, targetUserId: userId);
+                    NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "canceled", fromClient: remoteClientName, sid: userId);
                     throw;
                 }
                 catch (Fido2InvalidPinException pinEx)
                 {
-                    NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "wrong PIN", remoteClientName: remoteClientName, targetUserId: userId);
+                    NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "wrong PIN", fromClient: remoteClientName, sid: userId);
                     throw new InvalidOperationException(CpStrings.WrongPin, pinEx);
                 }
                 catch (Fido2PinBlockedException pinEx)
                 {
-                    NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "PIN blocked", remoteClientName: remoteClientName, targetUserId: userId);
+                    NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "PIN blocked", fromClient: remoteClientName, sid: userId);
                     throw new InvalidOperationException(CpStrings.PinBlockedResetKey, pinEx);
                 }
                 catch (Fido2ShouldSetPinException pinEx)
                 {
-                    NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "PIN not set", remoteClientName: remoteClientName, targetUserId: userId);
+                    NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "PIN not set", fromClient: remoteClientName, sid: userId);
                     throw new InvalidOperationException(CpStrings.PinNotSetUseTool, pinEx);
                 }
                 catch (Fido2TimeoutException toEx)
                 {
-                    NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "timeout", remoteClientName: remoteClientName, targetUserId: userId);
+                    NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "timeout", fromClient: remoteClientName, sid: userId);
                     throw new InvalidOperationException(CpStrings.TimedOut, toEx);
                 }
                 catch (Exception ex)
                 {
                     logger.Error("Register exception", ex);
-                    NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, ex.GetType().Name, remoteClientName: remoteClientName, targetUserId: userId);
+                    NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, ex.GetType().Name, fromClient: remoteClientName, sid: userId);
                     throw new InvalidOperationException(CpStrings.FidoRegistrationFailed, ex);
                 }
                 finally
@@ -1117,18 +1114,18 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
             catch (Exception ex)
             {
                 logger.Error("FinishRegister failed", ex);
-                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "service not running", remoteClientName: remoteClientName, targetUserId: userId);
+                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "service not running", fromClient: remoteClientName, sid: userId);
                 throw new InvalidOperationException(CpStrings.RegistrationCommFailed, ex);
             }
 
             if (!finished)
             {
-                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "FinishRegister rejected", remoteClientName: remoteClientName, targetUserId: userId);
+                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "FinishRegister rejected", fromClient: remoteClientName, sid: userId);
                 throw new InvalidOperationException(CpStrings.RegistrationCompleteFailed);
             }
 
             var authenticatorName = ResolveAuthenticatorName(userId, credentialId);
-            NorteRelEventLogger.WriteCpFidoRegistrationSuccess(accountName, sessionId, authenticatorName, registerResponse.DeviceKey, remoteClientName: remoteClientName, targetUserId: userId);
+            NorteRelEventLogger.WriteCpFidoRegistrationSuccess(accountName, sessionId, authenticatorName, registerResponse.DeviceKey, fromClient: remoteClientName, sid: userId);
 
             var authenticatorData = registerResponse.AttestationObject?.AuthenticatorData;
             var attestedCredential = authenticatorData?.AttestationData;
@@ -1155,7 +1152,7 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
             if (logonUiHwnd == IntPtr.Zero)
             {
                 logger.Error("WinWebAuthn registration: hwnd is unavailable (Advise/OnCreatingWindow not obtained)");
-                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "hwnd unavailable (RDP/WinWebAuthn)", remoteClientName: remoteClientName, targetUserId: userId);
+                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "hwnd unavailable (RDP/WinWebAuthn)", fromClient: remoteClientName, sid: userId);
                 throw new InvalidOperationException(CpStrings.HwndUnavailableWebAuthn);
             }
 
@@ -1177,14 +1174,14 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
             catch (Exception ex)
             {
                 logger.Error("StartRegister failed", ex);
-                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "service not running", remoteClientName: remoteClientName, targetUserId: userId);
+                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "service not running", fromClient: remoteClientName, sid: userId);
                 throw new InvalidOperationException(CpStrings.ServiceConnectionFailed, ex);
             }
 
             if (!paramResponse.Success)
             {
                 logger.Warn($"StartRegister failure response: {paramResponse.ErrorMessage}");
-                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, paramResponse.ErrorMessage, remoteClientName: remoteClientName, targetUserId: userId);
+                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, paramResponse.ErrorMessage, fromClient: remoteClientName, sid: userId);
                 throw new InvalidOperationException(string.Format(CpStrings.RegistrationStartFailed, paramResponse.ErrorMessage));
             }
 
@@ -1212,7 +1209,7 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
                 var clientData = new WinWebAuthnClientData
                 {
                     ClientDataJSON = clientDataJson,
-                    HashAlgId = WinWebAuthnHashAlgorithm.SHA256
+                    HashAlgId = WinWebAuthnHashAlgorithm.Sha256
                 };
                 var excludeCreds = (regParams.ExcludeCredentials ?? new string[0])
                     .Where(id => !string.IsNullOrEmpty(id))
@@ -1241,24 +1238,24 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
             }
             catch (WinWebAuthnUserCancelledException)
             {
-                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "canceled (WinWebAuthn)", remoteClientName: remoteClientName, targetUserId: userId);
+                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "canceled (WinWebAuthn)", fromClient: remoteClientName, sid: userId);
                 throw new Fido2AbortException();
             }
             catch (WinWebAuthnCancelCalledException)
             {
-                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "canceled (WinWebAuthn)", remoteClientName: remoteClientName, targetUserId: userId);
+                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "canceled (WinWebAuthn)", fromClient: remoteClientName, sid: userId);
                 throw new Fido2AbortException();
             }
             catch (Exception ex)
             {
                 logger.Error("WinWebAuthn MakeCredential failed", ex);
-                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, $"WinWebAuthn exception {ex.GetType().Name}", remoteClientName: remoteClientName, targetUserId: userId);
+                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, $"WinWebAuthn exception {ex.GetType().Name}", fromClient: remoteClientName, sid: userId);
                 throw new InvalidOperationException(CpStrings.FidoRegistrationFailed, ex);
             }
 
             if (attestation?.AuthenticatorData == null)
             {
-                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "empty attestation", remoteClientName: remoteClientName, targetUserId: userId);
+                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "empty attestation", fromClient: remoteClientName, sid: userId);
                 throw new InvalidOperationException(CpStrings.FidoRegistrationFailed);
             }
 
@@ -1270,14 +1267,14 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
             catch (Exception ex)
             {
                 logger.Error("WinWebAuthn registration: failed to decode authenticatorData", ex);
-                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "authenticatorData decode failed", remoteClientName: remoteClientName, targetUserId: userId);
+                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "authenticatorData decode failed", fromClient: remoteClientName, sid: userId);
                 throw new InvalidOperationException(CpStrings.FidoRegistrationFailed, ex);
             }
 
             if (authenticatorData?.AttestationData?.CredentialId == null)
             {
                 logger.Error("WinWebAuthn registration: attested credential data is missing from authenticatorData");
-                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "no attestation data", remoteClientName: remoteClientName, targetUserId: userId);
+                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "no attestation data", fromClient: remoteClientName, sid: userId);
                 throw new InvalidOperationException(CpStrings.FidoRegistrationFailed);
             }
 
@@ -1309,19 +1306,19 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
             catch (Exception ex)
             {
                 logger.Error("FinishRegister failed", ex);
-                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "service not running", remoteClientName: remoteClientName, targetUserId: userId);
+                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "service not running", fromClient: remoteClientName, sid: userId);
                 throw new InvalidOperationException(CpStrings.RegistrationCommFailed, ex);
             }
 
             if (!finished)
             {
-                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "FinishRegister rejected", remoteClientName: remoteClientName, targetUserId: userId);
+                NorteRelEventLogger.WriteCpFidoRegistrationFailure(accountName, sessionId, "FinishRegister rejected", fromClient: remoteClientName, sid: userId);
                 throw new InvalidOperationException(CpStrings.RegistrationCompleteFailed);
             }
 
             var credentialId = authenticatorData.AttestationData.CredentialId;
             var authenticatorName = ResolveAuthenticatorName(userId, credentialId);
-            NorteRelEventLogger.WriteCpFidoRegistrationSuccess(accountName, sessionId, authenticatorName, null, remoteClientName: remoteClientName, targetUserId: userId);
+            NorteRelEventLogger.WriteCpFidoRegistrationSuccess(accountName, sessionId, authenticatorName, null, fromClient: remoteClientName, sid: userId);
 
             return new FidoRegisterResult
             {
@@ -1374,7 +1371,7 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
                     deviceManager.DeviceTimeout = TimeSpan.FromMilliseconds(authParams.Timeout > 0 ? authParams.Timeout : 120000);
                     deviceManager.StatusChanged += (s, e) =>
                     {
-                        var message = e.Status == Fido2ProcessStatus.WaitingForTouch ? CpStrings.TouchFidoKeyAgain : StatusToMessage(e.Status);
+                        var message = e.Status == Fido2ProcessStatus.DeviceRequest ? CpStrings.TouchFidoKeyAgain : StatusToMessage(e.Status);
                         if (message != null)
                         {
                             onStatus?.Invoke(message);
@@ -1434,7 +1431,7 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
                 var clientData = new WinWebAuthnClientData
                 {
                     ClientDataJSON = clientDataJson,
-                    HashAlgId = WinWebAuthnHashAlgorithm.SHA256
+                    HashAlgId = WinWebAuthnHashAlgorithm.Sha256
                 };
                 var allowCreds = (authParams.AllowCredentialIds ?? new string[0])
                     .Where(id => !string.IsNullOrEmpty(id))
@@ -1642,11 +1639,11 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
         {
             switch (status)
             {
-                case Fido2ProcessStatus.WaitingForDevice:
+                case Fido2ProcessStatus.DeviceMountWaiting:
                     return CpStrings.ConnectFidoKey;
-                case Fido2ProcessStatus.WaitingForDeviceSelection:
+                case Fido2ProcessStatus.DeviceSelecting:
                     return CpStrings.SelectFidoKeyToTouch;
-                case Fido2ProcessStatus.WaitingForTouch:
+                case Fido2ProcessStatus.DeviceRequest:
                     return CpStrings.TouchFidoKey;
                 default:
                     return null;

@@ -35,7 +35,7 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
                 // The fallback license state is Missing, so a failed initialization is never
                 // reported with a valid license.
                 LicenseResult = new Norterel.FidoStandalone.Common.License.LicenseCheckResult(
-                    Norterel.FidoStandalone.Common.License.LicenseStatus.Missing, null, 0,
+                    Norterel.FidoStandalone.Common.License.LicenseStatus.NotConfigured, null, 0,
                     Norterel.FidoStandalone.Common.License.LicenseInvalidReason.None, false, false);
             }
         }

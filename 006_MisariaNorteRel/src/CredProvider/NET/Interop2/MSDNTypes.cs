@@ -7,7 +7,6 @@ namespace CredProvider.NET.Interop2;
 /// <summary>
 /// Account options a provider can set for empty local or connected tiles.
 /// </summary>
-[TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "CredProvider.NET.Interop2.CREDENTIAL_PROVIDER_ACCOUNT_OPTIONS")]
 public enum CREDENTIAL_PROVIDER_ACCOUNT_OPTIONS
 {
 	CPAO_NONE,
@@ -18,7 +17,6 @@ public enum CREDENTIAL_PROVIDER_ACCOUNT_OPTIONS
 /// <summary>
 /// Bit flags combined by OR. CPCFO_IS_EMAIL_ADDRESS is 2, so each named value occupies its own bit.
 /// </summary>
-[TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "CredProvider.NET.Interop2.CREDENTIAL_PROVIDER_CREDENTIAL_FIELD_OPTIONS")]
 public enum CREDENTIAL_PROVIDER_CREDENTIAL_FIELD_OPTIONS
 {
 	CPCFO_NONE,
@@ -34,7 +32,6 @@ public enum CREDENTIAL_PROVIDER_CREDENTIAL_FIELD_OPTIONS
 /// </summary>
 [ComImport]
 [Guid("63913A93-40C1-481A-818D-4072FF8C70CC")]
-[TypeIdentifier]
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 public interface ICredentialProviderCredential
 {
