@@ -497,29 +497,7 @@ namespace Misaria.Norterel.WinWebAuthnApi
                                     }
                                     try
                                     {
-                                        // Failed if it is not a success code
-                                        if (0 != resultCode.Value)
-                                        {
-                                            // Known HRESULTs map to distinct exception types; any
-                                            // other failure becomes the base exception with the
-                                            // code kept.
-                                            switch (resultCode.Value)
-                                            {
-                                                case NTE_USER_CANCELLED:
-                                                case ERROR_CANCELLED:
-                                                    throw new WinWebAuthnUserCancelledException("Cancelled.", resultCode.Value);
-                                                case NTE_EXISTS:
-                                                    throw new WinWebAuthnAlreadyRegisteredException("Already registered.", resultCode.Value);
-                                                case RPC_E_ACCESS_DENIED:
-                                                    throw new WinWebAuthnAccessDeniedException("Access denied. In many cases, this exception occurs because the WebAuthnAPI is in use.", resultCode.Value);
-                                                case ERROR_IO_INCOMPLETE:
-                                                    throw new WinWebAuthnIOIncompleteException("IO incomplete. (RPC timeout?)", resultCode.Value);
-                                                case NTE_NOT_SUPPORTED:
-                                                    throw new WinWebAuthnNotSupportedException("Not supported.", resultCode.Value);
-                                                default:
-                                                    throw new WinWebAuthnException("result is not ok. result:" + resultCode.ToString(), resultCode.Value);
-                                            }
-                                        }
+                                        ThrowIfNotOk(resultCode);
                                         // Make object
                                         var strctResult = *(attestationPtr);
                                         var result = new WinWebAuthnCredentialAttestation();
@@ -608,6 +586,36 @@ namespace Misaria.Norterel.WinWebAuthnApi
                     {
                         try { Marshal.FreeHGlobal(credParamsCredElementTypeList[i]); } catch { /* ignore errors */ }
                     }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Throws the exception that matches a failed HRESULT of the WebAuthn API.
+        /// </summary>
+        private static void ThrowIfNotOk(HRESULT resultCode)
+        {
+            // Failed if it is not a success code
+            if (0 != resultCode.Value)
+            {
+                // Known HRESULTs map to distinct exception types; any
+                // other failure becomes the base exception with the
+                // code kept.
+                switch (resultCode.Value)
+                {
+                    case NTE_USER_CANCELLED:
+                    case ERROR_CANCELLED:
+                        throw new WinWebAuthnUserCancelledException("Cancelled.", resultCode.Value);
+                    case NTE_EXISTS:
+                        throw new WinWebAuthnAlreadyRegisteredException("Already registered.", resultCode.Value);
+                    case RPC_E_ACCESS_DENIED:
+                        throw new WinWebAuthnAccessDeniedException("Access denied. In many cases, this exception occurs because the WebAuthnAPI is in use.", resultCode.Value);
+                    case ERROR_IO_INCOMPLETE:
+                        throw new WinWebAuthnIOIncompleteException("IO incomplete. (RPC timeout?)", resultCode.Value);
+                    case NTE_NOT_SUPPORTED:
+                        throw new WinWebAuthnNotSupportedException("Not supported.", resultCode.Value);
+                    default:
+                        throw new WinWebAuthnException("result is not ok. result:" + resultCode.ToString(), resultCode.Value);
                 }
             }
         }

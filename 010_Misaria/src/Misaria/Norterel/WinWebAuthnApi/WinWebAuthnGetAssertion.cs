@@ -178,25 +178,7 @@ namespace Misaria.Norterel.WinWebAuthnApi
                             }
                             try
                             {
-                                if (0 != resultCode.Value)
-                                {
-                                    switch (resultCode.Value)
-                                    {
-                                        case NTE_USER_CANCELLED:
-                                        case ERROR_CANCELLED:
-                                            throw new WinWebAuthnUserCancelledException("Cancelled.", resultCode.Value);
-                                        case NTE_EXISTS:
-                                            throw new WinWebAuthnAlreadyRegisteredException("Already registered.", resultCode.Value);
-                                        case RPC_E_ACCESS_DENIED:
-                                            throw new WinWebAuthnAccessDeniedException("Access denied. In many cases, this exception occurs because the WebAuthnAPI is in use.", resultCode.Value);
-                                        case ERROR_IO_INCOMPLETE:
-                                            throw new WinWebAuthnIOIncompleteException("IO incomplete. (RPC timeout?)", resultCode.Value);
-                                        case NTE_NOT_SUPPORTED:
-                                            throw new WinWebAuthnNotSupportedException("Not supported.", resultCode.Value);
-                                        default:
-                                            throw new WinWebAuthnException("result is not ok. result:" + resultCode.ToString(), resultCode.Value);
-                                    }
-                                }
+                                ThrowIfNotOk(resultCode);
                                 // Make object
                                 var strctResult = *(assertionPtr);
                                 var result = new WinWebAuthnAssertion();
