@@ -13,7 +13,8 @@ namespace Misaria.Norterel.FidoStandalone.Common.Wcf
 
         public static readonly string ServiceBaseAddress = IsWindows
             ? "net.pipe://local/FidoStandaloneWcfService/"
-            : "net.tcp://localhost:50731/FidoStandaloneWcfService/";
+            // Mono は "localhost" だと全インターフェースで待ち受けるため、ループバックを直接指定する
+            : "net.tcp://" + System.Net.IPAddress.Loopback + ":50731/FidoStandaloneWcfService/";
 
         public static Binding Binding { get; } = IsWindows
             ? (Binding)new NetNamedPipeBinding(NetNamedPipeSecurityMode.None)

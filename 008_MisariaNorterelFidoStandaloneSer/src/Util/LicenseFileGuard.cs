@@ -160,7 +160,7 @@ namespace Misaria.Norterel.FidoStandalone.Service.Util
                     LicenseCheckResult result = LicenseValidator.Check();
 
                     // An initial-deployment event without a license file would not normally reach here (returns earlier because the file does not exist)
-                    if (result.Status == LicenseStatus.NoLicenseFile)
+                    if (result.Status == LicenseStatus.NotConfigured)
                     {
                         return;
                     }

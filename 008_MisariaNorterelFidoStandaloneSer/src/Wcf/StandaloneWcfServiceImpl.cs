@@ -7,6 +7,7 @@ using Misaria.Norterel.FidoStandalone.Common.Wcf;
 using Misaria.Norterel.FidoStandalone.Service.Util;
 using Misaria.Norterel.Fido2.Network.Data;
 using Misaria.Norterel.Fido2.Utils.Encoding;
+using Misaria.Norterel.Fls.Fido.Connector.Local;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
@@ -33,7 +34,7 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
 
         private readonly CredentialFileStore _credentialStore;
         private readonly MasterCredentialStore _masterCredentialStore;
-        private readonly StandaloneChallengeStore _challengeStore;
+        private readonly OnMemoryChallengeStore _challengeStore;
 
         /// <summary>
         /// Event raised when the service has received a notification from a
@@ -48,7 +49,7 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
         {
             _credentialStore = new CredentialFileStore(StandalonePathConst.CredentialDir);
             _masterCredentialStore = new MasterCredentialStore(StandalonePathConst.MasterCredentialDir);
-            _challengeStore = new StandaloneChallengeStore();
+            _challengeStore = new OnMemoryChallengeStore();
         }
 
         #region Authentication processing
@@ -374,7 +375,7 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
                 {
                     Success = false,
                     ErrorMessage = ex.Message,
-                    VerifyFailureReason = AssertionVerifyFailureReason.Unknown,
+                    VerifyFailureReason = AssertionVerifyFailureReason.Unexpected,
                 };
             }
         }
@@ -573,12 +574,12 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
                         .TryGetValue("challenge", out string responseChallenge))
                 {
                     logger.Warn("FinishRegisterForMaster: clientData has no challenge field");
-                    return MasterRegisterFailure(MasterRegisterErrorKind.InvalidRequest, "チャレンジが見つかりません");
+                    return MasterRegisterFailure(MasterRegisterErrorKind.AttestationInvalid, "チャレンジが見つかりません");
                 }
                 if (!_challengeStore.ConsumeMatchingChallenge(_masterRegisterChallengeKey, WebSafeBase64Converter.Decode(responseChallenge)))
                 {
                     logger.Warn("FinishRegisterForMaster: no matching outstanding challenge (mismatch/expired/not found)");
-                    return MasterRegisterFailure(MasterRegisterErrorKind.InvalidRequest, "チャレンジ不一致");
+                    return MasterRegisterFailure(MasterRegisterErrorKind.AttestationInvalid, "チャレンジ不一致");
                 }
 
                 byte[] cborBytes = attestationData.AttestationObject;
@@ -587,7 +588,7 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
 
                 if (attestationObject.AuthenticatorData == null)
                 {
-                    return MasterRegisterFailure(MasterRegisterErrorKind.InvalidRequest, "AuthenticatorData がありません");
+                    return MasterRegisterFailure(MasterRegisterErrorKind.AttestationInvalid, "AuthenticatorData がありません");
                 }
 
                 // rpIdHash validation: candidate RP ID is only settings.RpId
@@ -597,7 +598,7 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
                     byte[] expectedRpIdHash = sha256.ComputeHash(Encoding.UTF8.GetBytes(settings.RpId));
                     if (!attestationObject.AuthenticatorData.RpIdHash.SequenceEqual(expectedRpIdHash))
                     {
-                        return MasterRegisterFailure(MasterRegisterErrorKind.InvalidRequest, "rpIdHash 不一致");
+                        return MasterRegisterFailure(MasterRegisterErrorKind.AttestationInvalid, "rpIdHash 不一致");
                     }
                 }
 
@@ -605,14 +606,14 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
                 if (!attestationObject.AuthenticatorData.UserIsVerified)
                 {
                     logger.Warn("FinishRegisterForMaster: UV flag is not set (rejecting registration without PIN/biometric authentication)");
-                    return MasterRegisterFailure(MasterRegisterErrorKind.AttestationVerificationFailed,
+                    return MasterRegisterFailure(MasterRegisterErrorKind.UvNotPresent,
                         "ユーザー検証(PIN/生体)が完了していません。マスターキーはUV必須です。");
                 }
 
                 AttestationData attestedData = attestationObject.AuthenticatorData.AttestationData;
                 if (attestedData == null || attestedData.CredentialId == null || attestedData.PublicKey == null)
                 {
-                    return MasterRegisterFailure(MasterRegisterErrorKind.InvalidRequest, "AttestationData が不正です");
+                    return MasterRegisterFailure(MasterRegisterErrorKind.AttestationInvalid, "AttestationData が不正です");
                 }
 
                 string aaguidStr = string.Empty;
@@ -643,7 +644,7 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
                 catch (InvalidOperationException ioe)
                 {
                     MasterRegisterErrorKind kind = ioe.Message.Contains("上限")
-                        ? MasterRegisterErrorKind.MachineLimitExceeded
+                        ? MasterRegisterErrorKind.MaxCountExceeded
                         : MasterRegisterErrorKind.DuplicateCredential;
                     logger.Warn($"FinishRegisterForMaster: Rejected by store layer ({kind}): {ioe.Message}");
                     return MasterRegisterFailure(kind, ioe.Message);
@@ -651,7 +652,7 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
 
                 if (!result)
                 {
-                    return MasterRegisterFailure(MasterRegisterErrorKind.StoreWriteFailed, "マスターキーファイルの書き込みに失敗しました");
+                    return MasterRegisterFailure(MasterRegisterErrorKind.IOError, "マスターキーファイルの書き込みに失敗しました");
                 }
 
                 // Administrative log (Windows event log). Resolve the operator SID to her/his account name.
@@ -669,7 +670,7 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
             catch (Exception ex)
             {
                 logger.Error("FinishRegisterForMaster failed", ex);
-                return MasterRegisterFailure(MasterRegisterErrorKind.Unknown, ex.Message);
+                return MasterRegisterFailure(MasterRegisterErrorKind.Other, ex.Message);
             }
         }
 
@@ -943,7 +944,7 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
                 RecoveryCodeVerifyResult result = RecoveryCodeManager.Verify(store, code, clientName);
 
                 string opAccount = TryResolveAccountNameFromSid(forUserId) ?? forUserId;
-                if (result.Status != RecoveryCodeVerifyStatus.Success)
+                if (result.Status != RecoveryCodeVerifyStatus.Succeeded)
                 {
                     string reason;
                     switch (result.Status)
