@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using Misaria.Norterel.Standalone.Common.Define;
 using Misaria.Norterel.Standalone.Common.Environment;
 using Misaria.Norterel.Standalone.Common.Network;
-using Misaria.Norterel.Standalone.Common.Security;
 using Misaria.Norterel.Standalone.Common.Security.Certificate;
 using Misaria.Norterel.Standalone.Common.Security.Signature;
 using Misaria.Norterel.Standalone.Common.Serialize;
@@ -282,15 +281,11 @@ namespace StandaloneCommon.Tests
         }
 
         [Fact]
-        public void NetworkEndianAndObfuscationHelpers()
+        public void NetworkEndianAndHexHelpers()
         {
             Assert.Equal(new byte[] { 0x01, 0x02, 0x03, 0x04 }, NetworkEndianUtils.Serialize(0x01020304));
             Assert.Equal((ushort)0xABCD, NetworkEndianUtils.ToUInt16(NetworkEndianUtils.Serialize((ushort)0xABCD)));
             Assert.Equal("0AFF", HexUtils.BytesToString(HexUtils.StringToBytes("0aff")));
-
-            var hidden = VulnerableCipher.Encrypt(42, "plain text");
-            Assert.NotEqual(System.Text.Encoding.UTF8.GetBytes("plain text"), hidden);
-            Assert.Equal("plain text", VulnerableCipher.DecryptString(42, hidden));
         }
     }
 }
