@@ -1,3 +1,4 @@
+using Misaria.Norterel.FidoStandalone.Common.Security;
 using Newtonsoft.Json;
 using System;
 using System.Security.Cryptography;
@@ -37,12 +38,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Export
                 return false;
             }
 
-            var diff = expected.Length ^ actual.Length;
-            for (var i = 0; i < expected.Length && i < actual.Length; i++)
-            {
-                diff |= expected[i] ^ actual[i];
-            }
-            return diff == 0;
+            return FixedTimeComparer.FixedTimeEquals(expected, actual);
         }
     }
 }

@@ -33,14 +33,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Security
             var expected = ReadToken();
             if (expected == null || string.IsNullOrEmpty(token)) return false;
 
-            var a = Encoding.UTF8.GetBytes(expected);
-            var b = Encoding.UTF8.GetBytes(token);
-            var diff = a.Length ^ b.Length;
-            for (var i = 0; i < a.Length && i < b.Length; i++)
-            {
-                diff |= a[i] ^ b[i];
-            }
-            return diff == 0;
+            return FixedTimeComparer.FixedTimeEquals(Encoding.UTF8.GetBytes(expected), Encoding.UTF8.GetBytes(token));
         }
     }
 }

@@ -79,7 +79,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Security
                 {
                     var expected = Convert.FromBase64String(entry.Hash);
                     var actual = Derive(normalized, Convert.FromBase64String(entry.Salt), store.Iterations);
-                    if (!FixedTimeEquals(expected, actual)) continue;
+                    if (!FixedTimeComparer.FixedTimeEquals(expected, actual)) continue;
 
                     return new RecoveryCodeVerifyResult
                     {
@@ -121,16 +121,6 @@ namespace Misaria.Norterel.FidoStandalone.Common.Security
             {
                 return pbkdf2.GetBytes(HashLength);
             }
-        }
-
-        private static bool FixedTimeEquals(byte[] a, byte[] b)
-        {
-            var diff = a.Length ^ b.Length;
-            for (var i = 0; i < a.Length && i < b.Length; i++)
-            {
-                diff |= a[i] ^ b[i];
-            }
-            return diff == 0;
         }
     }
 }
