@@ -50,38 +50,4 @@ namespace CredentialProvider.Tests
         public int EndFieldUpdates() => 0;
         public int SetFieldOptions(ICredentialProviderCredential credential, uint fieldID, CREDENTIAL_PROVIDER_CREDENTIAL_FIELD_OPTIONS options) => 0;
     }
-
-    /// <summary>Moves the data files a test touches aside; Dispose deletes what the test left and puts them back.</summary>
-    internal sealed class Preserved : IDisposable
-    {
-        private readonly string[] _paths;
-        private readonly List<KeyValuePair<string, string>> _moved = new List<KeyValuePair<string, string>>();
-
-        public Preserved(params string[] paths)
-        {
-            _paths = paths;
-            foreach (var p in paths)
-            {
-                var aside = p + ".test-aside-" + Guid.NewGuid().ToString("N");
-                if (File.Exists(p)) File.Move(p, aside);
-                else if (Directory.Exists(p)) Directory.Move(p, aside);
-                else continue;
-                _moved.Add(new KeyValuePair<string, string>(p, aside));
-            }
-        }
-
-        public void Dispose()
-        {
-            foreach (var p in _paths)
-            {
-                if (File.Exists(p)) File.Delete(p);
-                else if (Directory.Exists(p)) Directory.Delete(p, true);
-            }
-            foreach (var kv in _moved)
-            {
-                if (Directory.Exists(kv.Value)) Directory.Move(kv.Value, kv.Key);
-                else File.Move(kv.Value, kv.Key);
-            }
-        }
-    }
 }

@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using TestSupport;
 using Xunit;
 
 // The provider reads one data folder (StandalonePathConst.BaseDir), so the tests run one at a time.
