@@ -456,28 +456,7 @@ namespace Misaria.Norterel.WinWebAuthnApi
                                     // Execute request
                                     HRESULT resultCode;
                                     WEBAUTHN_CREDENTIAL_ATTESTATION* attestationPtr = null;
-                                    // apiRunning and currentCancellationId change only under
-                                    // apiLockObj so that CancelCurrentOperation reads a matching
-                                    // pair.
-                                    lock (apiLockObj)
-                                    {
-                                        // Refuses a second native call while an earlier worker,
-                                        // whose caller was released by cancel, is still inside the
-                                        // API.
-                                        if (apiRunning)
-                                        {
-                                            throw new WinWebAuthnAlreadyRunningException("API already running.");
-                                        }
-                                        // The options hold a pointer into the static field; a
-                                        // static is never moved by the collector, so the pointer
-                                        // stays valid after this block.
-                                        fixed (Guid* strctOptions_pCancellationId_ptr = &currentCancellationId)
-                                        {
-                                            PInvoke.WebAuthNGetCancellationId(out currentCancellationId);
-                                            strctOptions.pCancellationId = strctOptions_pCancellationId_ptr;
-                                            apiRunning = true;
-                                        }
-                                    }
+                                    strctOptions.pCancellationId = BeginApiCall();
                                     try
                                     {
                                         // Blocks until the user finishes, the timeout passes or
@@ -487,13 +466,7 @@ namespace Misaria.Norterel.WinWebAuthnApi
                                     }
                                     finally
                                     {
-                                        lock (apiLockObj)
-                                        {
-                                            // Cleared even on failure so a later call is not
-                                            // refused as already running.
-                                            currentCancellationId = Guid.Empty;
-                                            apiRunning = false;
-                                        }
+                                        EndApiCall();
                                     }
                                     try
                                     {
@@ -501,40 +474,18 @@ namespace Misaria.Norterel.WinWebAuthnApi
                                         // Make object
                                         var strctResult = *(attestationPtr);
                                         var result = new WinWebAuthnCredentialAttestation();
-                                        result.AuthenticatorData = new byte[strctResult.cbAuthenticatorData];
-                                        // A null data pointer leaves a zeroed array of the
-                                        // reported length.
-                                        if (strctResult.pbAuthenticatorData != null)
-                                            Marshal.Copy((IntPtr)(void*)strctResult.pbAuthenticatorData, result.AuthenticatorData, 0, result.AuthenticatorData.Length);
-                                        result.Attestation = new byte[strctResult.cbAttestation];
-                                        if (strctResult.pbAttestation != null)
-                                            Marshal.Copy((IntPtr)(void*)strctResult.pbAttestation, result.Attestation, 0, result.Attestation.Length);
+                                        result.AuthenticatorData = CopyNativeBytes(strctResult.pbAuthenticatorData, strctResult.cbAuthenticatorData);
+                                        result.Attestation = CopyNativeBytes(strctResult.pbAttestation, strctResult.cbAttestation);
                                         result.AttestationDecodeType = (WinWebAuthnAttestationDecodeType)strctResult.dwAttestationDecodeType;
                                         result.FormatType = strctResult.pwszFormatType.ToString();
-                                        result.AttestationObject = new byte[strctResult.cbAttestationObject];
-                                        if (strctResult.pbAttestationObject != null)
-                                            Marshal.Copy((IntPtr)(void*)strctResult.pbAttestationObject, result.AttestationObject, 0, result.AttestationObject.Length);
-                                        result.CredentialId = new byte[strctResult.cbCredentialId];
-                                        if (strctResult.pbCredentialId != null)
-                                            Marshal.Copy((IntPtr)(void*)strctResult.pbCredentialId, result.CredentialId, 0, result.CredentialId.Length);
+                                        result.AttestationObject = CopyNativeBytes(strctResult.pbAttestationObject, strctResult.cbAttestationObject);
+                                        result.CredentialId = CopyNativeBytes(strctResult.pbCredentialId, strctResult.cbCredentialId);
                                         result.IsEnterpriseAttestated = strctResult.bEpAtt;
                                         result.IsLargeBlobSupported = strctResult.bLargeBlobSupported;
                                         result.IsResidentKey = strctResult.bResidentKey;
                                         result.UsedTransport = (WinWebAuthnAuthenticatorCtapTransport)strctResult.dwUsedTransport;
                                         // the following properties are only supported for WEBAUTHN_CREDENTIAL_ATTESTATION_VERSION_6 and above.
-                                        if (0 < strctResult.Extensions.cExtensions)
-                                        {
-                                            result.Extensions = new WinWebAuthnExtension[strctResult.Extensions.cExtensions];
-                                            for (int i = 0; i < strctResult.Extensions.cExtensions; i++)
-                                            {
-                                                var strctExtension = strctResult.Extensions.pExtensions[i];
-                                                var extension = new WinWebAuthnExtension();
-                                                extension.ExtensionIdentifier = strctExtension.pwszExtensionIdentifier.ToString();
-                                                extension.Extension = new byte[strctExtension.cbExtension];
-                                                Marshal.Copy((IntPtr)strctExtension.pvExtension, extension.Extension, 0, extension.Extension.Length);
-                                                result.Extensions[i] = extension;
-                                            }
-                                        }
+                                        result.Extensions = ReadExtensions(strctResult.Extensions);
                                         return result;
                                     }
                                     finally
@@ -561,32 +512,10 @@ namespace Misaria.Norterel.WinWebAuthnApi
             }
             finally
             {
-                // Free IntPtr of credentialsTypeList
-                for (int i = 0; i < credentialListLength; i++)
-                {
-                    if ( credentialsTypeList[i] != IntPtr.Zero )
-                    {
-                        // Free errors are swallowed so one failure does not stop the rest from
-                        // being released or hide the original exception.
-                        try { Marshal.FreeHGlobal(credentialsTypeList[i]); } catch { /* ignore errors */ }
-                    }
-                }
-                // Free IntPtr of extensionIdentifierBufAddrList
-                for (int i = 0; i < extensionListLength; i++)
-                {
-                    if (extensionIdentifierBufAddrList[i] != IntPtr.Zero)
-                    {
-                        try { Marshal.FreeHGlobal(extensionIdentifierBufAddrList[i]); } catch { /* ignore errors */ }
-                    }
-                }
-                // Free IntPtr of credParams
-                for (int i = 0; i < credParamsLength; i++)
-                {
-                    if (credParamsCredElementTypeList[i] != IntPtr.Zero)
-                    {
-                        try { Marshal.FreeHGlobal(credParamsCredElementTypeList[i]); } catch { /* ignore errors */ }
-                    }
-                }
+                // Free IntPtr of credentialsTypeList, extensionIdentifierBufAddrList and credParams
+                FreeHGlobalAll(credentialsTypeList);
+                FreeHGlobalAll(extensionIdentifierBufAddrList);
+                FreeHGlobalAll(credParamsCredElementTypeList);
             }
         }
 
@@ -616,6 +545,92 @@ namespace Misaria.Norterel.WinWebAuthnApi
                         throw new WinWebAuthnNotSupportedException("Not supported.", resultCode.Value);
                     default:
                         throw new WinWebAuthnException("result is not ok. result:" + resultCode.ToString(), resultCode.Value);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Marks the native call as running and returns the pointer to its new cancellation id.
+        /// </summary>
+        private unsafe static Guid* BeginApiCall()
+        {
+            // apiRunning and currentCancellationId change only under apiLockObj so that
+            // CancelCurrentOperation reads a matching pair.
+            lock (apiLockObj)
+            {
+                // Refuses a second native call while an earlier worker, whose caller was released
+                // by cancel, is still inside the API.
+                if (apiRunning)
+                {
+                    throw new WinWebAuthnAlreadyRunningException("API already running.");
+                }
+                // The options hold a pointer into the static field; a static is never moved by
+                // the collector, so the pointer stays valid after this block.
+                fixed (Guid* strctOptions_pCancellationId_ptr = &currentCancellationId)
+                {
+                    PInvoke.WebAuthNGetCancellationId(out currentCancellationId);
+                    apiRunning = true;
+                    return strctOptions_pCancellationId_ptr;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Marks the native call as ended.
+        /// </summary>
+        private static void EndApiCall()
+        {
+            lock (apiLockObj)
+            {
+                // Cleared even on failure so a later call is not refused as already running.
+                currentCancellationId = Guid.Empty;
+                apiRunning = false;
+            }
+        }
+
+        /// <summary>
+        /// Copies native bytes; a null pointer leaves a zeroed array of the reported length.
+        /// </summary>
+        private unsafe static byte[] CopyNativeBytes(byte* ptr, uint length)
+        {
+            var bytes = new byte[length];
+            if (ptr != null)
+                Marshal.Copy((IntPtr)(void*)ptr, bytes, 0, bytes.Length);
+            return bytes;
+        }
+
+        /// <summary>
+        /// Copies the extensions of a native result; null when there are none.
+        /// </summary>
+        private unsafe static WinWebAuthnExtension[] ReadExtensions(WEBAUTHN_EXTENSIONS strctExtensions)
+        {
+            if (0 == strctExtensions.cExtensions)
+                return null;
+            var extensions = new WinWebAuthnExtension[strctExtensions.cExtensions];
+            for (int i = 0; i < strctExtensions.cExtensions; i++)
+            {
+                var strctExtension = strctExtensions.pExtensions[i];
+                var extension = new WinWebAuthnExtension();
+                extension.ExtensionIdentifier = strctExtension.pwszExtensionIdentifier.ToString();
+                extension.Extension = new byte[strctExtension.cbExtension];
+                Marshal.Copy((IntPtr)strctExtension.pvExtension, extension.Extension, 0, extension.Extension.Length);
+                extensions[i] = extension;
+            }
+            return extensions;
+        }
+
+        /// <summary>
+        /// Frees the native strings of a list; unset entries are skipped.
+        /// </summary>
+        private static void FreeHGlobalAll(IntPtr[] list)
+        {
+            for (int i = 0; i < list.Length; i++)
+            {
+                if (list[i] != IntPtr.Zero)
+                {
+                    // Free errors are swallowed so one failure does not stop the rest from
+                    // being released or hide the original exception.
+                    try { Marshal.FreeHGlobal(list[i]); } catch { /* ignore errors */ }
                 }
             }
         }

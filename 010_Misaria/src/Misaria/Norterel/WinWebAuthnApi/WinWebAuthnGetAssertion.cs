@@ -151,30 +151,14 @@ namespace Misaria.Norterel.WinWebAuthnApi
                             // Execute request
                             HRESULT resultCode;
                             WEBAUTHN_ASSERTION* assertionPtr = null;
-                            lock (apiLockObj)
-                            {
-                                if (apiRunning)
-                                {
-                                    throw new WinWebAuthnAlreadyRunningException("API already running.");
-                                }
-                                fixed (Guid* strctOptions_pCancellationId_ptr = &currentCancellationId)
-                                {
-                                    PInvoke.WebAuthNGetCancellationId(out currentCancellationId);
-                                    strctOptions.pCancellationId = strctOptions_pCancellationId_ptr;
-                                    apiRunning = true;
-                                }
-                            }
+                            strctOptions.pCancellationId = BeginApiCall();
                             try
                             {
                                 resultCode = PInvoke.WebAuthNAuthenticatorGetAssertion(windowHandle, rpId, strctClientData, strctOptions, out assertionPtr);
                             }
                             finally
                             {
-                                lock (apiLockObj)
-                                {
-                                    currentCancellationId = Guid.Empty;
-                                    apiRunning = false;
-                                }
+                                EndApiCall();
                             }
                             try
                             {
@@ -190,18 +174,7 @@ namespace Misaria.Norterel.WinWebAuthnApi
                                     Id = CopyNativeBytes(strctResult.Credential.pbId, strctResult.Credential.cbId),
                                     CredentialType = WinWebAuthnPublicKeyCredentialTypeExt.GetCredentialTypeByName(strctResult.Credential.pwszCredentialType.ToString()),
                                 };
-                                if (0 < strctResult.Extensions.cExtensions)
-                                {
-                                    result.Extensions = new WinWebAuthnExtension[strctResult.Extensions.cExtensions];
-                                    for (int i = 0; i < strctResult.Extensions.cExtensions; i++)
-                                    {
-                                        var strctExtension = strctResult.Extensions.pExtensions[i];
-                                        var extension = new WinWebAuthnExtension();
-                                        extension.ExtensionIdentifier = strctExtension.pwszExtensionIdentifier.ToString();
-                                        extension.Extension = CopyNativeBytes((byte*)strctExtension.pvExtension, strctExtension.cbExtension);
-                                        result.Extensions[i] = extension;
-                                    }
-                                }
+                                result.Extensions = ReadExtensions(strctResult.Extensions);
                                 // pHmacSecret exists from WEBAUTHN_ASSERTION_VERSION_3
                                 if (WEBAUTHN_ASSERTION_HMAC_SECRET_SUPPORT_VERSION <= strctResult.dwVersion && strctResult.pHmacSecret != null)
                                 {
@@ -231,32 +204,9 @@ namespace Misaria.Norterel.WinWebAuthnApi
             }
             finally
             {
-                for (int i = 0; i < credentialListLength; i++)
-                {
-                    if (credentialsTypeList[i] != IntPtr.Zero)
-                    {
-                        try { Marshal.FreeHGlobal(credentialsTypeList[i]); } catch { /* ignore errors */ }
-                    }
-                }
-                for (int i = 0; i < extensionListLength; i++)
-                {
-                    if (extensionIdentifierBufAddrList[i] != IntPtr.Zero)
-                    {
-                        try { Marshal.FreeHGlobal(extensionIdentifierBufAddrList[i]); } catch { /* ignore errors */ }
-                    }
-                }
+                FreeHGlobalAll(credentialsTypeList);
+                FreeHGlobalAll(extensionIdentifierBufAddrList);
             }
-        }
-
-        /// <summary>
-        /// Copies native bytes; a null pointer leaves a zeroed array of the reported length.
-        /// </summary>
-        private unsafe static byte[] CopyNativeBytes(byte* ptr, uint length)
-        {
-            var bytes = new byte[length];
-            if (ptr != null)
-                Marshal.Copy((IntPtr)(void*)ptr, bytes, 0, bytes.Length);
-            return bytes;
         }
     }
 }
