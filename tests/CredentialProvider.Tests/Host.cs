@@ -1,12 +1,11 @@
 using CredProvider.NET.Interop2;
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 
 namespace CredentialProvider.Tests
 {
-    /// <summary>LogonUI's side: the user array and the event sinks the provider and its tiles call.</summary>
+    /// <summary>LogonUI's side: the user array and the provider's event sink (the tiles' sink is TestSupport.CredEvents).</summary>
     internal sealed class UserArray : ICredentialProviderUserArray
     {
         private readonly List<User> _users;
@@ -32,22 +31,5 @@ namespace CredentialProvider.Tests
     internal sealed class ProviderEvents : ICredentialProviderEventsUint
     {
         public int CredentialsChanged(UIntPtr upAdviseContext) => 0;
-    }
-
-    internal sealed class CredentialEvents : ICredentialProviderCredentialEvents2
-    {
-        public int SetFieldState(ICredentialProviderCredential pcpc, uint dwFieldID, _CREDENTIAL_PROVIDER_FIELD_STATE cpfs) => 0;
-        public int SetFieldInteractiveState(ICredentialProviderCredential pcpc, uint dwFieldID, _CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE cpfis) => 0;
-        public int SetFieldString(ICredentialProviderCredential pcpc, uint dwFieldID, string psz) => 0;
-        public int SetFieldCheckbox(ICredentialProviderCredential pcpc, uint dwFieldID, int bChecked, string pszLabel) => 0;
-        public int SetFieldBitmap(ICredentialProviderCredential pcpc, uint dwFieldID, IntPtr hbmp) => 0;
-        public int SetFieldComboBoxSelectedItem(ICredentialProviderCredential pcpc, uint dwFieldID, uint dwSelectedItem) => 0;
-        public int DeleteFieldComboBoxItem(ICredentialProviderCredential pcpc, uint dwFieldID, uint dwItem) => 0;
-        public int AppendFieldComboBoxItem(ICredentialProviderCredential pcpc, uint dwFieldID, string pszItem) => 0;
-        public int SetFieldSubmitButton(ICredentialProviderCredential pcpc, uint dwFieldID, uint dwAdjacentTo) => 0;
-        public int OnCreatingWindow(out _RemotableHandle phwndOwner) { phwndOwner = default(_RemotableHandle); return 0; }
-        public int BeginFieldUpdates() => 0;
-        public int EndFieldUpdates() => 0;
-        public int SetFieldOptions(ICredentialProviderCredential credential, uint fieldID, CREDENTIAL_PROVIDER_CREDENTIAL_FIELD_OPTIONS options) => 0;
     }
 }

@@ -4,6 +4,7 @@ using Misaria.Norterel.FidoStandalone.Common.Environment;
 using Misaria.Norterel.FidoStandalone.Common.Store;
 using Misaria.Norterel.FidoStandalone.CredentialProvider.Base;
 using Misaria.Norterel.FidoStandalone.CredentialProvider.Controller;
+using Misaria.Norterel.FidoStandalone.CredentialProvider.View;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -26,7 +27,8 @@ namespace CredentialProvider.Tests
         private const string Registered = "S-1-5-21-10-20-30-1001";
         private const string Newcomer = "S-1-5-21-10-20-30-1002";
         private static readonly Guid OurClsid = new Guid("C1D2E3F4-A5B6-4789-0A1B-2C3D4E5F6789");
-        private const uint Status = 3, Password = 5, Submit = 6, Pin = 8, UserNameInput = 12;
+        private const uint Status = StandaloneCpView.FieldIdStatus, Password = StandaloneCpView.FieldIdPassword,
+            Submit = StandaloneCpView.FieldIdSubmit, Pin = StandaloneCpView.FieldIdPin, UserNameInput = StandaloneCpView.FieldIdUserNameInput;
 
         private static readonly string[] DataPaths =
         {
@@ -171,7 +173,7 @@ namespace CredentialProvider.Tests
                     Marshal.FreeCoTaskMem(slot);
                 }
 
-                tile.Advise(new CredentialEvents());
+                tile.Advise(new CredEvents());
                 Assert.Equal(0, tile.SetSelected(out int autoLogon));
                 Assert.Equal(0, autoLogon);
                 tile.GetFieldState(Password, out var passwordState, out var passwordFocus);
@@ -195,7 +197,7 @@ namespace CredentialProvider.Tests
 
                 var provider = new StandaloneCpProvider();
                 var tile = new StandaloneCpCredential(null, null, _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_LOGON, provider, false, false, true, false);
-                tile.Advise(new CredentialEvents());
+                tile.Advise(new CredEvents());
                 tile.SetSelected(out _);
                 Assert.Equal(_CREDENTIAL_PROVIDER_FIELD_STATE.CPFS_DISPLAY_IN_SELECTED_TILE, State(tile, UserNameInput));
                 Assert.Equal("Enter your user name.", Text(tile, Status));

@@ -7,6 +7,7 @@ using System.Resources;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using TestSupport;
 using Xunit;
 using static CredProvider.NET.Interop2._CREDENTIAL_PROVIDER_USAGE_SCENARIO;
 

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Security.Cryptography;
-using System.ServiceProcess;
 using System.Text;
 using System.Threading;
+using Fido2.Tests;
 using Misaria.Norterel.Fido2.Network.Data;
 using Misaria.Norterel.FidoStandalone.Common.Define;
 using Misaria.Norterel.FidoStandalone.Common.Environment;
@@ -15,12 +13,10 @@ using Misaria.Norterel.FidoStandalone.Common.Store;
 using Misaria.Norterel.FidoStandalone.Common.Wcf;
 using Misaria.Norterel.FidoStandalone.Service;
 using Misaria.Norterel.FidoStandalone.Service.Util;
-using Org.BouncyCastle.Asn1.Sec;
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Security;
 using PeterO.Cbor;
+using TestSupport;
 using Xunit;
 
 namespace Service.Tests
@@ -30,22 +26,9 @@ namespace Service.Tests
     /// </summary>
     public sealed class DataFolder : IDisposable
     {
-        private static readonly string Saved = StandalonePathConst.BaseDir + ".service-tests-saved";
+        private readonly Preserved _preserved = new Preserved(StandalonePathConst.BaseDir);
 
-        public DataFolder()
-        {
-            if (Directory.Exists(StandalonePathConst.BaseDir) && !Directory.Exists(Saved))
-            {
-                Directory.Move(StandalonePathConst.BaseDir, Saved);
-            }
-        }
-
-        public void Dispose()
-        {
-            if (!Directory.Exists(Saved)) return;
-            if (Directory.Exists(StandalonePathConst.BaseDir)) Directory.Delete(StandalonePathConst.BaseDir, true);
-            Directory.Move(Saved, StandalonePathConst.BaseDir);
-        }
+        public void Dispose() => _preserved.Dispose();
     }
 
     /// <summary>
@@ -54,10 +37,7 @@ namespace Service.Tests
     /// </summary>
     internal sealed class RunningService : IDisposable
     {
-        private static readonly MethodInfo OnStart = typeof(ServiceBase).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly MethodInfo OnStop = typeof(ServiceBase).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance);
-
-        private readonly NorteRelWinLogonStandaloneService _service = new NorteRelWinLogonStandaloneService();
+        private readonly TestService _service = new TestService();
         private readonly string _eventDir = Path.Combine(Path.GetTempPath(), "svc-events-" + Guid.NewGuid().ToString("N"));
         private IStandaloneWcfService _client;
         private bool _stopped;
@@ -76,7 +56,7 @@ namespace Service.Tests
                 foreach (string file in Directory.GetFiles(StandalonePathConst.BaseDir)) File.Delete(file);
             }
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + _eventDir);
-            OnStart.Invoke(_service, new object[] { new string[0] });
+            _service.RunStart();
         }
 
         /// <summary>Ids of the audit events written so far</summary>
@@ -105,7 +85,7 @@ namespace Service.Tests
             if (_stopped) return;
             _stopped = true;
             if (_client != null) StandaloneServiceAccessHelper.CloseClient(_client);
-            OnStop.Invoke(_service, null);
+            _service.RunStop();
         }
 
         public void Dispose() => Stop();
@@ -116,48 +96,23 @@ namespace Service.Tests
     {
         public const byte UP = 0x01, UV = 0x04, AT = 0x40;
 
-        private readonly ECPrivateKeyParameters _private;
-        private readonly byte[] _x, _y;
+        private readonly AsymmetricCipherKeyPair _pair = SoftKey.NewKey();
 
         public byte[] CredentialId { get; } = Guid.NewGuid().ToByteArray();
 
         public string CredentialIdText => Misaria.Norterel.Fido2.Utils.Encoding.WebSafeBase64Converter.Encode(CredentialId);
 
-        public TestKey()
-        {
-            var generator = new ECKeyPairGenerator();
-            generator.Init(new ECKeyGenerationParameters(SecObjectIdentifiers.SecP256r1, new SecureRandom()));
-            AsymmetricCipherKeyPair pair = generator.GenerateKeyPair();
-            _private = (ECPrivateKeyParameters)pair.Private;
-            var q = ((ECPublicKeyParameters)pair.Public).Q.Normalize();
-            _x = q.AffineXCoord.GetEncoded();
-            _y = q.AffineYCoord.GetEncoded();
-        }
-
-        public byte[] Sign(byte[] data)
-        {
-            ISigner signer = SignerUtilities.GetSigner("SHA-256withECDSA");
-            signer.Init(true, _private);
-            signer.BlockUpdate(data, 0, data.Length);
-            return signer.GenerateSignature();
-        }
-
-        public static byte[] Sha256(byte[] data)
-        {
-            using (var sha = SHA256.Create()) return sha.ComputeHash(data);
-        }
-
         private static byte[] AuthData(string rpId, byte flags, int signCount, byte[] attested)
         {
             byte[] count = BitConverter.GetBytes(signCount).Reverse().ToArray();
-            return Sha256(Encoding.UTF8.GetBytes(rpId)).Concat(new[] { flags }).Concat(count).Concat(attested).ToArray();
+            return SoftKey.Sha256(Encoding.UTF8.GetBytes(rpId)).Concat(new[] { flags }).Concat(count).Concat(attested).ToArray();
         }
 
         /// <summary>attestationObject (CTAP2 keys 1..3, "none") answering a StartRegister* response</summary>
         public StandaloneAttestationData Attest(string registerParameterJson, byte flags = UP | UV | AT)
         {
             StandaloneRegisterParams p = StandaloneRegisterParams.Deserialize(registerParameterJson);
-            byte[] coseKey = CBORObject.NewMap().Add(1, 2).Add(3, -7).Add(-1, 1).Add(-2, _x).Add(-3, _y).EncodeToBytes();
+            byte[] coseKey = SoftKey.CoseKey((ECPublicKeyParameters)_pair.Public, -7).EncodeToBytes();
             byte[] attested = new byte[16].Concat(new[] { (byte)0, (byte)CredentialId.Length }).Concat(CredentialId).Concat(coseKey).ToArray();
             CBORObject att = CBORObject.NewMap().Add(1, "none").Add(2, AuthData(p.RpId, flags, 0, attested)).Add(3, CBORObject.NewMap());
             return new StandaloneAttestationData
@@ -174,13 +129,13 @@ namespace Service.Tests
             StandaloneAuthParams p = StandaloneAuthParams.Deserialize(authParameterJson);
             byte[] clientData = Encoding.UTF8.GetBytes(p.BuildClientDataJson());
             byte[] authData = AuthData(rpId ?? p.RpId, UP | UV, 1, new byte[0]);
-            byte[] signed = badSignature ? new byte[] { 1 } : authData.Concat(Sha256(clientData)).ToArray();
+            byte[] signed = badSignature ? new byte[] { 1 } : authData.Concat(SoftKey.Sha256(clientData)).ToArray();
             return new StandaloneAssertionData
             {
                 CredentialId = CredentialId,
                 ClientDataJson = clientData,
                 AuthenticatorData = authData,
-                Signature = Sign(signed),
+                Signature = SoftKey.Sign((ECPrivateKeyParameters)_pair.Private, signed),
             };
         }
     }
@@ -246,7 +201,7 @@ namespace Service.Tests
                 }
 
                 // The password cache written by the credential provider comes back with the logon.
-                byte[] hmacSecret = TestKey.Sha256(new byte[] { 7 });
+                byte[] hmacSecret = SoftKey.Sha256(new byte[] { 7 });
                 Assert.True(LogonPasswordManager.Register(key.CredentialId, Sid, "Passw0rd!", hmacSecret));
                 StandaloneVerifyResult cached = client.VerifyAssertion(Sid, key.Assert(client.RequestChallenge(Sid).AuthParameterJson), null);
                 Assert.True(cached.Success, cached.ErrorMessage);
