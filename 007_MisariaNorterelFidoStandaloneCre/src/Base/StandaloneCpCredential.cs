@@ -8,6 +8,7 @@ using Misaria.Norterel.FidoStandalone.Common.Store;
 using Misaria.Norterel.FidoStandalone.CredentialProvider.Controller;
 using Misaria.Norterel.FidoStandalone.CredentialProvider.Properties;
 using Misaria.NorteRel.CredentialProvider.Common;
+using HRESULT = Misaria.NorteRel.CredentialProvider.Common.Constants.HRESULT;
 using System;
 using System.Diagnostics;
 using System.Reflection;

@@ -10,6 +10,7 @@ using Misaria.Norterel.FidoStandalone.Common.Define;
 using Misaria.Norterel.FidoStandalone.Common.Environment;
 using Misaria.NorteRel.Common.CredentialProvider.View;
 using Misaria.NorteRel.CredentialProvider.Common;
+using HRESULT = Misaria.NorteRel.CredentialProvider.Common.Constants.HRESULT;
 
 namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Base
 {
