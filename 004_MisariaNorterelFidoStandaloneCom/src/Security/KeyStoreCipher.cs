@@ -59,23 +59,17 @@ namespace Misaria.Norterel.FidoStandalone.Common.Security
             }
         }
 
-        public byte[] Decrypt(byte[] data)
-        {
-            using (var ms = new MemoryStream(data, false))
-            {
-                return Decrypt(ms);
-            }
-        }
-
         public byte[] Decrypt(Stream input)
         {
-            byte[] all;
             using (var ms = new MemoryStream())
             {
                 input.CopyTo(ms);
-                all = ms.ToArray();
+                return Decrypt(ms.ToArray());
             }
+        }
 
+        public byte[] Decrypt(byte[] all)
+        {
             var wrappedLength = _rsa.KeySize / 8;
             if (all.Length < wrappedLength + AesBlockSize)
             {
