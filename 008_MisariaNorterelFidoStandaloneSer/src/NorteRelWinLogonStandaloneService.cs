@@ -5,7 +5,6 @@ namespace Misaria.Norterel.FidoStandalone.Service
     using System.IO;
     using System.Runtime.InteropServices;
     using System.Security.Cryptography;
-    using System.Security.Principal;
     using System.ServiceModel;
     using System.ServiceProcess;
     using System.Text;
@@ -109,7 +108,7 @@ namespace Misaria.Norterel.FidoStandalone.Service
             {
                 int sessionId = changeDescription.SessionId;
                 string sid = SessionUserSidResolver.TryGet((uint)sessionId);
-                string userName = ResolveAccountName(sid);
+                string userName = StandaloneWcfServiceImpl.TryResolveAccountNameFromSid(sid) ?? sid;
                 switch (changeDescription.Reason)
                 {
                     case SessionChangeReason.SessionLogon:
@@ -147,22 +146,6 @@ namespace Misaria.Norterel.FidoStandalone.Service
                 rng.GetBytes(buffer);
             }
             File.WriteAllText(StandalonePathConst.AdminApiTokenFile, Convert.ToBase64String(buffer), Encoding.ASCII);
-        }
-
-        private static string ResolveAccountName(string sid)
-        {
-            if (string.IsNullOrEmpty(sid))
-            {
-                return null;
-            }
-            try
-            {
-                return new SecurityIdentifier(sid).Translate(typeof(NTAccount)).Value;
-            }
-            catch (Exception)
-            {
-                return sid;
-            }
         }
 
         #region Lock on device removal

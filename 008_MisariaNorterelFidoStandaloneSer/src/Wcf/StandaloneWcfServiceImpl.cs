@@ -1148,7 +1148,7 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
         /// </summary>
         /// <param name="sidString">SID string (can be null or empty)</param>
         /// <returns>The display account name. On resolution failure / non-SID input: null</returns>
-        private static string TryResolveAccountNameFromSid(string sidString)
+        internal static string TryResolveAccountNameFromSid(string sidString)
         {
             if (string.IsNullOrEmpty(sidString))
             {
