@@ -126,7 +126,18 @@ namespace Fido2.Tests
                 Assert.True(manager.Register(RegParam(), Pin("4321")).AttestationObject.AuthenticatorData.UserIsVerified);
             }
         }
-    
+
+        [Fact]
+        public void RequiredVerificationFailsWhenBuiltInUvIsBlockedAndNoPinIsSet()
+        {
+            using (var manager = Manager(new SoftKey("soft-uv", uvBlocked: true)))
+            {
+                var regParam = RegParam();
+                regParam.CreationOptions.AuthenticatorSelection.UserVerification = UserVerificationRequirement.Required;
+                Assert.Throws<Fido2NotSupportedException>(() => manager.Register(regParam, null));
+            }
+        }
+
         [Fact]
         public void U2fKeyRegistersAndAuthenticatesThroughCtap1()
         {

@@ -42,9 +42,10 @@ namespace Fido2.Tests
         public readonly Dictionary<string, (byte[] RpIdHash, ECPrivateKeyParameters Key, byte[] CredRandom)> Credentials =
             new Dictionary<string, (byte[], ECPrivateKeyParameters, byte[])>();
 
-        readonly bool u2fOnly;
+        readonly bool u2fOnly, uvBlocked;
 
-        public SoftKey(string path, string pin = null, bool u2fOnly = false) { this.path = path; Pin = pin; this.u2fOnly = u2fOnly; }
+        // uvBlocked: a CTAP 2.1 key with built-in user verification that reports it as blocked.
+        public SoftKey(string path, string pin = null, bool u2fOnly = false, bool uvBlocked = false) { this.path = path; Pin = pin; this.u2fOnly = u2fOnly; this.uvBlocked = uvBlocked; }
 
         public override string DevicePath => path;
         public override int ProductID => 0x0001;
@@ -176,10 +177,11 @@ namespace Fido2.Tests
         }
 
         CBORObject GetInfo() => CBORObject.NewMap()
-            .Add(1, CBORObject.NewArray().Add("U2F_V2").Add("FIDO_2_0"))
+            .Add(1, uvBlocked ? CBORObject.NewArray().Add("FIDO_2_0").Add("FIDO_2_1") : CBORObject.NewArray().Add("U2F_V2").Add("FIDO_2_0"))
             .Add(2, CBORObject.NewArray().Add("hmac-secret"))
             .Add(3, new byte[16])
-            .Add(4, CBORObject.NewMap().Add("rk", true).Add("up", true).Add("plat", false).Add("clientPin", Pin != null))
+            .Add(4, CBORObject.NewMap().Add("rk", true).Add("up", true).Add("plat", false).Add("clientPin", Pin != null)
+                .Add("uv", uvBlocked).Add("pinUvAuthToken", uvBlocked))
             .Add(5, 1200)
             .Add(6, CBORObject.NewArray().Add(1));
 
@@ -276,6 +278,7 @@ namespace Fido2.Tests
                         pinToken = Random(32);
                         return CBORObject.NewMap().Add(2, Aes(shared, pinToken, true));
                     }
+                case 6 when uvBlocked: throw new CtapError(0x3C); // getPinUvAuthTokenUsingUvWithPermissions: UV blocked
                 default: throw new CtapError(0x02);
             }
         }

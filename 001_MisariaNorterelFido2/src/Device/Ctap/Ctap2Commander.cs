@@ -202,7 +202,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                                     devRegParam.UserVerification = true;
                                 }
 
-                                isUvOk = true;
+                                isUvOk = !retrySetToken;
                             }
                             else
                             {
@@ -711,7 +711,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                                 {
                                     devAuthParam.UserVerification = true;
                                 }
-                                isUvOk = true;
+                                isUvOk = !retrySetToken;
                             }
                             else
                             {
