@@ -35,15 +35,15 @@ namespace Misaria.Norterel.Fido2.Device.Hid
         }
 
         /// <summary>
-        /// withRetryException is not passed on; this call always gives false, so errors surface as
-        /// Fido2Exception, never as Fido2RetryException.
+        /// withRetryException is passed on, so transient errors can surface as Fido2RetryException
+        /// when it is true, and as Fido2Exception otherwise.
         /// </summary>
         public CborCommandResponseTelem SendCtapAndReceive(CborPayloadRequestTelem request, bool withRetryException = false)
         {
             var requestTelem = new CborPayloadHidRequestTelem(request);
             var responseTelem = HidResponseTelem.CreateHidResponseTelem(ApduUtils.SendAndReceive(this.deviceParam, requestTelem));
 
-            return GetCborResponse(responseTelem, false);
+            return GetCborResponse(responseTelem, withRetryException);
         }
 
         /// <summary>
