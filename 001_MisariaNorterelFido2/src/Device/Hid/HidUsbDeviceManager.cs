@@ -181,9 +181,9 @@ namespace Misaria.Norterel.Fido2.Device.Hid
         {
             Task.Run(() =>
             {
+                initDevices();
                 lock (this.deviceAccessLock)
                 {
-                    initDevices();
                     Monitor.PulseAll(this.deviceAccessLock);
                 }
             });
@@ -379,8 +379,8 @@ namespace Misaria.Norterel.Fido2.Device.Hid
                                     Failed = (obj, ex) =>
                                     {
                                         // Taken under the lock because the failed set is read by
-                                        // the selecting thread after it wakes. This callback does
-                                        // not pulse, so the check runs on the next wake-up.
+                                        // the selecting thread after it wakes. This callback
+                                        // pulses, so the check runs right away.
                                         lock (this.deviceAccessLock)
                                         {
                                             if (selectedDevice != null)
@@ -398,6 +398,7 @@ namespace Misaria.Norterel.Fido2.Device.Hid
                                             //失敗したものは除外、一個でも残っていればそれを返す
 
                                             failedDeviceKeyList.Add(obj.DeviceKey);
+                                            Monitor.PulseAll(this.deviceAccessLock);
                                         }
                                     },
                                 };
@@ -479,7 +480,6 @@ namespace Misaria.Norterel.Fido2.Device.Hid
             {
                 if (this.running)
                     throw new Fido2AlreadyRunningException("already running.");
-                this.running = true;
                 // Any abort requested before this call started is discarded.
                 aborted = false;
 
@@ -499,6 +499,7 @@ namespace Misaria.Norterel.Fido2.Device.Hid
                 };
                 timer.Interval = DeviceTimeout.TotalMilliseconds;
                 timer.Start();
+                this.running = true;
 
                 var regDeledator = new Fido2DeviceRegisterCallback<TUser>()
                 {
@@ -656,7 +657,6 @@ namespace Misaria.Norterel.Fido2.Device.Hid
             {
                 if (this.running)
                     throw new Fido2AlreadyRunningException("already running.");
-                this.running = true;
                 aborted = false;
 
                 System.Timers.Timer timer = new System.Timers.Timer();
@@ -671,6 +671,7 @@ namespace Misaria.Norterel.Fido2.Device.Hid
                 };
                 timer.Interval = DeviceTimeout.TotalMilliseconds;
                 timer.Start();
+                this.running = true;
 
                 var authDeledator = new Fido2DeviceAuthenticateCallback<TUser>()
                 {
@@ -871,7 +872,7 @@ namespace Misaria.Norterel.Fido2.Device.Hid
         /// <summary>
         /// With no deviceKey, the user picks a key through selection with no filter. With a key,
         /// that exact device must be listed now, or removal is reported. Only CTAP2 devices accept
-        /// a PIN. Unlike Register, this never starts a timer and never clears the abort flag, so
+        /// a PIN. Unlike Register, this never starts a timer, so
         /// only an authenticator-reported timeout, an error or Abort ends the wait.
         /// </summary>
         public bool SetPin(IPinSettingParameterProvider pinParameterProvider, string deviceKey = null)
@@ -1031,6 +1032,7 @@ namespace Misaria.Norterel.Fido2.Device.Hid
                 finally
                 {
                     this.running = false;
+                    aborted = false;
                 }
             }
         }
