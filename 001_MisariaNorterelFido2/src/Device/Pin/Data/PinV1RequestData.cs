@@ -49,8 +49,8 @@ namespace Misaria.Norterel.Fido2.Device.Pin.Data
             if (PinUvAuthParam != null) { encoded[PinAuthLabel] = CBORObject.FromObject(PinUvAuthParam); }
             if (NewPinEnc != null) { encoded[NewPinEncLabel] = CBORObject.FromObject(NewPinEnc); }
             if (PinHashEnc != null) { encoded[PinHashEncLabel] = CBORObject.FromObject(PinHashEnc); }
-            if (GetKeyAgreement.HasValue) { encoded[GetKeyAgreementLabel] = CBORObject.FromObject(GetKeyAgreement.Value ? 21 : 20); }
-            if (GetRetries.HasValue) { encoded[GetRetriesLabel] = CBORObject.FromObject(GetRetries.Value ? 21 : 20); }
+            if (GetKeyAgreement.HasValue) { encoded[GetKeyAgreementLabel] = CBORObject.FromObject(GetKeyAgreement.Value); }
+            if (GetRetries.HasValue) { encoded[GetRetriesLabel] = CBORObject.FromObject(GetRetries.Value); }
             if (Permissions.HasValue) {
                 if (Permissions.HasValue) { encoded[PermissionsLabel] = CBORObject.FromObject(Permissions.Value); }
             }
