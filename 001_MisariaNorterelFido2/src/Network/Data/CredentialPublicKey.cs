@@ -31,18 +31,21 @@ namespace Misaria.Norterel.Fido2.Network.Data
 
 
         /// <summary>
-        /// The key type is chosen only by the number of map entries. Four entries (kty, alg, n, e)
-        /// mean RSA, five (kty, alg, crv, x, y) mean elliptic curve. Any other count, or a null
-        /// map, gives null.
+        /// The key type is chosen by the kty entry. A kty of 3 means RSA, 2 means elliptic curve.
+        /// Any other key type, a missing kty, or a null map, gives null.
         /// </summary>
         public static CredentialPublicKey FromCbor(CBORObject cbor)
         {
             if(cbor == null)
                 return null;
 
-            if (4 == cbor.Count)
+            CBORObject keyType = cbor[KeyTypeLabel];
+            if (keyType == null)
+                return null;
+
+            if (keyType.Equals(CBORObject.FromObject(3)))
                 return RsaKey.FromCbor(cbor);
-            else if (5 == cbor.Count)
+            else if (keyType.Equals(CBORObject.FromObject((int)CoseKeyType.EC2)))
                 return EccKey.FromCbor(cbor);
             return null;
         }

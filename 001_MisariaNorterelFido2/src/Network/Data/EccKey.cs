@@ -78,8 +78,8 @@ namespace Misaria.Norterel.Fido2.Network.Data
         {
             CBORObject cbor = CBORObject.NewMap();
             cbor[KeyTypeLabel] = CBORObject.FromObject(this.KeyType);
-            // alg is left out when Unknown, so an encoded key may have only four entries, and
-            // CredentialPublicKey.FromCbor would then read it as RSA.
+            // alg is left out when Unknown, so such a key cannot be read back by FromCbor, which
+            // expects all five labels.
             if(this.Algorithm != Algorithm.Unknown)
             {
                 cbor[AlgorithmLabel] = CBORObject.FromObject(this.Algorithm.EncodeToInt());
