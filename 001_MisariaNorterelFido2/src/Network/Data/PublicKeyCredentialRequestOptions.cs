@@ -43,7 +43,7 @@ namespace Misaria.Norterel.Fido2.Network.Data
                 Timeout = cbor.GetLong("timeout"),
                 RpId = cbor.GetString("rpId"),
                 AllowCredentials = cbor.GetArray<PublicKeyCredentialDescriptor>("allowCredentials", PublicKeyCredentialDescriptor.FromCbor),
-                UserVerification = UserVerificationRequirementExt.Decode(cbor.GetString("UserVerification"))
+                UserVerification = UserVerificationRequirementExt.Decode(cbor.GetString("userVerification"))
             };
         }
     }
