@@ -155,9 +155,18 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
             }
 
             // Save the common settings via the service
-            var setting = StandaloneSettingDefine.Load();
-            setting.RequireAdminAuth = RequireAdminAuth;
-            StandaloneSettingDefine.SaveViaService(setting);
+            try
+            {
+                var setting = StandaloneSettingDefine.Load();
+                setting.RequireAdminAuth = RequireAdminAuth;
+                StandaloneSettingDefine.SaveViaService(setting);
+            }
+            catch (Exception ex)
+            {
+                logger.Error("Failed to save RequireAdminAuth.", ex);
+                StatusMessage = ex.Message;
+                return;
+            }
 
             StatusMessage = RequireAdminAuth ? AdminStrings.AdminMsgAuthEnabled : AdminStrings.AdminMsgAuthDisabled;
             logger.Info($"Saved RequireAdminAuth={RequireAdminAuth}.");

@@ -239,21 +239,30 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
                 + $"IsRemoveLockEnabled={IsRemoveLockEnabled}, IsUninstallProtected={IsUninstallProtected}, AllowLogonWithoutCredential={AllowLogonWithoutCredential}");
             // The file is reloaded so that settings not shown on this page keep their stored
             // values; only the fields below are overwritten.
-            StandaloneSettingDefine define = StandaloneSettingDefine.Load();
-            define.IsCpEnabled = IsCpEnabled;
-            define.IsSecureModeEnabled = IsSecureModeEnabled;
-            define.IsRemoveLockEnabled = IsRemoveLockEnabled;
-            define.IsUninstallProtected = IsUninstallProtected;
-            define.AllowLogonWithoutCredential = AllowLogonWithoutCredential
-                ? "Allowed"
-                : "ForceRegisterCredential";
-            // The flag is saved as on only while logon without a credential is allowed, so a stale
-            // true in the view model never reaches the file alongside "ForceRegisterCredential".
-            define.ForceFidoRegistrationOnFirstLogon = AllowLogonWithoutCredential && ForceFidoRegistrationOnFirstLogon;
-            define.RequirePasswordEveryTime = RequirePasswordEveryTime;
-            define.AllowNonUvKeys = AllowNonUvKeys;
-            // 設定ファイルの保存はサービス経由で行う
-            StandaloneSettingDefine.SaveViaService(define);
+            try
+            {
+                StandaloneSettingDefine define = StandaloneSettingDefine.Load();
+                define.IsCpEnabled = IsCpEnabled;
+                define.IsSecureModeEnabled = IsSecureModeEnabled;
+                define.IsRemoveLockEnabled = IsRemoveLockEnabled;
+                define.IsUninstallProtected = IsUninstallProtected;
+                define.AllowLogonWithoutCredential = AllowLogonWithoutCredential
+                    ? "Allowed"
+                    : "ForceRegisterCredential";
+                // The flag is saved as on only while logon without a credential is allowed, so a stale
+                // true in the view model never reaches the file alongside "ForceRegisterCredential".
+                define.ForceFidoRegistrationOnFirstLogon = AllowLogonWithoutCredential && ForceFidoRegistrationOnFirstLogon;
+                define.RequirePasswordEveryTime = RequirePasswordEveryTime;
+                define.AllowNonUvKeys = AllowNonUvKeys;
+                // 設定ファイルの保存はサービス経由で行う
+                StandaloneSettingDefine.SaveViaService(define);
+            }
+            catch (Exception ex)
+            {
+                logger.Error("Checkbox settings auto-save failed.", ex);
+                StatusMessage = ex.Message;
+                return;
+            }
 
             // logonUIへの反映（CPのレジストリ設定）
             try
