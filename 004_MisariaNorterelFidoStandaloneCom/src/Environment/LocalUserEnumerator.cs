@@ -459,7 +459,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Environment
             {
                 Sid              = sidStr,
                 UserName         = userName,
-                HasFidoCredential = File.Exists(Path.Combine(credentialDir, sidStr + ".cred.enc")),
+                HasFidoCredential = credentialDir != null && File.Exists(Path.Combine(credentialDir, sidStr + ".cred.enc")),
                 IsNameUnresolved = isNameUnresolved,
                 IsOrphaned       = isOrphaned,
                 IsAccountDeleted = isAccountDeleted
