@@ -458,9 +458,17 @@ namespace Misaria.Norterel.FidoStandalone.Common.Environment
             public FileStoreOperator()
             {
                 _mutex = CreateMutex();
-                while (!_mutex.WaitOne(Timeout.Infinite, false))
+                try
                 {
-                    Thread.Sleep(50);
+                    while (!_mutex.WaitOne(Timeout.Infinite, false))
+                    {
+                        Thread.Sleep(50);
+                    }
+                }
+                catch (AbandonedMutexException ex)
+                {
+                    // The previous owner exited without releasing; ownership now belongs to this thread.
+                    opLogger.Warn("Logon password file mutex was abandoned by another process.", ex);
                 }
                 _entries = Read();
             }
