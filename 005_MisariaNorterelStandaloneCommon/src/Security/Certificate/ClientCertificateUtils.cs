@@ -34,7 +34,7 @@ namespace Misaria.Norterel.Standalone.Common.Security.Certificate
                 Flags = CspProviderFlags.UseMachineKeyStore
             };
             var rsaAccessRule = new CryptoKeyAccessRule(
-                new SecurityIdentifier(WellKnownSidType.WorldSid, null),
+                new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
                 CryptoKeyRights.FullControl, AccessControlType.Allow);
             cspInfo.CryptoKeySecurity = new CryptoKeySecurity();
             cspInfo.CryptoKeySecurity.SetAccessRule(rsaAccessRule);
