@@ -84,6 +84,11 @@ namespace Misaria.Norterel.Standalone.Common.Util
                     locked = true;
                     logger.Debug("Finish mutex.WaitOne -  " + mutexName + "/process:" + Process.GetCurrentProcess().Id);
                 }
+                catch (AbandonedMutexException ex)
+                {
+                    locked = true;
+                    logger.Warn("mutex.WaitOne acquired an abandoned mutex.", ex);
+                }
                 catch (Exception ex)
                 {
                     logger.Warn("mutex.WaitOne failed.", ex);
@@ -101,6 +106,12 @@ namespace Misaria.Norterel.Standalone.Common.Util
                     logger.Debug("Start mutex.WaitOne(with timeout) -  " + mutexName + "/process:" + Process.GetCurrentProcess().Id);
                     locked = mutex.WaitOne(timeout, false);
                     logger.Debug("Finish mutex.WaitOne(with timeout) -  " + mutexName + "/process:" + Process.GetCurrentProcess().Id);
+                    return locked;
+                }
+                catch (AbandonedMutexException ex)
+                {
+                    locked = true;
+                    logger.Warn("mutex.WaitOne(with timeout) acquired an abandoned mutex.", ex);
                     return locked;
                 }
                 catch (Exception ex)
