@@ -104,8 +104,9 @@ namespace Misaria.Norterel.Standalone.Common.Util
         {
             try
             {
-                using (var key = OpenOrCreateSubkey(baseKey))
+                using (var key = Registry.LocalMachine.OpenSubKey(baseKey, false))
                 {
+                    if (key == null) return 0;
                     RegistryValueKind valueKind = RegistryValueKind.Unknown;
 
                     // 地味に値が存在しないと例外発生するらしいので、その時は未定義で食いとめる
@@ -164,8 +165,9 @@ namespace Misaria.Norterel.Standalone.Common.Util
         {
             try
             {
-                using (var key = OpenOrCreateSubkey(baseKey))
+                using (var key = Registry.LocalMachine.OpenSubKey(baseKey, false))
                 {
+                    if (key == null) return null;
                     RegistryValueKind valueKind = RegistryValueKind.Unknown;
 
                     // 地味に値が存在しないと例外発生するらしいので、その時は未定義で食いとめる
@@ -182,7 +184,9 @@ namespace Misaria.Norterel.Standalone.Common.Util
                       || valueKind == RegistryValueKind.MultiString
                       || valueKind == RegistryValueKind.ExpandString)
                     {
-                        return (string)key.GetValue(name, null);
+                        var value = key.GetValue(name, null);
+                        var parts = value as string[];
+                        return parts != null ? string.Join("\n", parts) : (string)value;
                     }
                     else
                     {
@@ -203,8 +207,9 @@ namespace Misaria.Norterel.Standalone.Common.Util
         {
             try
             {
-                using (var key = OpenOrCreateSubkey(baseKey))
+                using (var key = Registry.LocalMachine.OpenSubKey(baseKey, false))
                 {
+                    if (key == null) return null;
                     RegistryValueKind valueKind = RegistryValueKind.Unknown;
 
                     // 地味に値が存在しないと例外発生するらしいので、その時は未定義で食いとめる
