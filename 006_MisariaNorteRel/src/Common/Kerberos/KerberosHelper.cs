@@ -305,7 +305,7 @@ namespace Misaria.NorteRel.Common.Kerberos
                     return hr;
                 }
 
-                Vanara.PInvoke.Secur32.LsaDeregisterLogonProcess(lsaHandle.DangerousGetHandle());
+                lsaHandle.Dispose();
             }
 
             return hr;
