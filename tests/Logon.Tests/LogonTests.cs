@@ -127,6 +127,11 @@ namespace Logon.Tests
             tile.SetStringValue(StandaloneCpView.FieldIdPassword, ServiceFixture.Password);
             Assert.Equal(1, tile.GetSerialization(out _, out _, out _, out _));
             _events.WaitForStatus(S("ConnectFidoKey"), 2);
+            // The Cancel link aborts the registration that waits for the key; Retry starts it again.
+            tile.CommandLinkClicked(StandaloneCpView.FieldIdAction);
+            _events.WaitForStatus(S("Canceled"));
+            tile.CommandLinkClicked(StandaloneCpView.FieldIdAction);
+            _events.WaitForStatus(S("ConnectFidoKey"), 4);
             // Leaving the tile aborts the registration that waits for the key.
             tile.UnAdvise();
             WaitForTileStatus(tile, S("Canceled"));

@@ -1505,6 +1505,7 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Base
             _failedByCancel     = false;
 
             _regPhase      = RegPhase.Verifying;
+            _fidoState     = FidoAuthState.Running;
             _statusMessage = CpStrings.VerifyingPassword;
             ShowAuthenticatingState();
 
@@ -1566,6 +1567,7 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Base
                         // password input with the error shown.
                         _statusMessage      = Properties.CpFailureText.ForNtStatus(verify.MappedNtStatus, 0);
                         _regPhase           = RegPhase.PasswordInput;
+                        _fidoState          = FidoAuthState.SuccessNoCache;
                         _passwordInputError = true;
                         ShowPasswordField();
                         return;
