@@ -133,18 +133,15 @@ namespace Misaria.Norterel.Fls.Fido.Connector.Local
         private List<ChallengeInfo> GetChallengeList(byte[] userId)
         {
             var key = WebSafeBase64Converter.Encode(userId);
-            if (!challengeDic.ContainsKey(key))
+            lock (challengeDic)
             {
-                lock (challengeDic)
+                if (!challengeDic.ContainsKey(key))
                 {
-                    if (!challengeDic.ContainsKey(key))
-                    {
-                        challengeDic[key] = new List<ChallengeInfo>();
-                    }
+                    challengeDic[key] = new List<ChallengeInfo>();
                 }
-            }
 
-            return challengeDic[key];
+                return challengeDic[key];
+            }
         }
 
         /// <summary>
