@@ -11,7 +11,7 @@ namespace Misaria.Norterel.WinWebAuthnApi
         /// </summary>
         Any = 0,
         None = 1,
-        Direct = 2,
-        Indirect = 3,
+        Direct = 3,
+        Indirect = 2,
     }
 }
