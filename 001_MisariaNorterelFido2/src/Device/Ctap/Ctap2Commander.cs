@@ -153,7 +153,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                             if (authInfo.UserVerification && !noTokenRequired)
                             {
                                 //FIDO2.1
-                                if (authInfo.Versions.Contains(Fido21Version) && authInfo.PinUvAuthToken && authInfo.PinProtocols != null && authInfo.PinProtocols.Contains((int)1))
+                                if (authInfo.Versions.Contains(Fido21Version) && authInfo.PinUvAuthToken && authInfo.PinProtocols != null && authInfo.PinProtocols.Contains(PinV1Commander.PinProtocolVersion))
                                 {
                                     existKeyDesc = this.GetExistCredential(regParam, regParam.CreationOptions.ExcludeCredentials);
                                     recheckUvOnError = true;
@@ -165,7 +165,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                                             var permissions = (uint)Permissions.makeCredential;
                                             var token = pinCommander.GetPinUvAuthTokenUsingUvWithPermissions(permissions, regParam.CreationOptions.Rp.Id);
                                             devRegParam.PinToken = token;
-                                            devRegParam.PinProtocol = (int)1;
+                                            devRegParam.PinProtocol = PinV1Commander.PinProtocolVersion;
                                             hasToken = true;
                                             break;
                                         }
@@ -215,7 +215,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                                 // needs protocol 1 and a PinParameter.
                                 if (authInfo.ClientPin == ClientPinStatus.Required)
                                 {
-                                    if (authInfo.PinProtocols == null || (authInfo.PinProtocols.Contains((int)1) == false)) throw new Fido2PinProtocolNotSupportedException("PinV1 not supported.");
+                                    if (authInfo.PinProtocols == null || (authInfo.PinProtocols.Contains(PinV1Commander.PinProtocolVersion) == false)) throw new Fido2PinProtocolNotSupportedException("PinV1 not supported.");
 
                                     if (pin == null) throw new Fido2PinRequiredException("PinInfo is null.");
 
@@ -226,13 +226,13 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                                         var permissions = (uint)Permissions.makeCredential;
                                         var token = pinCommander.GetPinUvAuthTokenUsingPinWithPermissions(pinStr, permissions, regParam.CreationOptions.Rp.Id);
                                         devRegParam.PinToken = token;
-                                        devRegParam.PinProtocol = (int)1;
+                                        devRegParam.PinProtocol = PinV1Commander.PinProtocolVersion;
                                         retryAction = () =>
                                         {
                                             var retryPermissions = (uint)Permissions.makeCredential;
                                             var retryToken = pinCommander.GetPinUvAuthTokenUsingPinWithPermissions(pinStr, retryPermissions, regParam.CreationOptions.Rp.Id);
                                             devRegParam.PinToken = retryToken;
-                                            devRegParam.PinProtocol = (int)1;
+                                            devRegParam.PinProtocol = PinV1Commander.PinProtocolVersion;
                                         };
                                         hasToken = true;
                                         isUvOk = true;
@@ -277,7 +277,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                                 if (authInfo.ClientPin == ClientPinStatus.Required || authInfo.ClientPin == ClientPinStatus.NotSet)
                                 {
                                     devRegParam.PinToken = new byte[0];
-                                    devRegParam.PinProtocol = (int)1;
+                                    devRegParam.PinProtocol = PinV1Commander.PinProtocolVersion;
                                 }
                             }
                         }
@@ -563,7 +563,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
 
             var pinV1Commander = new PinV1Commander(this.ctapCommunicator);
             pinInfo.PinToken = pinV1Commander.GetPinToken(pinStr);
-            pinInfo.PinProtocol = (int)1;
+            pinInfo.PinProtocol = PinV1Commander.PinProtocolVersion;
         }
 
         /// <summary>
@@ -582,7 +582,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
 
             if (pin.PinReturner is IPinAbortable a)
             {
-                this.abortTargetPinReturner = pin.PinReturner as IPinAbortable;
+                this.abortTargetPinReturner = a;
                 _Log.Debug($"abortTargetPinReturner is set on GetPinCode.");
             }
 
@@ -670,7 +670,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                             if (authInfo.UserVerification && !noTokenRequired)
                             {
                                 //FIDO2.1
-                                if (authInfo.Versions.Contains(Fido21Version) && authInfo.PinUvAuthToken && authInfo.PinProtocols != null && authInfo.PinProtocols.Contains((int)1))
+                                if (authInfo.Versions.Contains(Fido21Version) && authInfo.PinUvAuthToken && authInfo.PinProtocols != null && authInfo.PinProtocols.Contains(PinV1Commander.PinProtocolVersion))
                                 {
                                     existKeyDesc = this.GetExistCredential(authParam, authParam.RequestOptions.AllowCredentials);
                                     recheckUvOnError = true;
@@ -682,7 +682,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                                             var permissions = (uint)Permissions.getAssertion;
                                             var token = pinCommander.GetPinUvAuthTokenUsingUvWithPermissions(permissions, devAuthParam.RequestOptions.RpId);
                                             devAuthParam.PinToken = token;
-                                            devAuthParam.PinProtocol = (int)1;
+                                            devAuthParam.PinProtocol = PinV1Commander.PinProtocolVersion;
                                             hasToken = true;
                                             break;
                                         }
@@ -722,7 +722,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                             {
                                 if (authInfo.ClientPin == ClientPinStatus.Required)
                                 {
-                                    if (authInfo.PinProtocols == null || (authInfo.PinProtocols.Contains((int)1) == false)) throw new Fido2PinProtocolNotSupportedException("PinV1 not supported.");
+                                    if (authInfo.PinProtocols == null || (authInfo.PinProtocols.Contains(PinV1Commander.PinProtocolVersion) == false)) throw new Fido2PinProtocolNotSupportedException("PinV1 not supported.");
 
                                     if (pin == null) throw new Fido2PinRequiredException("PinInfo is null.");
 
@@ -733,13 +733,13 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                                         var permissions = (uint)Permissions.getAssertion;
                                         var token = pinCommander.GetPinUvAuthTokenUsingPinWithPermissions(pinStr, permissions, devAuthParam.RequestOptions.RpId);
                                         devAuthParam.PinToken = token;
-                                        devAuthParam.PinProtocol = (int)1;
+                                        devAuthParam.PinProtocol = PinV1Commander.PinProtocolVersion;
                                         retryAction = () =>
                                         {
                                             var retryPermissions = (uint)Permissions.getAssertion;
                                             var retryToken = pinCommander.GetPinUvAuthTokenUsingPinWithPermissions(pinStr, retryPermissions, devAuthParam.RequestOptions.RpId);
                                             devAuthParam.PinToken = retryToken;
-                                            devAuthParam.PinProtocol = (int)1;
+                                            devAuthParam.PinProtocol = PinV1Commander.PinProtocolVersion;
                                         };
                                         hasToken = true;
                                         isUvOk = true;
@@ -902,8 +902,8 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                                 // Vendor or extension range results (0xE0–0xFF) are taken as a
                                 // possible hmac-secret problem when that extension was requested.
                                 // The request is then retried once without it.
-                                if (((byte)result >= 0xF0 && (byte)result <= 0xFF) ||
-                                    ((byte)result >= 0xE0 && (byte)result <= 0xEF))
+                                if ((result >= CtapResult.Ctap2ErrVendorFirst && result <= CtapResult.Ctap2ErrVendorLast) ||
+                                    (result >= CtapResult.Ctap2ErrExtensionFirst && result <= CtapResult.Ctap2ErrExtensionLast))
                                 {
                                     if (devAuthParam.RequestOptions != null && devAuthParam.RequestOptions.Extensions != null && devAuthParam.RequestOptions.Extensions.ContainsKey("hmac-secret"))
                                     {
@@ -1054,7 +1054,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                 this.authenticatorInfo = info;
 
                 //logging by background task.
-                Task tAccessor = Task.Run(() =>
+                Task.Run(() =>
                 {
                     OutputGetInfo(info);
                 });
@@ -1107,7 +1107,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
                 {
                     // Only PIN protocol 1 is handled. The check comes before the user is asked for
                     // any PIN.
-                    if (authInfo.PinProtocols == null || (authInfo.PinProtocols.Contains((int)1) == false)) throw new Fido2PinProtocolNotSupportedException("PinV1 not supported.");
+                    if (authInfo.PinProtocols == null || (authInfo.PinProtocols.Contains(PinV1Commander.PinProtocolVersion) == false)) throw new Fido2PinProtocolNotSupportedException("PinV1 not supported.");
 
                     _Log.Debug("GetPinSettingParameter calling...");
                     var pinSettingParam = pinSettingParameterProv.GetPinSettingParameter(needOldPin);
@@ -1463,7 +1463,7 @@ namespace Misaria.Norterel.Fido2.Device.Ctap
         {
             if(responseData is HidErrorCommandResponseTelem e)
             {
-                var result = (responseData as HidErrorCommandResponseTelem).GetCtapResult();
+                var result = e.GetCtapResult();
                 // Check the aborting flag first, so a cancel we requested ourselves ends the
                 // operation instead of being retried.
                 if(result == CtapResult.Ctap2ErrKeepaliveCancel && this.aborting)

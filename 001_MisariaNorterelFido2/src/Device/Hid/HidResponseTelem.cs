@@ -49,7 +49,7 @@ namespace Misaria.Norterel.Fido2.Device.Hid
             int unCid = NetworkEndianUtils.ToInt32(response.Skip(1).Take(4).ToArray());
 
             // HIDコマンドIDの取得
-            var cmd = HidConstants.GetHidCommand((byte)response[5]);
+            var cmd = HidConstants.GetHidCommand(response[5]);
 
             // ペイロードレングス
             int packetLen = NetworkEndianUtils.ToInt16(response.Skip(6).Take(2).ToArray());

@@ -78,8 +78,8 @@ namespace Misaria.Norterel.Fido2.Device.Hid
             {
                 try
                 {
-                    var reportDescriptor = device.GetRawReportDescriptor();
-                    var reportDescriptor2 = device.GetReportDescriptor();
+                    var rawReportDescriptor = device.GetRawReportDescriptor();
+                    var reportDescriptor = device.GetReportDescriptor();
 
                     // level counts open collections so that only top-level usage page and usage
                     // items are read; items nested inside collections are ignored.
@@ -89,11 +89,11 @@ namespace Misaria.Norterel.Fido2.Device.Hid
                     byte reportID = 0;
 
                     // 16bit以下のデータがのこってしまうことがあるので、出力レポートの最初の一つだけ取得する
-                    if (reportDescriptor2.DeviceItems != null && reportDescriptor2.DeviceItems.Count > 0)
+                    if (reportDescriptor.DeviceItems != null && reportDescriptor.DeviceItems.Count > 0)
                     {
                         // Only the first output report of the first device item supplies the
                         // report ID. A descriptor with no output reports leaves it at 0.
-                        var mdi = reportDescriptor2.DeviceItems[0];
+                        var mdi = reportDescriptor.DeviceItems[0];
                         if (mdi != null && mdi.OutputReports != null && mdi.OutputReports.Count() > 0)
                         {
                             reportID = mdi.OutputReports.ElementAt(0).ReportID;
@@ -101,7 +101,7 @@ namespace Misaria.Norterel.Fido2.Device.Hid
                     }
 
                     // メインアイテムを処理
-                    foreach (var encodedItem in EncodedItem.DecodeItems(reportDescriptor, 0, reportDescriptor.Length))
+                    foreach (var encodedItem in EncodedItem.DecodeItems(rawReportDescriptor, 0, rawReportDescriptor.Length))
                     {
                         // EndCollection is handled before the level 0 checks, and Collection after
                         // them. The Usage that opens a top-level collection is therefore still

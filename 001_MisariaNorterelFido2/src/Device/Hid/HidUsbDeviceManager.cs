@@ -709,7 +709,6 @@ namespace Misaria.Norterel.Fido2.Device.Hid
                 try
                 {
                     // デバイスの選択
-                    var baseAuthParam = authenticateParam;
                     // A placeholder user with a 1-byte id is only used to build a registration
                     // parameter for selection. Because no auth parameter is passed, candidates are
                     // filtered by CanRegister rather than CanAuthenticate.
@@ -719,7 +718,7 @@ namespace Misaria.Norterel.Fido2.Device.Hid
                         Id = new byte[1],
                         Name = "dummy",
                     };
-                    var baseRegParam = baseAuthParam.ToRegParameter(baseUser, null);
+                    var baseRegParam = authenticateParam.ToRegParameter(baseUser, null);
                     IFido2Device<TUser> targetDevice = SelectTargetDevice(baseRegParam, ref timeout);
                     if (targetDevice == null)
                         throw new Fido2DeviceNotSelectedException("Device not selected.");

@@ -75,15 +75,15 @@ namespace Misaria.Norterel.Fido2.Device.Pin
             var curve = NistNamedCurves.GetByName("P-256");
             var keyGen = new ECKeyPairGenerator();
             keyGen.Init(new ECKeyGenerationParameters(new ECDomainParameters(curve.Curve, curve.G, curve.N, curve.H), new SecureRandom()));
-            var authenticatorKey = keyGen.GenerateKeyPair();
+            var platformKeyPair = keyGen.GenerateKeyPair();
             // The uncompressed point is 0x04, then X (32 bytes), then Y (32 bytes).
             // The Skip/Take offsets below depend on that layout.
-            var pub = ((ECPublicKeyParameters)authenticatorKey.Public).Q.GetEncoded(false);
+            var pub = ((ECPublicKeyParameters)platformKeyPair.Public).Q.GetEncoded(false);
             EccKey keyAgreement = new EccKey()
             {
-                KeyType = 2,
+                KeyType = (int)CoseKeyType.EC2,
                 Algorithm = Algorithm.ECDH_ES_HKDF256,
-                Crv = 1,
+                Crv = (int)CoseCurve.P256,
                 X = pub.Skip(1).Take(32).ToArray(),
                 Y = pub.Skip(1 + 32).Take(32).ToArray(),
             };
@@ -102,7 +102,7 @@ namespace Misaria.Norterel.Fido2.Device.Pin
             // failure.
             int loop = 0;
             CborCommandResponseTelem getKaResTelem;
-            byte[] map = null;
+            byte[] y = null;
             byte[] x = null;
             while (true)
             {
@@ -127,10 +127,10 @@ namespace Misaria.Norterel.Fido2.Device.Pin
                     try
                     {
                         // Response key 1 holds the device's COSE key. Label -2 is its X coordinate
-                        // and label -3 is its Y coordinate, which ends up in the variable map.
-                        var responseCbor = getKaResTelem.Response[CBORObject.FromObject(1)];
+                        // and label -3 is its Y coordinate.
+                        var responseCbor = getKaResTelem.Response[CBORObject.FromObject(PinV1Result.KeyAgreement)];
                         x = responseCbor[CBORObject.FromObject(-2)].GetByteArray();
-                        map = responseCbor[CBORObject.FromObject(-3)].GetByteArray();
+                        y = responseCbor[CBORObject.FromObject(-3)].GetByteArray();
                         break;
                     }
                     catch (Exception ex)
@@ -162,12 +162,12 @@ namespace Misaria.Norterel.Fido2.Device.Pin
             // X and Y must each be 32 bytes or the point does not decode.
             pubkey.Add(0x04);
             pubkey.AddRange(x);
-            pubkey.AddRange(map);
+            pubkey.AddRange(y);
 
             // ecdh
             // The secret is the SHA-256 hash of the shared X coordinate left-padded to 32 bytes,
             // which gives 32 bytes. That size matches the 256-bit AES key set in GetAes.
-            var sharedX = EcdhUtils.GetEcdh(((ECPrivateKeyParameters)authenticatorKey.Private).D.ToByteArrayUnsigned(), pubkey.ToArray());
+            var sharedX = EcdhUtils.GetEcdh(((ECPrivateKeyParameters)platformKeyPair.Private).D.ToByteArrayUnsigned(), pubkey.ToArray());
             secretInfo.Secret = Fido2HashUtils.BytesToHash(new byte[32 - sharedX.Length].Concat(sharedX).ToArray());
             return secretInfo;
         }
@@ -253,9 +253,8 @@ namespace Misaria.Norterel.Fido2.Device.Pin
             var responseCbor = pinTokenRes.Response;
 
             // Step.4 decrypt
-            var encToken = responseCbor[CBORObject.FromObject(2)].GetByteArray();
-            var decToken = PinCryptUtils.Decrypt(secretInfo.Secret, encToken);
-            return decToken;
+            var encToken = responseCbor[CBORObject.FromObject(PinV1Result.PinUvAuthToken)].GetByteArray();
+            return PinCryptUtils.Decrypt(secretInfo.Secret, encToken);
         }
 
         /// <summary>
@@ -340,9 +339,8 @@ namespace Misaria.Norterel.Fido2.Device.Pin
                 }
                 var responseCbor = pinTokenRes.Response;
 
-                var encToken = responseCbor[CBORObject.FromObject(2)].GetByteArray();
-                var decToken = PinCryptUtils.Decrypt(secretInfo.Secret, encToken);
-                return decToken;
+                var encToken = responseCbor[CBORObject.FromObject(PinV1Result.PinUvAuthToken)].GetByteArray();
+                return PinCryptUtils.Decrypt(secretInfo.Secret, encToken);
             }
             finally
             {
@@ -442,9 +440,8 @@ namespace Misaria.Norterel.Fido2.Device.Pin
                 }
                 var responseCbor = pinTokenRes.Response;
 
-                var encToken = responseCbor[CBORObject.FromObject(2)].GetByteArray();
-                var decToken = PinCryptUtils.Decrypt(secretInfo.Secret, encToken);
-                return decToken;
+                var encToken = responseCbor[CBORObject.FromObject(PinV1Result.PinUvAuthToken)].GetByteArray();
+                return PinCryptUtils.Decrypt(secretInfo.Secret, encToken);
             }
             finally
             {
