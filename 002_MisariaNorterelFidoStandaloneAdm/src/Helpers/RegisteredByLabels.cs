@@ -8,7 +8,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.Helpers
         /// <summary>
         /// 登録経路の生値を表示語へ変換する。
         /// </summary>
-        public static string ToPath(string raw)
+        public static string ToLabel(string raw)
         {
             // Both null and empty input yield an empty label rather than null, so bindings always
             // receive a string.

@@ -92,9 +92,9 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
             try
             {
                 // Load the current setting, apply only the master password policy, and save through the service.
-                var wcfSetting = StandaloneSettingDefine.Load();
-                wcfSetting.MasterKeyRequirePasswordEveryTime = RequirePasswordEveryTime;
-                StandaloneSettingDefine.SaveViaService(wcfSetting);
+                var setting = StandaloneSettingDefine.Load();
+                setting.MasterKeyRequirePasswordEveryTime = RequirePasswordEveryTime;
+                StandaloneSettingDefine.SaveViaService(setting);
 
                 StatusMessage = RequirePasswordEveryTime ? AdminStrings.MasterMsgRequirePwOn : AdminStrings.MasterMsgRequirePwOff;
                 logger.Info($"Master key settings saved. MasterKeyRequirePasswordEveryTime={RequirePasswordEveryTime}");
@@ -112,7 +112,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
         public bool CanRegister => !_isBusy && Devices.Count < MaxDeviceCount;
 
         /// <summary>Maximum number of master authenticators (fixed at 3).</summary>
-        public int MaxDeviceCount => 3;
+        public int MaxDeviceCount => MasterCredentialStore.MaxDeviceCount;
 
         /// <summary>Registration status display text ("0 / 3" etc.).</summary>
         public string RegistrationStatusText => string.Format(AdminStrings.MasterRegistrationStatus, Devices.Count, MaxDeviceCount);
@@ -170,7 +170,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
         public async Task<string> RegisterMasterKeyAsync(IntPtr hwnd)
         {
             // This is a local pre-check against the list as last refreshed. The service still
-            // enforces the limit and can answer MaxCountReached, which is handled after the finish
+            // enforces the limit and can answer MaxCountExceeded, which is handled after the finish
             // step.
             if (Devices.Count >= MaxDeviceCount)
             {
@@ -393,9 +393,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
         {
             switch (result?.ErrorKind)
             {
-                // The limit is written here as the literal 3 because this method is static and
-                // cannot read MaxDeviceCount. Both must change together.
-                case MasterRegisterErrorKind.MaxCountExceeded: return string.Format(AdminStrings.MasterMsgMaxCountSimple, 3);
+                case MasterRegisterErrorKind.MaxCountExceeded: return string.Format(AdminStrings.MasterMsgMaxCountSimple, MasterCredentialStore.MaxDeviceCount);
                 case MasterRegisterErrorKind.DuplicateCredential: return AdminStrings.MasterDlgDuplicateBody;
                 case MasterRegisterErrorKind.UvNotPresent: return AdminStrings.MasterDlgUvNotPresentBody;
                 case MasterRegisterErrorKind.AttestationInvalid: return AdminStrings.MasterMsgErrAttestationInvalid;
@@ -598,7 +596,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
             };
 
             // Pass existing credentialIds (as WinWebAuthnCredential array) in excludeCredentials.
-            // If already registered, the authenticator reports ErrorAlreadyRegistered.
+            // If already registered, WinWebAuthn throws WinWebAuthnAlreadyRegisteredException.
             var excludeCredList = regParams.ExcludeCredentials?
                 .Where(id => !string.IsNullOrEmpty(id))
                 .Select(id => new WinWebAuthnCredential
@@ -609,7 +607,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
                 .ToArray();
 
             // User verification is required here because the service rejects master registrations
-            // whose authenticator data lacks the UV flag (UvFlagNotSet). Lowering this would still
+            // whose authenticator data lacks the UV flag (UvNotPresent). Lowering this would still
             // let the authenticator succeed, only for the finish step to fail afterwards.
             var options = new WinWebAuthnMakeCredentialOptions
             {

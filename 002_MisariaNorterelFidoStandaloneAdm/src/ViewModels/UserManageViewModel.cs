@@ -292,7 +292,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
 
                 // 2. WinWebAuthn でセキュリティキー登録
                 WinWebAuthnCredentialAttestation wwaResult   = null;
-                Exception misc = null;
+                Exception wwaException = null;
                 // This runs before Task.Run, on the calling thread, so the Windows WebAuthn dialog
                 // is allowed to come to the foreground before it opens.
                 ForegroundWindowHelper.AllowWebAuthnDialogForeground();
@@ -306,21 +306,21 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
                         regParams.UserVerificationRequirement = ResolveRegistrationUserVerification(regParams);
                         wwaResult = CallWinWebAuthn(hwnd, regParams, clientDataJson);
                     }
-                    catch (WinWebAuthnUserCancelledException       cx) { misc = cx; }
-                    catch (WinWebAuthnAlreadyRegisteredException   ax) { misc = ax; }
-                    catch (WinWebAuthnCancelCalledException        cx) { misc = cx; }
+                    catch (WinWebAuthnUserCancelledException       cx) { wwaException = cx; }
+                    catch (WinWebAuthnAlreadyRegisteredException   ax) { wwaException = ax; }
+                    catch (WinWebAuthnCancelCalledException        cx) { wwaException = cx; }
                     catch (Exception ex)
                     {
                         logger.Warn("WinWebAuthn call failed", ex);
-                        misc = ex;
+                        wwaException = ex;
                     }
                 });
 
                 // Exceptions are captured inside the background task and handled here on the
                 // calling context, so StatusMessage and MessageBox are touched only after the
-                // await returns. When misc is null the switch falls through to attestation
+                // await returns. When wwaException is null the switch falls through to attestation
                 // building.
-                switch (misc)
+                switch (wwaException)
                 {
                     case WinWebAuthnUserCancelledException _:
                         StatusMessage = AdminStrings.CommonMsgCanceled;
@@ -339,7 +339,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
                         return null;
                     // other API failure
                     case Exception _:
-                        StatusMessage = string.Format(AdminStrings.UserMsgAuthenticatorError, misc.Message);
+                        StatusMessage = string.Format(AdminStrings.UserMsgAuthenticatorError, wwaException.Message);
                         return null;
                 }
 

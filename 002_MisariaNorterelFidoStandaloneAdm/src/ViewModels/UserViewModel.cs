@@ -56,7 +56,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
 
         /// <summary>登録経路の表示語。</summary>
         public string RegisteredVia =>
-            Helpers.RegisteredByLabels.ToPath(RegisteredBy);
+            Helpers.RegisteredByLabels.ToLabel(RegisteredBy);
     }
 
     /// <summary>

@@ -188,7 +188,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.Views
         }
 
         /// <summary>
-        /// 復元適用後にマスターキー（HasMasterCredential）が残るかを推定する。
+        /// 復元適用後にマスターキー（HasExistingMasterCredential）が残るかを推定する。
         /// ファイル側に masterCredential が入っていれば登録件数の中身次第、入っていなければ既存の状態を引き継ぐ。
         /// </summary>
         private bool WillHaveMasterKeyAfterImport()
@@ -216,9 +216,9 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.Views
 
             // Only the incoming settings are checked; when the file has no settings this is false
             // and no lockout warning is shown.
-            bool isElevationEnforced = Preview.Settings?.RequireAdminAuth == true;
+            bool isAdminAuthRequired = Preview.Settings?.RequireAdminAuth == true;
 
-            bool willLockSelf = !willHaveAnyAdminCredential && isElevationEnforced;
+            bool willLockSelf = !willHaveAnyAdminCredential && isAdminAuthRequired;
             ZeroAdminWarningText.Visibility = willLockSelf ? Visibility.Visible : Visibility.Collapsed;
         }
 

@@ -1,5 +1,6 @@
 using MahApps.Metro.Controls;
 using Misaria.Norterel.FidoStandalone.Administrate.Properties;
+using Misaria.Norterel.FidoStandalone.Common.Define;
 using System.Windows;
 using System.Windows.Input;
 
@@ -13,7 +14,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.Views
         /// <summary>
         /// 名前の最大文字数
         /// </summary>
-        private const int DeviceNameMaxLength = 64;
+        private const int DeviceNameMaxLength = StandaloneDeviceCredential.MaxDeviceNameLength;
 
         /// <summary>
         /// 入力された名前（OK時のみ不初値）

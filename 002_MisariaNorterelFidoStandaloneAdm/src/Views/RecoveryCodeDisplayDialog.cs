@@ -16,12 +16,12 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.Views
     public partial class RecoveryCodeDisplayDialog : MetroWindow
     {
         private readonly string[] _codes;
-        private readonly string _userName;
+        private readonly string _machineName;
 
         private RecoveryCodeDisplayDialog(string machineName, string[] codes)
         {
             InitializeComponent();
-            _userName = machineName;
+            _machineName = machineName;
             // A null array is treated as no codes, so the count shows 0 and the text box is empty.
             _codes = codes ?? new string[0];
 
@@ -66,8 +66,8 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.Views
         {
             // Characters invalid in file names are replaced with underscores so the machine name
             // can go into the default file name.
-            string safeUser = string.Concat(_userName.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
-            string defaultName = string.Format("NorteRelFido_RecoveryCodes_{0}_{1:yyyyMMdd_HHmmss}.txt", safeUser, DateTime.Now);
+            string safeMachineName = string.Concat(_machineName.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+            string defaultName = string.Format("NorteRelFido_RecoveryCodes_{0}_{1:yyyyMMdd_HHmmss}.txt", safeMachineName, DateTime.Now);
 
             var dlg = new SaveFileDialog
             {
@@ -87,7 +87,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.Views
                 // both LF and CRLF sources end up as CRLF without doubling.
                 string header = string.Format(
                     AdminStrings.RecoveryDlgFileHeader,
-                    _userName,
+                    _machineName,
                     DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"),
                     _codes.Length)
                     .Replace("\r\n", "\n")
