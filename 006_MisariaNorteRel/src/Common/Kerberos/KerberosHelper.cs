@@ -100,7 +100,7 @@ namespace Misaria.NorteRel.Common.Kerberos
             if (string.IsNullOrEmpty(password))
             {
                 protectedPassword = "";
-                return (int)Constants.HRESULT.S_OK;
+                return Constants.HRESULT.S_OK;
             }
 
             bool alreadyProtected = false;
@@ -118,8 +118,8 @@ namespace Misaria.NorteRel.Common.Kerberos
 
                 if (_CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI == cpus || alreadyProtected)
                 {
-                    protectedPassword = password.ToString();
-                    hr = (int)Constants.HRESULT.S_OK;
+                    protectedPassword = password;
+                    hr = Constants.HRESULT.S_OK;
                 }
                 else
                 {
@@ -146,7 +146,7 @@ namespace Misaria.NorteRel.Common.Kerberos
                     else
                     {
                         // S_OK.
-                        hr = (int)Constants.HRESULT.S_OK;
+                        hr = Constants.HRESULT.S_OK;
                     }
                 }
             }
@@ -174,7 +174,7 @@ namespace Misaria.NorteRel.Common.Kerberos
             // characters back to back, without terminators. Each buffer field becomes a byte
             // offset from the block start rather than an address. The caller owns prgb and frees
             // it as task memory. The source string buffers are only read and stay with the caller.
-            int hr = (int)Constants.HRESULT.E_FAIL;
+            int hr = Constants.HRESULT.E_FAIL;
             prgb = IntPtr.Zero;
             pcb = 0;
 
@@ -210,11 +210,11 @@ namespace Misaria.NorteRel.Common.Kerberos
                 pcb = cb;
                 prgb = rgb;
 
-                hr = (int)Constants.HRESULT.S_OK;
+                hr = Constants.HRESULT.S_OK;
             }
             catch
             {
-                hr = (int)Constants.HRESULT.E_ABORT;
+                hr = Constants.HRESULT.E_ABORT;
             }
 
             return hr;
@@ -234,7 +234,7 @@ namespace Misaria.NorteRel.Common.Kerberos
         {
             // Uses the same layout as the unlock pack, with four strings in field order: domain,
             // account, old password, new password. The caller frees prgb as task memory.
-            int hr = (int)Constants.HRESULT.E_FAIL;
+            int hr = Constants.HRESULT.E_FAIL;
             prgb = IntPtr.Zero;
             pcb = 0;
 
@@ -265,11 +265,11 @@ namespace Misaria.NorteRel.Common.Kerberos
                 pcb = cb;
                 prgb = rgb;
 
-                hr = (int)Constants.HRESULT.S_OK;
+                hr = Constants.HRESULT.S_OK;
             }
             catch
             {
-                hr = (int)Constants.HRESULT.E_ABORT;
+                hr = Constants.HRESULT.E_ABORT;
             }
 
             return hr;
@@ -292,11 +292,11 @@ namespace Misaria.NorteRel.Common.Kerberos
             // Connect to LSA.
             Vanara.PInvoke.Secur32.SafeLsaConnectionHandle lsaHandle;
             hr = (int)Secur32.LsaConnectUntrusted(out lsaHandle);
-            if (hr == (int)Constants.HRESULT.S_OK)
+            if (hr == Constants.HRESULT.S_OK)
             {
                 int pkg;
                 hr = (int)Secur32.LsaLookupAuthenticationPackage(lsaHandle, "Negotiate", out pkg);
-                if (hr == (int)Constants.HRESULT.S_OK)
+                if (hr == Constants.HRESULT.S_OK)
                 {
                     pulAuthPackage = (uint)pkg;
                 }

@@ -87,7 +87,7 @@ namespace Misaria.NorteRel.CredentialProvider.Common
         {
             // The base rejects every scenario with E_NOTIMPL, so a usable provider overrides this.
             logger?.Warn("Start SetUsageScenario.(Not impl)");
-            return (int)Constants.HRESULT.E_NOTIMPL;
+            return Constants.HRESULT.E_NOTIMPL;
         }
 
         /// <summary>
@@ -99,7 +99,7 @@ namespace Misaria.NorteRel.CredentialProvider.Common
         {
             // Accepts any serialization and keeps none of it.
             logger?.Debug("Start SetSerialization.(S_OK)");
-            return (int)Constants.HRESULT.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         /// <summary>
@@ -131,7 +131,7 @@ namespace Misaria.NorteRel.CredentialProvider.Common
             }
 
             logger?.Debug("Finish Advice.");
-            return (int)Constants.HRESULT.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         /// <summary>
@@ -168,7 +168,7 @@ namespace Misaria.NorteRel.CredentialProvider.Common
             }
 
             logger?.Debug("Finish UnAdvise.");
-            return (int)Constants.HRESULT.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         /// <summary>
@@ -182,7 +182,7 @@ namespace Misaria.NorteRel.CredentialProvider.Common
             // Throws if Advise has not set View yet.
             pdwCount = (uint)this.View.DescriptorCount;
             logger?.Debug("Finish GetFieldDescriptorCount. pdwCount:" + pdwCount.ToString());
-            return (int)Constants.HRESULT.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         /// <summary>
@@ -198,11 +198,11 @@ namespace Misaria.NorteRel.CredentialProvider.Common
             if (this.View.GetField((int)dwIndex, ppcpfd))
             {
                 logger?.Debug("Finish GetFieldDescriptorAt.(S_OK)");
-                return (int)Constants.HRESULT.S_OK;
+                return Constants.HRESULT.S_OK;
             }
 
             logger?.Debug("Finish GetFieldDescriptorAt.(E_INVALIDARG)");
-            return (int)Constants.HRESULT.E_INVALIDARG;
+            return Constants.HRESULT.E_INVALIDARG;
         }
 
         /// <summary>
@@ -224,7 +224,7 @@ namespace Misaria.NorteRel.CredentialProvider.Common
             pdwDefault = 0;
             pbAutoLogonWithDefault = 0;
 
-            return (int)Constants.HRESULT.E_NOTIMPL;
+            return Constants.HRESULT.E_NOTIMPL;
         }
 
         /// <summary>
@@ -236,7 +236,7 @@ namespace Misaria.NorteRel.CredentialProvider.Common
         public virtual int GetCredentialAt(uint dwIndex, out ICredentialProviderCredential ppcpc)
         {
             ppcpc = null;
-            return (int)Constants.HRESULT.E_NOTIMPL;
+            return Constants.HRESULT.E_NOTIMPL;
         }
 
 
@@ -269,7 +269,7 @@ namespace Misaria.NorteRel.CredentialProvider.Common
 
             logger.Debug("finish SetUserArray(Base).");
 
-            return (int)Constants.HRESULT.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         /// <summary>

@@ -99,10 +99,9 @@ namespace Misaria.NorteRel.CredentialProvider.Common
 
         public virtual int GetFieldState(uint dwFieldID, out _CREDENTIAL_PROVIDER_FIELD_STATE pcpfs, out _CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE pcpfis)
         {
-            int ret = HRESULT.E_FAIL;
             pcpfs = _CREDENTIAL_PROVIDER_FIELD_STATE.CPFS_HIDDEN;
             pcpfis = _CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE.CPFIS_NONE;
-            return ret;
+            return HRESULT.E_FAIL;
         }
         public virtual int GetStringValue(uint dwFieldID, out string ppsz)
         {
@@ -197,9 +196,9 @@ namespace Misaria.NorteRel.CredentialProvider.Common
             logger.Debug("GetSerialization...start");
             List<nint> releasePtrList = new List<nint>();
             // Records each buffer so the finally block can free it if the call fails.
-            nint alloc(int aa)
+            nint alloc(int size)
             {
-                var allcoPtr = Marshal.AllocCoTaskMem(aa);
+                var allcoPtr = Marshal.AllocCoTaskMem(size);
                 releasePtrList.Add(allcoPtr);
                 return allcoPtr;
             }
@@ -366,8 +365,8 @@ namespace Misaria.NorteRel.CredentialProvider.Common
                         // Two-call pattern: the first call, with a null buffer, fails with
                         // ERROR_INSUFFICIENT_BUFFER and sets the needed size. The second fills a
                         // buffer of that size.
-                        const int dwFlags = 9;
-                        const int ERROR_INSUFFICIENT_BUFFER = 122;
+                        const int dwFlags = Constants.AuthenticationBuffersPacking.CRED_PACK_PROTECTED_CREDENTIALS | Constants.AuthenticationBuffersPacking.CRED_PACK_ID_PROVIDER_CREDENTIALS;
+                        const int ERROR_INSUFFICIENT_BUFFER = Constants.LastErrorCode.ERROR_INSUFFICIENT_BUFFER;
                         if (!KerberosHelper.CredPackAuthenticationBuffer(dwFlags, userName, password, IntPtr.Zero, ref pcpcs.cbSerialization))
                         {
                             // Any other error leaves result at S_FALSE, so no credential is
