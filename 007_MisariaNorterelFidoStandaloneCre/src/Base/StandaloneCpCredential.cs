@@ -1238,13 +1238,13 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Base
                 }
 
                 // Only verify the code here; it is consumed after a successful logon (ReportResult).
-                string codeToVerify;
+                string matchedCodeId;
                 try
                 {
-                    codeToVerify = _controller.VerifyRecoveryCodeOnly(_sid, _enteredPassword);
+                    matchedCodeId = _controller.VerifyRecoveryCodeOnly(_sid, _enteredPassword);
                     // The code id is kept until ReportResult consumes it after a successful logon.
                     // LeaveRecoveryInputMode, ResetState or ResetUnboundState drop it instead.
-                    _pendingRecoveryCodeId = codeToVerify;
+                    _pendingRecoveryCodeId = matchedCodeId;
                     _enteredPassword = null;
                     EnterRecoveryPasswordInputMode();
                     pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_NO_CREDENTIAL_NOT_FINISHED;
@@ -1362,7 +1362,7 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Base
             }
 
             // Logon origin for the event log (local or remote client name)
-            var logonType = RemoteAccessInfoUtils.IsRemoteAccess
+            var fromClient = RemoteAccessInfoUtils.IsRemoteAccess
                 ? (RemoteAccessInfoUtils.RemoteClientName ?? "remote")
                 : "local";
 
@@ -1371,17 +1371,17 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Base
             if (_passwordOnlyMode)
                 NorteRelEventLogger.WritePasswordLogonResult(
                     (uint)ntsStatus, (uint)ntsSubstatus, _accountName,
-                    GetCurrentSessionId(), logonType, _sid);
+                    GetCurrentSessionId(), fromClient, _sid);
             else if (_isMasterKey)
                 NorteRelEventLogger.WriteMasterKeyLogonResult(
                     (uint)ntsStatus, (uint)ntsSubstatus, _accountName,
                     GetCurrentSessionId(), _authenticatorName, _authDeviceKey,
-                    logonType, _sid);
+                    fromClient, _sid);
             else
                 NorteRelEventLogger.WriteLogonResult(
                     (uint)ntsStatus, (uint)ntsSubstatus, _accountName,
                     GetCurrentSessionId(), _authenticatorName, _authDeviceKey,
-                    logonType, _sid);
+                    fromClient, _sid);
 
             // Save the manually entered password to the cache after a successful FIDO logon.
             if (!_passwordOnlyMode
@@ -2753,7 +2753,7 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Base
             }
 
             // Logon origin for the event log (local or remote client name)
-            var logonType = RemoteAccessInfoUtils.IsRemoteAccess
+            var fromClient = RemoteAccessInfoUtils.IsRemoteAccess
                 ? (RemoteAccessInfoUtils.RemoteClientName ?? "remote")
                 : "local";
 
@@ -2763,7 +2763,7 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Base
                 case StandaloneCpCredentialController.AccountResolveStatus.NotFound:
                     logger.Info($"HandleUnboundUserNameSubmit: account not found ({inputName})");
                     NorteRelEventLogger.WriteManualEntryAccountNotFound(
-                        inputName, GetCurrentSessionId(), logonType);
+                        inputName, GetCurrentSessionId(), fromClient);
                     _statusMessage = CpStrings.AccountNotFound;
                     UpdateStatusMessage();
                     return HRESULT.S_FALSE;
@@ -2782,7 +2782,7 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Base
                             logger.Info($"HandleUnboundUserNameSubmit: FIDO unregistered -> transition to forced registration mode (sid={resolved.Sid})");
                             NorteRelEventLogger.WriteManualEntryCredentialNotRegistered(
                                 resolved.AccountName, "switching to forced registration mode",
-                                GetCurrentSessionId(), logonType, resolved.Sid);
+                                GetCurrentSessionId(), fromClient, resolved.Sid);
                             _sid = resolved.Sid;
                             _accountName = resolved.AccountName;
                             _enteredUserName = null;
@@ -2794,7 +2794,7 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Base
                             logger.Info($"HandleUnboundUserNameSubmit: FIDO unregistered -> transition to password-only mode (sid={resolved.Sid})");
                             NorteRelEventLogger.WriteManualEntryCredentialNotRegistered(
                                 resolved.AccountName, "switching to password-only mode",
-                                GetCurrentSessionId(), logonType, resolved.Sid);
+                                GetCurrentSessionId(), fromClient, resolved.Sid);
                             _sid = resolved.Sid;
                             _accountName = resolved.AccountName;
                             _enteredUserName = null;
@@ -2811,9 +2811,9 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Base
                     var hasMasterKey = false;
                     try
                     {
-                        var stu = new MasterCredentialStore(StandalonePathConst.MasterCredentialDir);
+                        var masterStore = new MasterCredentialStore(StandalonePathConst.MasterCredentialDir);
                         // Any error while reading the store counts as no master key.
-                        hasMasterKey = stu.Count > 0;
+                        hasMasterKey = masterStore.Count > 0;
                     }
                     catch (Exception ex) { logger.Debug($"HandleUnboundUserNameSubmit: failed to get master key presence (ignored): {ex.Message}"); }
 
@@ -2822,7 +2822,7 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Base
                         // A master key exists: allow FIDO authentication with it.
                         logger.Info($"HandleUnboundUserNameSubmit: FIDO unregistered but master key present -> normal FIDO authentication path (sid={resolved.Sid})");
                         NorteRelEventLogger.WriteManualEntryCredentialNotRegistered(
-                            resolved.AccountName, "proceeding to FIDO authentication via master key", GetCurrentSessionId(), logonType, resolved.Sid);
+                            resolved.AccountName, "proceeding to FIDO authentication via master key", GetCurrentSessionId(), fromClient, resolved.Sid);
                         _sid = resolved.Sid;
                         _accountName = resolved.AccountName;
                         _enteredUserName = null;
@@ -2846,7 +2846,7 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Base
                     logger.Info($"HandleUnboundUserNameSubmit: FIDO credential unregistered (sid={resolved.Sid}) - logon not allowed by settings");
                     NorteRelEventLogger.WriteManualEntryCredentialNotRegistered(
                         resolved.AccountName, "logon not allowed (denied by configuration)",
-                        GetCurrentSessionId(), logonType, resolved.Sid);
+                        GetCurrentSessionId(), fromClient, resolved.Sid);
                     _statusMessage = CpStrings.NoFidoCredentialForAccount;
                     UpdateStatusMessage();
                     return HRESULT.S_FALSE;

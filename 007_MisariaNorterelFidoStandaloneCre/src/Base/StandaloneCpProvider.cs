@@ -514,12 +514,12 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Base
             new Guid("60b78e88-ead8-445c-9cfd-0b87f74ea6cd");
 
         // Win32 constants used to unpack the NLA user.
-        private const int CRED_PACK_PROTECTED_CREDENTIALS = 0x1;
+        private const int CRED_PACK_PROTECTED_CREDENTIALS = Constants.AuthenticationBuffersPacking.CRED_PACK_PROTECTED_CREDENTIALS;
         /// <summary>
         /// Win32 ERROR_INSUFFICIENT_BUFFER; the only error that triggers the resize-and-retry in
         /// TryUnpackUserName.
         /// </summary>
-        private const int ERROR_INSUFFICIENT_BUFFER = 122;
+        private const int ERROR_INSUFFICIENT_BUFFER = Constants.LastErrorCode.ERROR_INSUFFICIENT_BUFFER;
 
         /// <summary>
         /// P/Invoke for <c>CredUnPackAuthenticationBuffer</c>, used to unpack the serialization

@@ -75,8 +75,8 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
             // それでも失敗した場合は SID→ユーザー名キャッシュ、次にプロファイルから照合する
             if (account == null)
             {
-                var nameToSidMap = SidNameCache.Load();
-                logger.Debug($"ResolveAndCheckAccount: starting offline fallback. SidNameCache count={nameToSidMap.Count} (path={StandalonePathConst.SidNameCacheFile})");
+                var sidToNameMap = SidNameCache.Load();
+                logger.Debug($"ResolveAndCheckAccount: starting offline fallback. SidNameCache count={sidToNameMap.Count} (path={StandalonePathConst.SidNameCacheFile})");
                 var cachedSid = SidNameCache.LookupSidByName(qualified) ?? SidNameCache.LookupSidByName(inputName);
                 if (cachedSid != null)
                 {
@@ -86,7 +86,7 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
                 }
                 else
                 {
-                    logger.Debug($"ResolveAndCheckAccount: name→SID(cache) no match. qualified='{qualified}', input='{inputName}'. names in cache=[{string.Join(", ", nameToSidMap.Values)}]");
+                    logger.Debug($"ResolveAndCheckAccount: name→SID(cache) no match. qualified='{qualified}', input='{inputName}'. names in cache=[{string.Join(", ", sidToNameMap.Values)}]");
                     var sidFromProfile = LocalUserEnumerator.ResolveSidByNameOffline(qualified);
                     if (sidFromProfile != null)
                     {
@@ -382,18 +382,17 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
             logger.Info($"Authentication succeeded. hasPassword={password != null}, hmacSecretAvail={hmacSecret != null}, deviceKey={authResponse.DeviceKey}, isMaster={result.IsMasterKey}");
 
             // マスターキーはサービス応答のデバイス名（無ければ既定名）、それ以外は登録済みデバイス名を使う
-            string resolvedAuthenticatorName;
+            string authenticatorName;
             if (!result.IsMasterKey)
             {
-                resolvedAuthenticatorName = ResolveAuthenticatorName(userId, assertionData.CredentialId);
+                authenticatorName = ResolveAuthenticatorName(userId, assertionData.CredentialId);
             }
             else
             {
-                resolvedAuthenticatorName = result.MasterDeviceName ?? CpStrings.MasterKey;
+                authenticatorName = result.MasterDeviceName ?? CpStrings.MasterKey;
             }
 
             // 認証成功を EventLog へ記録
-            var authenticatorName = resolvedAuthenticatorName;
             if (result.IsMasterKey)
             {
                 NorteRelEventLogger.WriteMasterKeyAuthSuccess(accountName, sessionId, masterDeviceName: authenticatorName, deviceKey: authResponse.DeviceKey, fromClient: "local", sid: userId);
@@ -642,17 +641,16 @@ namespace Misaria.Norterel.FidoStandalone.CredentialProvider.Controller
                     string.Format(CpStrings.FidoAuthFailedDetail, LocalizeAssertionFailure(result.VerifyFailureReason)));
             }
 
-            string resolvedAuthenticatorName;
+            string authenticatorName;
             if (!result.IsMasterKey)
             {
-                resolvedAuthenticatorName = ResolveAuthenticatorName(userId, assertionData.CredentialId);
+                authenticatorName = ResolveAuthenticatorName(userId, assertionData.CredentialId);
             }
             else
             {
-                resolvedAuthenticatorName = result.MasterDeviceName ?? CpStrings.MasterKey;
+                authenticatorName = result.MasterDeviceName ?? CpStrings.MasterKey;
             }
 
-            var authenticatorName = resolvedAuthenticatorName;
             if (result.IsMasterKey)
             {
                 NorteRelEventLogger.WriteMasterKeyAuthSuccess(accountName, sessionId, masterDeviceName: authenticatorName, deviceKey: null, fromClient: remoteClientName, sid: userId);

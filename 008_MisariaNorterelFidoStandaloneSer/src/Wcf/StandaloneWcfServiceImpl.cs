@@ -506,7 +506,7 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
             try
             {
                 // Reject new registrations at the server boundary once the upper limit (3) is reached.
-                const int maxMasterKeys = 3;
+                const int maxMasterKeys = MasterCredentialStore.MaxDeviceCount;
                 int masterCountBefore = _masterCredentialStore.Count;
                 if (masterCountBefore >= maxMasterKeys)
                 {
@@ -1133,7 +1133,7 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
                 return name;
             }
 
-            const int maxLength = 64;
+            const int maxLength = StandaloneDeviceCredential.MaxDeviceNameLength;
             if (name.Length > maxLength)
             {
                 return name.Substring(0, maxLength);
