@@ -106,8 +106,7 @@ namespace Misaria.Norterel.Fido2
             // the front. A path with no backslash is used whole.
             var filePathName = sourceFilePath.Contains("\\") ? sourceFilePath.Substring(sourceFilePath.LastIndexOf('\\')) : sourceFilePath;
             // Example: "C:\src\Foo.cs", line 12, member Bar gives "[\Foo.cs (12)]Bar : msg".
-            var message = $"[{filePathName} ({sourceLineNumber})]{memberName} : {msg}";
-            return message;
+            return $"[{filePathName} ({sourceLineNumber})]{memberName} : {msg}";
         }
     }
 }

@@ -25,9 +25,7 @@ namespace Misaria.Norterel.Fido2.Data
         {
             CBORObject resultCbor = CBORObject.NewMap();
             resultCbor["clientDataJSON"] = CBORObject.FromObject(System.Text.Encoding.UTF8.GetBytes(ClientDataJson));
-            var authDataBytes = new List<byte>();
-            authDataBytes.AddRange(AssertionResponse.AuthenticatorData.Encode());
-            resultCbor["authenticatorData"] = CBORObject.FromObject(authDataBytes.ToArray());
+            resultCbor["authenticatorData"] = CBORObject.FromObject(AssertionResponse.AuthenticatorData.Encode());
             resultCbor["credentialId"] = CBORObject.FromObject(AssertionResponse.Credential.Id);
             resultCbor["signature"] = CBORObject.FromObject(AssertionResponse.Signature);
             return resultCbor;

@@ -56,7 +56,7 @@ namespace Misaria.Norterel.Fido2.Data
                 {
                     cbo.Add(cred.ToCbor());
                 }
-                result.Add((ushort)3, cbo);
+                result.Add((ushort)Ctap2RequestKeys.allowList, cbo);
             }
             if (RequestOptions.Extensions != null)
             {

@@ -23,9 +23,7 @@ namespace Misaria.Norterel.Fido2.Data
         {
             CBORObject resultCbor = CBORObject.NewMap();
             resultCbor["clientDataJSON"] = CBORObject.FromObject(System.Text.Encoding.UTF8.GetBytes(ClientDataJson));
-            var attObjBytes = new List<byte>();
-            attObjBytes.AddRange(AttestationObject.ToCbor().EncodeToBytes());
-            resultCbor["attestationObject"] = CBORObject.FromObject(attObjBytes.ToArray());
+            resultCbor["attestationObject"] = CBORObject.FromObject(AttestationObject.ToCbor().EncodeToBytes());
             return resultCbor;
         }
     }

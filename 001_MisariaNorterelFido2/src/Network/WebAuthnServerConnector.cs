@@ -74,8 +74,7 @@ namespace Misaria.Norterel.Fido2.Network
             ServicePointManager.Expect100Continue = false;
             // The protocol is assigned, not OR-ed into the existing flags, so after this only TLS
             // 1.2 is offered for the whole process.
-            int TLS1_2 = (int)SecurityProtocolType.Tls12;
-            ServicePointManager.SecurityProtocol = (SecurityProtocolType)TLS1_2;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         }
 
         // RegisterResponse を作成するための必要な情報を返す

@@ -173,7 +173,7 @@ namespace Misaria.Norterel.Fido2.Network.Data
                 if (authData.Length > start)
                 {
                     _Log.Debug("Extensions data exists.");
-                    extObj = authData.Skip((int)start).ToArray();
+                    extObj = authData.Skip(start).ToArray();
                 }
             }
             return new AuthenticatorData(rpIdHash, flags, signCount, attData, extObj);

@@ -99,22 +99,22 @@ namespace Misaria.Norterel.Fido2.Network.Data
             data.AddRange(authData.AttestationData.CredentialId);
             data.AddRange(pkey.GetKeyFormat());
 
-            CredentialPublicKey verifiedPKey = null;
+            CredentialPublicKey verifyingKey = null;
             if (AttestationCertificate != null)
             {
                 X509Certificate attestnCert = new X509Certificate(this.AttestationCertificate);
                 byte[] attestnKey = attestnCert.GetPublicKey();
                 // The certificate key is always parsed as an EC key, with the algorithm decoded
                 // from its name.
-                verifiedPKey = EccKey.FromKeyFormat(AlgorithmExt.Decode(attestnCert.GetKeyAlgorithm()), attestnKey);
+                verifyingKey = EccKey.FromKeyFormat(AlgorithmExt.Decode(attestnCert.GetKeyAlgorithm()), attestnKey);
             }
             else
             {
                 // With no certificate the credential key itself checks the signature.
-                verifiedPKey = pkey;    // Self Attestation
+                verifyingKey = pkey;    // Self Attestation
             }
 
-            if (!verifiedPKey.VerifySignature(data.ToArray(), Signature))
+            if (!verifyingKey.VerifySignature(data.ToArray(), Signature))
             {
                 return false;
             }

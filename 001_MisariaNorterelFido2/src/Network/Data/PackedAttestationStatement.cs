@@ -140,21 +140,21 @@ namespace Misaria.Norterel.Fido2.Network.Data
             data.AddRange(authData.Encode());
             data.AddRange(clientDataHash);
 
-            CredentialPublicKey verifiedPKey = null;
+            CredentialPublicKey verifyingKey = null;
             if (AttestationCertificate != null)
             {
                 X509Certificate attestnCert = new X509Certificate(this.AttestationCertificate);
                 byte[] attestnKey = attestnCert.GetPublicKey();
                 // As in U2F, the attestation key is always read as an EC key.
-                verifiedPKey = EccKey.FromKeyFormat(AlgorithmExt.Decode(attestnCert.GetKeyAlgorithm()), attestnKey);
+                verifyingKey = EccKey.FromKeyFormat(AlgorithmExt.Decode(attestnCert.GetKeyAlgorithm()), attestnKey);
             }
             else
             {
                 // Self attestation: the credential key checks the signature.
-                verifiedPKey = pkey;    // Self Attestation
+                verifyingKey = pkey;    // Self Attestation
             }
 
-            if (!verifiedPKey.VerifySignature(data.ToArray(), Signature))
+            if (!verifyingKey.VerifySignature(data.ToArray(), Signature))
             {
                 return false;
             }

@@ -122,9 +122,7 @@ namespace Misaria.Norterel.Fido2.Utils.Cbor
 
         public static long GetLong(this CBORObject obj, string name)
         {
-            // The default goes in as default(ushort), which is widened to 0L, the same as the
-            // other overloads.
-            return GetLong(obj, name, default(ushort));
+            return GetLong(obj, name, default(long));
         }
 
         public static long GetLong(this CBORObject obj, ushort idx)

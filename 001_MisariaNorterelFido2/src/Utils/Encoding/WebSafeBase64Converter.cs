@@ -7,10 +7,10 @@ namespace Misaria.Norterel.Fido2.Utils.Encoding
     public static class WebSafeBase64Converter
     {
         private static Base64UrlTextEncoder base64UrlEncoder = new Base64UrlTextEncoder();
-        public static string Encode(byte[] utf8bytes)
+        public static string Encode(byte[] bytes)
         {
             // Padding is stripped; Decode accepts unpadded input, which keeps round trips working.
-            return base64UrlEncoder.Encode(utf8bytes).Trim().TrimEnd(new char[] { '=' });
+            return base64UrlEncoder.Encode(bytes).Trim().TrimEnd(new char[] { '=' });
         }
 
         public static string Encode(string source)
@@ -23,9 +23,6 @@ namespace Misaria.Norterel.Fido2.Utils.Encoding
         {
             if (source == null) { throw new ArgumentNullException(); }
 
-            // A new encoder is made here while Encode uses the shared static one; both behave the
-            // same.
-            var base64UrlEncoder = new Base64UrlTextEncoder();
             return base64UrlEncoder.Decode(source);
         }
     }

@@ -34,11 +34,11 @@ namespace Misaria.Norterel.Fido2.Network.Noise.Functions
 
             // Perform decryption
             int retLen = cipher.ProcessBytes(ciphertext, 0, ciphertext.Length, plaintext, 0);
-            int tagLen = cipher.DoFinal(plaintext, retLen);
+            int finalLen = cipher.DoFinal(plaintext, retLen);
 
             // The buffer is ciphertext-sized, but output excludes the 16 tag bytes; Take trims to
             // the real plaintext length.
-            return plaintext.Take(tagLen + retLen).ToArray();
+            return plaintext.Take(finalLen + retLen).ToArray();
         }
 
         /// <summary>
@@ -65,13 +65,13 @@ namespace Misaria.Norterel.Fido2.Network.Noise.Functions
             int retLen = cipher.ProcessBytes(plaintext, 0, plaintext.Length, ciphertext, 0);
             cipher.DoFinal(ciphertext, retLen);
 
-            byte[] plainTextPart = new byte[plaintext.Length];
-            byte[] tagBytes      = new byte[16];
+            byte[] ciphertextPart = new byte[plaintext.Length];
+            byte[] tagBytes       = new byte[16];
 
-            Buffer.BlockCopy(ciphertext, 0,                 plainTextPart, 0, plaintext.Length);
-            Buffer.BlockCopy(ciphertext, plaintext.Length, tagBytes,       0, 16);
+            Buffer.BlockCopy(ciphertext, 0,                 ciphertextPart, 0, plaintext.Length);
+            Buffer.BlockCopy(ciphertext, plaintext.Length, tagBytes,        0, 16);
 
-            return plainTextPart.Concat(tagBytes).ToArray();
+            return ciphertextPart.Concat(tagBytes).ToArray();
         }
     }
 
