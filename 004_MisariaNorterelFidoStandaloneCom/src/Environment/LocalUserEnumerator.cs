@@ -53,15 +53,15 @@ namespace Misaria.Norterel.FidoStandalone.Common.Environment
                         sidStr = mo["SID"]?.ToString();
                         if (sidStr == null) continue;
 
-                        var tempSid = new SecurityIdentifier(sidStr);
+                        var sid = new SecurityIdentifier(sidStr);
 
                         // Exclude profiles that are neither account-domain nor Azure AD.
-                        if (tempSid.AccountDomainSid == null && !AzureAdIdentityHelper.IsAzureAdSid(tempSid)) continue;
+                        if (sid.AccountDomainSid == null && !AzureAdIdentityHelper.IsAzureAdSid(sid)) continue;
 
                         // For local accounts of this machine, exclude accounts disabled on this machine.
-                        if (tempSid.AccountDomainSid != null
+                        if (sid.AccountDomainSid != null
                             && localInfo.MachineDomainSid != null
-                            && tempSid.AccountDomainSid.Equals(localInfo.MachineDomainSid)
+                            && sid.AccountDomainSid.Equals(localInfo.MachineDomainSid)
                             && !localInfo.EnabledSids.Contains(sidStr))
                         {
                             // This filter applies only when the machine domain SID is known. If
@@ -73,7 +73,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Environment
 
                         candidates.Add(new ProfileCandidate
                         {
-                            Sid       = tempSid,
+                            Sid       = sid,
                             LocalPath = mo["LocalPath"]?.ToString()
                         });
                     }

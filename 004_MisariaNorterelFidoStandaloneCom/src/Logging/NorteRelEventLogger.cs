@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Text;
 using log4net;
 using Misaria.Norterel.FidoStandalone.Common.Environment;
+using Misaria.Norterel.FidoStandalone.Common.Store;
 
 namespace Misaria.Norterel.FidoStandalone.Common.Logging
 {
@@ -65,7 +66,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
                 "FIDO authentication succeeded.",
                 userName, sessionId, fromClient,
                 authenticatorName, deviceKey, null, sid);
-            WriteEntry(1100, EventLogEntryType.Information, msg);
+            WriteEntry(NorteRelEventIds.FidoAuthSuccess, EventLogEntryType.Information, msg);
         }
 
         public static void WriteFidoAuthFailure(
@@ -118,7 +119,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
                 authenticatorName, deviceKey, extras, sid);
             // Success and failure use separate IDs (1200 and 1201) so that event log filters can
             // tell them apart without parsing the message.
-            int id = success ? 1200 : 1201;
+            int id = success ? NorteRelEventIds.LogonSuccess : NorteRelEventIds.LogonFailure;
             EventLogEntryType type = success ? EventLogEntryType.Information : EventLogEntryType.Warning;
             WriteEntry(id, type, msg);
         }
@@ -134,7 +135,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
                 "Registered a FIDO authenticator via the credential provider.",
                 userName, sessionId, fromClient,
                 authenticatorName, deviceKey, null, sid);
-            WriteEntry(1300,
+            WriteEntry(NorteRelEventIds.CpFidoRegistrationSuccess,
                        EventLogEntryType.Information, msg);
         }
 
@@ -152,7 +153,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
                 "Failed to register a FIDO authenticator via the credential provider.",
                 userName, sessionId, fromClient,
                 null, null, extras, sid);
-            WriteEntry(1301,
+            WriteEntry(NorteRelEventIds.CpFidoRegistrationFailure,
                        EventLogEntryType.Warning, msg);
         }
 
@@ -178,8 +179,8 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
                 head,
                 userName, sessionId, fromClient,
                 null, null, extras, sid);
-            int id = success ? 1210
-                             : 1211;
+            int id = success ? NorteRelEventIds.PasswordLogonSuccess
+                             : NorteRelEventIds.PasswordLogonFailure;
             EventLogEntryType type = success ? EventLogEntryType.Information
                                              : EventLogEntryType.Warning;
             WriteEntry(id, type, msg);
@@ -203,7 +204,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             // Append rather than AppendLine is used because this may be the last line. TrimEnd
             // below removes any newline left behind when this line is absent.
             if (!string.IsNullOrEmpty(fromClient)) sb.Append("Client: " + fromClient);
-            WriteEntry(1600,
+            WriteEntry(NorteRelEventIds.ManualEntryAccountNotFound,
                        EventLogEntryType.Warning,
                        sb.ToString().TrimEnd());
         }
@@ -228,7 +229,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
                 sb.AppendLine("Next step: " + disposition);
             if (sessionId >= 0) sb.AppendLine($"Session ID: {sessionId}");
             if (!string.IsNullOrEmpty(fromClient)) sb.Append("Client: " + fromClient);
-            WriteEntry(1601,
+            WriteEntry(NorteRelEventIds.ManualEntryCredentialNotRegistered,
                        EventLogEntryType.Information,
                        sb.ToString().TrimEnd());
         }
@@ -279,22 +280,22 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
 
         public static void WriteSessionLogon(string userName, int sessionId, string sid = null)
         {
-            WriteSessionSimple(2100, "Session started.", userName, sessionId, sid);
+            WriteSessionSimple(NorteRelEventIds.SessionLogon, "Session started.", userName, sessionId, sid);
         }
 
         public static void WriteSessionLogoff(string userName, int sessionId, string sid = null)
         {
-            WriteSessionSimple(2101, "Logged off.", userName, sessionId, sid);
+            WriteSessionSimple(NorteRelEventIds.SessionLogoff, "Logged off.", userName, sessionId, sid);
         }
 
         public static void WriteSessionLock(string userName, int sessionId, string sid = null)
         {
-            WriteSessionSimple(2102, "The workstation was locked.", userName, sessionId, sid);
+            WriteSessionSimple(NorteRelEventIds.SessionLock, "The workstation was locked.", userName, sessionId, sid);
         }
 
         public static void WriteSessionUnlock(string userName, int sessionId, string sid = null)
         {
-            WriteSessionSimple(2103, "The workstation was unlocked.", userName, sessionId, sid);
+            WriteSessionSimple(NorteRelEventIds.SessionUnlock, "The workstation was unlocked.", userName, sessionId, sid);
         }
 
         /// <summary>
@@ -320,7 +321,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
                 "Locked the screen because the monitored authenticator was removed.",
                 userName, sessionId, "local",
                 authenticatorName, deviceKey, null, sid);
-            WriteEntry(2200,
+            WriteEntry(NorteRelEventIds.AutoLockByDeviceRemoval,
                        EventLogEntryType.Warning, msg);
         }
 
@@ -336,7 +337,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             sb.Append("Secure mode: " + (isSecureModeEnabled ? "Enabled" : "Disabled"));
             if (!string.IsNullOrEmpty(licenseStateText))
                 sb.Append("\r\nLicense: " + licenseStateText);
-            WriteEntry(2900, EventLogEntryType.Information, sb.ToString());
+            WriteEntry(NorteRelEventIds.ServiceStarted, EventLogEntryType.Information, sb.ToString());
         }
 
         public static void WriteLicenseFileUpdated(
@@ -349,7 +350,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             // code. A change to one must be copied to the other by hand.
             AppendLicenseLines(sb, licenseId, licenseTypeText, customerName,
                                expiresAt, machineCodeCount, isTemporary);
-            WriteEntry(2910,
+            WriteEntry(NorteRelEventIds.LicenseFileUpdated,
                        EventLogEntryType.Information, sb.ToString().TrimEnd());
         }
 
@@ -360,7 +361,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             if (!string.IsNullOrEmpty(reason)) sb.AppendLine("Reason: " + reason);
             if (!string.IsNullOrEmpty(restoredLicenseId))
                 sb.AppendLine("Restored license ID: " + restoredLicenseId);
-            WriteEntry(2911,
+            WriteEntry(NorteRelEventIds.LicenseFileInvalidRestored,
                        EventLogEntryType.Warning, sb.ToString().TrimEnd());
         }
 
@@ -369,13 +370,13 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             var sb = new StringBuilder();
             sb.AppendLine("An invalid license file was detected, but no valid backup was available to restore.");
             if (!string.IsNullOrEmpty(reason)) sb.AppendLine("Reason: " + reason);
-            WriteEntry(2912,
+            WriteEntry(NorteRelEventIds.LicenseFileInvalidNotRestored,
                        EventLogEntryType.Warning, sb.ToString().TrimEnd());
         }
 
         public static void WriteServiceStopped()
         {
-            WriteEntry(2901, EventLogEntryType.Information,
+            WriteEntry(NorteRelEventIds.ServiceStopped, EventLogEntryType.Information,
                        "The NorteRel FIDO Logon Standalone service has stopped.");
         }
 
@@ -394,7 +395,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             sb.AppendLine($"User credentials: {userCount}");
             sb.AppendLine($"Admin authenticators: {adminDeviceCount}");
             sb.AppendLine($"Master keys: {masterDeviceCount}");
-            WriteEntry(3100,
+            WriteEntry(NorteRelEventIds.ConfigExportSucceeded,
                        EventLogEntryType.Information, sb.ToString().TrimEnd());
         }
 
@@ -406,7 +407,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             if (!string.IsNullOrEmpty(operatorName)) sb.AppendLine("Operator: " + operatorName);
             if (!string.IsNullOrEmpty(filePath)) sb.AppendLine("Saved to: " + filePath);
             if (!string.IsNullOrEmpty(reason)) sb.AppendLine("Reason: " + reason);
-            WriteEntry(3101,
+            WriteEntry(NorteRelEventIds.ConfigExportFailed,
                        EventLogEntryType.Warning, sb.ToString().TrimEnd());
         }
 
@@ -422,7 +423,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             sb.AppendLine($"Skipped users: {skippedUserCount}");
             sb.AppendLine($"Admin authenticators: {adminDeviceCount}");
             sb.AppendLine($"Master keys: {masterDeviceCount}");
-            WriteEntry(3200,
+            WriteEntry(NorteRelEventIds.ConfigImportSucceeded,
                        EventLogEntryType.Information, sb.ToString().TrimEnd());
         }
 
@@ -434,7 +435,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             if (!string.IsNullOrEmpty(operatorName)) sb.AppendLine("Operator: " + operatorName);
             if (!string.IsNullOrEmpty(filePath)) sb.AppendLine("Loaded from: " + filePath);
             if (!string.IsNullOrEmpty(reason)) sb.AppendLine("Reason: " + reason);
-            WriteEntry(3201,
+            WriteEntry(NorteRelEventIds.ConfigImportFailed,
                        EventLogEntryType.Warning, sb.ToString().TrimEnd());
         }
 
@@ -454,7 +455,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             // belongs to a non-temporary license.
             if (!isTemporary) sb.AppendLine($"Machine codes: {machineCodeCount}");
             if (!string.IsNullOrEmpty(operatorName)) sb.AppendLine("Imported by: " + operatorName);
-            WriteEntry(3700,
+            WriteEntry(NorteRelEventIds.LicenseImportSucceeded,
                        EventLogEntryType.Information, sb.ToString().TrimEnd());
         }
 
@@ -464,7 +465,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             sb.AppendLine("Failed to import a license file.");
             if (!string.IsNullOrEmpty(reason)) sb.AppendLine("Reason: " + reason);
             if (!string.IsNullOrEmpty(operatorName)) sb.AppendLine("Imported by: " + operatorName);
-            WriteEntry(3701,
+            WriteEntry(NorteRelEventIds.LicenseImportFailed,
                        EventLogEntryType.Warning, sb.ToString().TrimEnd());
         }
 
@@ -498,7 +499,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             // as "1048576 bytes".
             sb.AppendLine($"Compressed size: {archiveBytes} bytes");
             sb.AppendLine($"Errors during collection: {errorCount}");
-            WriteEntry(3400,
+            WriteEntry(NorteRelEventIds.SupportBundleSucceeded,
                        EventLogEntryType.Information, sb.ToString().TrimEnd());
         }
 
@@ -510,7 +511,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             if (!string.IsNullOrEmpty(operatorName)) sb.AppendLine("Operator: " + operatorName);
             if (!string.IsNullOrEmpty(filePath)) sb.AppendLine("Saved to: " + filePath);
             if (!string.IsNullOrEmpty(reason)) sb.AppendLine("Reason: " + reason);
-            WriteEntry(3401,
+            WriteEntry(NorteRelEventIds.SupportBundleFailed,
                        EventLogEntryType.Warning, sb.ToString().TrimEnd());
         }
 
@@ -541,7 +542,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             // The success status is written as fixed text rather than through BuildStatusLines,
             // because this path has no NTSTATUS value to resolve.
             sb.Append("NTSTATUS: STATUS_SUCCESS (0x00000000)");
-            WriteEntry(1400,
+            WriteEntry(NorteRelEventIds.RecoveryCodeLogonSuccess,
                        EventLogEntryType.Warning, sb.ToString());
         }
 
@@ -558,7 +559,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             // Append is used for the last optional line. The message is not trimmed, so when the
             // reason is absent the entry ends with the session or SID line's newline.
             if (!string.IsNullOrEmpty(reason)) sb.Append("Reason: " + reason);
-            WriteEntry(1401,
+            WriteEntry(NorteRelEventIds.RecoveryCodeLogonFailure,
                        EventLogEntryType.Warning, sb.ToString());
         }
 
@@ -570,7 +571,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             sb.AppendLine("Target user: " + targetUser);
             sb.AppendLine($"Issued count: {count}");
             sb.Append("Issued by: " + issuerName);
-            WriteEntry(3300,
+            WriteEntry(NorteRelEventIds.RecoveryCodeIssued,
                        EventLogEntryType.Information, sb.ToString());
         }
 
@@ -585,7 +586,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             sb.AppendLine($"Previous codes remaining: {oldRemaining}/{oldTotal}");
             sb.AppendLine($"Newly issued count: {newCount}");
             sb.Append("Issued by: " + issuerName);
-            WriteEntry(3301,
+            WriteEntry(NorteRelEventIds.RecoveryCodeReissued,
                        EventLogEntryType.Warning, sb.ToString());
         }
 
@@ -598,7 +599,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             // The counts show how many codes were still usable when all of them were revoked.
             sb.AppendLine($"Remaining at revocation: {remainingAtRevoke}/{totalAtRevoke}");
             sb.Append("Performed by: " + operatorName);
-            WriteEntry(3302,
+            WriteEntry(NorteRelEventIds.RecoveryCodeRevoked,
                        EventLogEntryType.Warning, sb.ToString());
         }
 
@@ -611,11 +612,9 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             sb.AppendLine("A master key was registered.");
             sb.AppendLine("Master key name: " + (deviceName ?? "(no name)"));
             sb.AppendLine("Registered by: " + (operatorName ?? "(unknown)"));
-            // The {3} is a constant inside the interpolation, so the line always ends in "/3". For
-            // example, totalAfter 2 prints "Total after registration: 2/3". That limit is written
-            // here, not read from any setting.
-            sb.Append($"Total after registration: {totalAfter}/{3}");
-            WriteEntry(3500,
+            // For example, totalAfter 2 prints "Total after registration: 2/3".
+            sb.Append($"Total after registration: {totalAfter}/{MasterCredentialStore.MaxDeviceCount}");
+            WriteEntry(NorteRelEventIds.MasterKeyRegistered,
                        EventLogEntryType.Information, sb.ToString());
         }
 
@@ -626,10 +625,8 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             sb.AppendLine("A master key was removed.");
             sb.AppendLine("Master key name: " + (deviceName ?? "(no name)"));
             sb.AppendLine("Removed by: " + (operatorName ?? "(unknown)"));
-            // This uses the same fixed "/3" limit as registration, so both must change together if
-            // the limit changes.
-            sb.Append($"Total after removal: {totalAfter}/{3}");
-            WriteEntry(3501,
+            sb.Append($"Total after removal: {totalAfter}/{MasterCredentialStore.MaxDeviceCount}");
+            WriteEntry(NorteRelEventIds.MasterKeyRemoved,
                        EventLogEntryType.Warning, sb.ToString());
         }
 
@@ -641,7 +638,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             sb.AppendLine("Before: " + (oldName ?? "(no name)"));
             sb.AppendLine("After: " + (newName ?? "(no name)"));
             sb.Append("Performed by: " + (operatorName ?? "(unknown)"));
-            WriteEntry(3502,
+            WriteEntry(NorteRelEventIds.MasterKeyRenamed,
                        EventLogEntryType.Information, sb.ToString());
         }
 
@@ -655,7 +652,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             sb.AppendLine("Target user: " + (targetUser ?? "(unknown)"));
             sb.AppendLine("Authenticator: " + (authenticatorName ?? "(no authenticator name)"));
             sb.Append("Registered by: " + (operatorName ?? "(unknown)"));
-            WriteEntry(3600,
+            WriteEntry(NorteRelEventIds.CredentialRegistered,
                        EventLogEntryType.Information, sb.ToString());
         }
 
@@ -671,7 +668,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             sb.AppendLine("Target user: " + (targetUser ?? "(unknown)"));
             sb.AppendLine("Authenticator: " + (authenticatorName ?? "(no authenticator name)"));
             sb.Append("Removed by: " + (operatorName ?? "(unknown)"));
-            WriteEntry(3601,
+            WriteEntry(NorteRelEventIds.CredentialRemoved,
                        EventLogEntryType.Warning, sb.ToString());
         }
 
@@ -684,7 +681,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
             sb.AppendLine("Before: " + (oldName ?? "(no name)"));
             sb.AppendLine("After: " + (newName ?? "(no name)"));
             sb.Append("Performed by: " + (operatorName ?? "(unknown)"));
-            WriteEntry(3602,
+            WriteEntry(NorteRelEventIds.CredentialRenamed,
                        EventLogEntryType.Information, sb.ToString());
         }
 
@@ -701,7 +698,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
                 "Master key FIDO authentication succeeded.",
                 targetAccount, sessionId, fromClient,
                 masterDeviceName, deviceKey, null, sid);
-            WriteEntry(1500,
+            WriteEntry(NorteRelEventIds.MasterKeyAuthSuccess,
                        EventLogEntryType.Warning, msg);
         }
 
@@ -744,7 +741,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
                 masterDeviceName, deviceKey, extras, sid);
             // Both outcomes are logged as Warning. Only the ID (1520 for success, 1521 for
             // failure) tells them apart.
-            int id = success ? 1520 : 1521;
+            int id = success ? NorteRelEventIds.MasterKeyLogonSuccess : NorteRelEventIds.MasterKeyLogonFailure;
             WriteEntry(id, EventLogEntryType.Warning, msg);
         }
 
@@ -756,10 +753,10 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
         {
             switch (eventId)
             {
-                case 1511:
+                case NorteRelEventIds.MasterKeyAuthFailCanceled:
                     return EventLogEntryType.Information;
-                case 1513:
-                case 1599:
+                case NorteRelEventIds.MasterKeyAuthFailUvNotPresent:
+                case NorteRelEventIds.MasterKeyAuthFailOther:
                     return EventLogEntryType.Error;
                 default:
                     return EventLogEntryType.Warning;
@@ -859,10 +856,10 @@ namespace Misaria.Norterel.FidoStandalone.Common.Logging
         {
             switch (eventId)
             {
-                case 1111:
+                case NorteRelEventIds.FidoAuthFailCanceled:
                     return EventLogEntryType.Information;
-                case 1114:
-                case 1199:
+                case NorteRelEventIds.FidoAuthFailServiceUnavailable:
+                case NorteRelEventIds.FidoAuthFailOther:
                     return EventLogEntryType.Error;
                 default:
                     return EventLogEntryType.Warning;

@@ -171,7 +171,7 @@ namespace Misaria.Norterel.FidoStandalone.Common.Security
                 // Unlisted errors keep only their low 16 bits under the 0xC0000000 severity
                 // prefix. For example, 87 (0x57) becomes 0xC0000057. Values above 0xFFFF lose
                 // their high bits.
-                default:                            return (uint)(0xC0000000u | (uint)(win32Error & 0xFFFF));
+                default:                            return 0xC0000000u | (uint)(win32Error & 0xFFFF);
             }
         }
     }

@@ -240,8 +240,8 @@ namespace Misaria.Norterel.FidoStandalone.Common.Store
         private void WriteFile(string path, StandaloneUserCredential data)
         {
             var json   = Newtonsoft.Json.JsonConvert.SerializeObject(data, Newtonsoft.Json.Formatting.Indented);
-            var decBuf = Encoding.UTF8.GetBytes(json);
-            var encBuf = DpapiUtils.Protect(decBuf);
+            var plainBuf = Encoding.UTF8.GetBytes(json);
+            var encBuf = DpapiUtils.Protect(plainBuf);
 
             using (var fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
             {

@@ -86,9 +86,9 @@ namespace Misaria.Norterel.FidoStandalone.Common.Store
                     foreach (var kv in resolved)
                     {
                         if (string.IsNullOrEmpty(kv.Key) || string.IsNullOrEmpty(kv.Value)) continue;
-                        string ignored;
-                        if (!map.TryGetValue(kv.Key, out ignored)
-                            || !string.Equals(ignored, kv.Value, StringComparison.Ordinal))
+                        string existing;
+                        if (!map.TryGetValue(kv.Key, out existing)
+                            || !string.Equals(existing, kv.Value, StringComparison.Ordinal))
                         {
                             map[kv.Key] = kv.Value;
                             changed = true;
