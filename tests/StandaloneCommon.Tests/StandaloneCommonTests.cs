@@ -62,8 +62,8 @@ namespace StandaloneCommon.Tests
             Assert.Equal(5, data.SessionCounter);
 
             var other = new YubiKeyInnerData { Prefix = key.Prefix, PrivateId = key.PrivateId, AesKey = new byte[16] };
-            Assert.Equal(SydevexOtpVerifyResult.BadOtp, Assert.Throws<SydevexOtpException>(() => new YubiKeyOutputData(other, otp)).Result);
-            Assert.Equal(SydevexOtpVerifyResult.BadOtp, Assert.Throws<SydevexOtpException>(() => new YubiKeyOutputData(key, otp.Substring(0, 40) + "xxxx")).Result);
+            Assert.Equal(YubicoOtpVerifyResult.BadOtp, Assert.Throws<YubicoOtpException>(() => new YubiKeyOutputData(other, otp)).Result);
+            Assert.Equal(YubicoOtpVerifyResult.BadOtp, Assert.Throws<YubicoOtpException>(() => new YubiKeyOutputData(key, otp.Substring(0, 40) + "xxxx")).Result);
         }
 
         public static IEnumerable<object[]> DataBlockValues => new[]

@@ -58,10 +58,10 @@ namespace Misaria.Norterel.Standalone.Common.YubiKey.Data
             }
             else
             {
-                throw new SydevexOtpException(SydevexOtpVerifyResult.BadOtp, "data is neither otp nor data modhex.");
+                throw new YubicoOtpException(YubicoOtpVerifyResult.BadOtp, "data is neither otp nor data modhex.");
             }
 
-            SetData(innerData, SydevexOtpUtils.ConvertModHexToBinary(modHex));
+            SetData(innerData, YubicoOtpUtils.ConvertModHexToBinary(modHex));
         }
 
         public YubiKeyOutputData(YubiKeyInnerData innerData, Stream stream)
@@ -140,7 +140,7 @@ namespace Misaria.Norterel.Standalone.Common.YubiKey.Data
             }
             if (binData.Length != 16)
             {
-                throw new SydevexOtpException(SydevexOtpVerifyResult.BadOtp, "binData.Length != 16.");
+                throw new YubicoOtpException(YubicoOtpVerifyResult.BadOtp, "binData.Length != 16.");
             }
 
             OriginalData = binData;
@@ -158,12 +158,12 @@ namespace Misaria.Norterel.Standalone.Common.YubiKey.Data
 
             if (!innerData.PrivateId.SequenceEqual(PrivateId))
             {
-                throw new SydevexOtpException(SydevexOtpVerifyResult.BadOtp, "PrivateId does not match.");
+                throw new YubicoOtpException(YubicoOtpVerifyResult.BadOtp, "PrivateId does not match.");
             }
 
             if (CalculateCrc(plainData) != CheckSum)
             {
-                throw new SydevexOtpException(SydevexOtpVerifyResult.BadOtp, "Crc does not match.");
+                throw new YubicoOtpException(YubicoOtpVerifyResult.BadOtp, "Crc does not match.");
             }
         }
 

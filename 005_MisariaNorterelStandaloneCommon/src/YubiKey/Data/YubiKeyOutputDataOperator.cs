@@ -82,7 +82,7 @@ namespace Misaria.Norterel.Standalone.Common.YubiKey.Data
             {
                 data = GetYubiKeyOutputDataByFilePath(settingPath);
             }
-            catch (SydevexOtpException ex)
+            catch (YubicoOtpException ex)
             {
                 currentDataBroken = true;
             }
@@ -93,7 +93,7 @@ namespace Misaria.Norterel.Standalone.Common.YubiKey.Data
                 {
                     data = GetYubiKeyOutputDataByFilePath(previousSettingPath);
                 }
-                catch (SydevexOtpException ex)
+                catch (YubicoOtpException ex)
                 {
                     previousDataBroken = true;
                 }
@@ -122,7 +122,7 @@ namespace Misaria.Norterel.Standalone.Common.YubiKey.Data
                     {
                         return new YubiKeyOutputData(innerData, fs);
                     }
-                    catch (SydevexOtpException)
+                    catch (YubicoOtpException)
                     {
                         // データ異常は大きな問題だが全体を止めないように処理する必要があるので再スロー
                         throw;
@@ -201,7 +201,7 @@ namespace Misaria.Norterel.Standalone.Common.YubiKey.Data
         /// Accepts an OTP only if it decrypts for this key, has the stored private id, and its
         /// counters are strictly greater than the stored ones.
         /// </summary>
-        internal SydevexOtpVerifyResult Validate(string otp, bool allowFirstOtp = false)
+        internal YubicoOtpVerifyResult Validate(string otp, bool allowFirstOtp = false)
         {
             // Returns OperationNotAllowed when no stored value can be read and first use is not
             // allowed.
@@ -209,39 +209,39 @@ namespace Misaria.Norterel.Standalone.Common.YubiKey.Data
             if (oldData == null)
             {
                 // 設定が読み込めなかったので注意してください。
-                return SydevexOtpVerifyResult.OperationNotAllowed;
+                return YubicoOtpVerifyResult.OperationNotAllowed;
             }
 
-            // Throws SydevexOtpException with BadOtp for a wrong length, wrong key, wrong private
+            // Throws YubicoOtpException with BadOtp for a wrong length, wrong key, wrong private
             // id or bad checksum.
             var newData = new YubiKeyOutputData(innerData, otp);
 
             if (!oldData.PrivateId.SequenceEqual(newData.PrivateId))
             {
-                return SydevexOtpVerifyResult.BadOtp;
+                return YubicoOtpVerifyResult.BadOtp;
             }
             // The usage counter is compared first; the session counter only breaks ties, so usage
             // 5 session 0 beats usage 4 session 200.
             if (oldData.UsageCounter > newData.UsageCounter)
             {
-                return SydevexOtpVerifyResult.ReplayedOtp;
+                return YubicoOtpVerifyResult.ReplayedOtp;
             }
             if (oldData.UsageCounter == newData.UsageCounter
                 && oldData.SessionCounter > newData.SessionCounter)
             {
-                return SydevexOtpVerifyResult.ReplayedOtp;
+                return YubicoOtpVerifyResult.ReplayedOtp;
             }
             // An equal pair is the same OTP seen twice, so it is a replay as well.
             if (oldData.UsageCounter == newData.UsageCounter
                 && oldData.SessionCounter == newData.SessionCounter)
             {
-                return SydevexOtpVerifyResult.ReplayedOtp;
+                return YubicoOtpVerifyResult.ReplayedOtp;
             }
 
             // Only an accepted OTP is stored, so a rejected one never lowers the stored counters.
             WriteYubiKeyOutputData(newData);
 
-            return SydevexOtpVerifyResult.Ok;
+            return YubicoOtpVerifyResult.Ok;
         }
 
 

@@ -2,7 +2,7 @@ using System;
 
 namespace Misaria.Norterel.Standalone.Common.YubiKey
 {
-    public static class SydevexOtpUtils
+    public static class YubicoOtpUtils
     {
         /// <summary>
         /// ModHex の文字表（0x0～0xF に対応）
@@ -16,7 +16,7 @@ namespace Misaria.Norterel.Standalone.Common.YubiKey
         {
             if (modHex == null || modHex.Length % 2 != 0)
             {
-                throw new SydevexOtpException(SydevexOtpVerifyResult.BadOtp, "modHex length is invalid.");
+                throw new YubicoOtpException(YubicoOtpVerifyResult.BadOtp, "modHex length is invalid.");
             }
 
             var result = new byte[modHex.Length / 2];
@@ -26,7 +26,7 @@ namespace Misaria.Norterel.Standalone.Common.YubiKey
                 int low = ModHexAlphabet.IndexOf(char.ToLowerInvariant(modHex[i * 2 + 1]));
                 if (high < 0 || low < 0)
                 {
-                    throw new SydevexOtpException(SydevexOtpVerifyResult.BadOtp, "modHex contains an invalid character.");
+                    throw new YubicoOtpException(YubicoOtpVerifyResult.BadOtp, "modHex contains an invalid character.");
                 }
                 result[i] = (byte)((high << 4) | low);
             }

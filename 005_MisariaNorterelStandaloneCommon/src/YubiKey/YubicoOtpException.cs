@@ -5,11 +5,11 @@ namespace Misaria.Norterel.Standalone.Common.YubiKey
     /// <summary>
     /// OTP の検証に失敗したときの例外。Result に検証結果を持つ。
     /// </summary>
-    public class SydevexOtpException : Exception
+    public class YubicoOtpException : Exception
     {
-        public SydevexOtpVerifyResult Result { get; private set; }
+        public YubicoOtpVerifyResult Result { get; private set; }
 
-        public SydevexOtpException(SydevexOtpVerifyResult result, string message)
+        public YubicoOtpException(YubicoOtpVerifyResult result, string message)
             : base(message)
         {
             Result = result;

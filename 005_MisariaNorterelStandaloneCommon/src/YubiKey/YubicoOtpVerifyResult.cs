@@ -1,9 +1,9 @@
 namespace Misaria.Norterel.Standalone.Common.YubiKey
 {
     /// <summary>
-    /// Sydevex OTP Challenge-Response validation result
+    /// Yubico OTP Challenge-Response validation result
     /// </summary>
-    public enum SydevexOtpVerifyResult
+    public enum YubicoOtpVerifyResult
     {
         /// <summary>
         /// Parameter Error
