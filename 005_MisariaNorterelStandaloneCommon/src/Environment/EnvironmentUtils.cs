@@ -156,13 +156,13 @@ namespace Misaria.Norterel.Standalone.Common.Environment
                 SID_NAME_USE accountType;
                 IntPtr stringSid;
                 // The first call passes a null buffer to get the required SID size. It is expected
-                // to fail with ERROR_NOT_ENOUGH_MEMORY here; any other error is fatal.
+                // to fail with ERROR_INSUFFICIENT_BUFFER here; any other error is fatal.
                 if (!LookupAccountName(null, computerName, null, ref sidLength, domainName, ref domainNameLength, out accountType))
                 {
                     // Must be read right after the call so no other P/Invoke overwrites the last
                     // error.
                     int error = Marshal.GetLastWin32Error();
-                    if (error != ERROR_NOT_ENOUGH_MEMORY)
+                    if (error != ERROR_INSUFFICIENT_BUFFER)
                     {
                         throw new Win32Exception(error);
                     }
@@ -211,7 +211,7 @@ namespace Misaria.Norterel.Standalone.Common.Environment
         /// <summary>
         /// The Win32 error code expected from the size-probing LookupAccountName call.
         /// </summary>
-        private const int ERROR_NOT_ENOUGH_MEMORY = 122;
+        private const int ERROR_INSUFFICIENT_BUFFER = 122;
 
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         static extern bool LookupAccountName( /* _In_opt_ */string lpSystemName,
@@ -393,7 +393,7 @@ namespace Misaria.Norterel.Standalone.Common.Environment
                 foreach (ManagementObject item in searcher.Get())
                 {
                     //Type:1 が ユーザー、 Status OK, Local
-                    if (int.Parse(item["SIDType"].ToString()) == 1 &&
+                    if ((SID_NAME_USE)int.Parse(item["SIDType"].ToString()) == SID_NAME_USE.SidTypeUser &&
                         item["Status"].ToString() == "OK" &&
                         bool.Parse(item["LocalAccount"].ToString()))
                     {

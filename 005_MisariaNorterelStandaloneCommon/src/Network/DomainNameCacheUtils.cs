@@ -510,35 +510,35 @@ namespace Misaria.Norterel.Standalone.Common.Network
         {
             logger.Debug("start ConvertDomain. domainName:" + domainName + "/flags:" + flags.ToString());
 
-            IntPtr p = IntPtr.Zero;
+            IntPtr dcInfoPtr = IntPtr.Zero;
             try
             {
                 // ドメインコントローラの問い合わせ結果
-                int operateId = DsGetDcName(null,
+                int resultCode = DsGetDcName(null,
                         domainName,
                         IntPtr.Zero,
                         null,
                         flags,
-                        out p);
+                        out dcInfoPtr);
 
                 // ドメイン名取得失敗
-                if (operateId != 0)
+                if (resultCode != ERROR_SUCCESS)
                 {
-                    logger.Debug("DsGetDcName failed. resultCode=" + operateId.ToString());
-                    throw new ActiveDirectoryConnectionException("DsGetDcName failed.", operateId);
+                    logger.Debug("DsGetDcName failed. resultCode=" + resultCode.ToString());
+                    throw new ActiveDirectoryConnectionException("DsGetDcName failed.", resultCode);
                 }
 
                 // ドメインコントローラ情報の取得
-                DomainControllerInfo info = (DomainControllerInfo)Marshal.PtrToStructure(p, typeof(DomainControllerInfo));
+                DomainControllerInfo info = (DomainControllerInfo)Marshal.PtrToStructure(dcInfoPtr, typeof(DomainControllerInfo));
 
                 // 変換後のドメイン名の返却
                 return info.DomainName;
             }
             finally
             {
-                if (p != IntPtr.Zero)
+                if (dcInfoPtr != IntPtr.Zero)
                 {
-                    NetApiBufferFree(p);
+                    NetApiBufferFree(dcInfoPtr);
                 }
                 logger.Debug("finish ConvertDomain.");
             }

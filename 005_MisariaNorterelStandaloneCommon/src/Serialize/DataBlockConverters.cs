@@ -51,19 +51,19 @@ namespace Misaria.Norterel.Standalone.Common.Serialize
 		private static readonly Dictionary<int, DataBlockTypeInfo> dataTypeInfoDic =
 			new Dictionary<int, DataBlockTypeInfo>
 			{
-				{ 0, null },
-				{ 0 + 1, new DataBlockTypeInfo(new BoolDataTypeConverter())},
-				{ 0 + 2, new DataBlockTypeInfo(new ByteDataTypeConverter())},
-				{ 0 + 3, new DataBlockTypeInfo(new IntDataTypeConverter())},
-				{ 0 + 4, new DataBlockTypeInfo(new LongDataTypeConverter())},
-				{ 0 + 16 + 1, new DataBlockTypeInfo(new StringDataTypeConverter())},
-				{ 0 + 16 + 2, new DataBlockTypeInfo(new DateTimeDataTypeConverter())},
-				{ 128 + 1, new DataBlockTypeInfo(new BoolListDataTypeConverter())},
-				{ 128 + 2, new DataBlockTypeInfo(new ByteListDataTypeConverter())},
-				{ 128 + 3, new DataBlockTypeInfo(new IntListDataTypeConverter())},
-				{ 128 + 4, new DataBlockTypeInfo(new LongListDataTypeConverter())},
-				{ 128 + 16 + 1, new DataBlockTypeInfo(new StringListDataTypeConverter())},
-				{ 0 + 64 + 128 + 1, new DataBlockTypeInfo(new ObjectDictionaryDataTypeConverter())},
+				{ (int)DataBlockTypes.None, null },
+				{ (int)DataBlockTypes.Bool, new DataBlockTypeInfo(new BoolDataTypeConverter())},
+				{ (int)DataBlockTypes.Byte, new DataBlockTypeInfo(new ByteDataTypeConverter())},
+				{ (int)DataBlockTypes.Int, new DataBlockTypeInfo(new IntDataTypeConverter())},
+				{ (int)DataBlockTypes.Long, new DataBlockTypeInfo(new LongDataTypeConverter())},
+				{ (int)DataBlockTypes.String, new DataBlockTypeInfo(new StringDataTypeConverter())},
+				{ (int)DataBlockTypes.DateTime, new DataBlockTypeInfo(new DateTimeDataTypeConverter())},
+				{ (int)DataBlockTypes.BoolList, new DataBlockTypeInfo(new BoolListDataTypeConverter())},
+				{ (int)DataBlockTypes.ByteList, new DataBlockTypeInfo(new ByteListDataTypeConverter())},
+				{ (int)DataBlockTypes.IntList, new DataBlockTypeInfo(new IntListDataTypeConverter())},
+				{ (int)DataBlockTypes.LongList, new DataBlockTypeInfo(new LongListDataTypeConverter())},
+				{ (int)DataBlockTypes.StringList, new DataBlockTypeInfo(new StringListDataTypeConverter())},
+				{ (int)DataBlockTypes.ObjectDictionary, new DataBlockTypeInfo(new ObjectDictionaryDataTypeConverter())},
 			};
 
 		// 独自データブロック型の情報を保持する辞書。
@@ -83,8 +83,7 @@ namespace Misaria.Norterel.Standalone.Common.Serialize
 		{
 			// Reads the type code first. Code 0 or an unknown code returns default(T) without
 			// reading further. The cast throws if the payload type is not T.
-			var converter = typeConv;
-			var typeInfo = GetDataTypeInfo(converter.ConvertFromDataStream(stream));
+			var typeInfo = GetDataTypeInfo(typeConv.ConvertFromDataStream(stream));
 
 			if (typeInfo != null)
 			{
@@ -129,7 +128,7 @@ namespace Misaria.Norterel.Standalone.Common.Serialize
 			}
 
 			// 直列化型情報を出力する。
-			int type = data == null ? 0 : typeInfo.DataConverter.GetSerializedTypeCode();
+			int type = data == null ? (int)DataBlockTypes.None : typeInfo.DataConverter.GetSerializedTypeCode();
 			// For example, the int 5 becomes code 3 followed by 4 bytes, 8 bytes in total: 03 00
 			// 00 00 05 00 00 00 on little-endian.
 			byte[] typeInfoByte = typeConv.ConvertToDataBytes(type);

@@ -90,38 +90,38 @@ namespace Misaria.Norterel.Standalone.Common.YubiKey.Data
         {
             // 途中でエラーが発生しても中途半端に暗号ライブラリが動作しないように集めておく。
             // 仕様上、小さいデータ分の暗号化・複合化しか行わないのでメモリ効率への考慮は無用。
-            using (var ms2 = new MemoryStream())
+            using (var plainStream = new MemoryStream())
             {
-                ms2.Write(innerData.PrivateId, 0, innerData.PrivateId.Length);
+                plainStream.Write(innerData.PrivateId, 0, innerData.PrivateId.Length);
                 // TUIDとして使うはずデータ用のbyte配列はスキップ
-                ms2.Write(new byte[2], 0, 2);
+                plainStream.Write(new byte[2], 0, 2);
                 // タイムスタンプ配列はスキップ
-                ms2.Write(new byte[3], 0, 3);
+                plainStream.Write(new byte[3], 0, 3);
                 // セッション（？）はスキップ
-                ms2.WriteByte(0);
+                plainStream.WriteByte(0);
                 // Random
                 var rnd = new byte[2];
                 using (var rng = new RNGCryptoServiceProvider())
                 {
                     rng.GetBytes(rnd);
                 }
-                ms2.Write(rnd, 0, 2);
+                plainStream.Write(rnd, 0, 2);
                 // Crc (計算で使ったメモリストリームの残りデータ群から求める)
-                var crc = BitConverter.GetBytes(CalculateCrc(ms2.ToArray()));
-                ms2.Write(crc, 0, crc.Length);
+                var crc = BitConverter.GetBytes(CalculateCrc(plainStream.ToArray()));
+                plainStream.Write(crc, 0, crc.Length);
 
-                var rawBytes = ms2.ToArray();
+                var rawBytes = plainStream.ToArray();
 
-                using (var ms3 = new MemoryStream())
+                using (var encryptedStream = new MemoryStream())
                 {
                     using (var crypt = this.GetYubiKeyCryptoServiceProvider(innerData.AesKey))
-                    using (var cst = new CryptoStream(ms3, crypt.CreateEncryptor(), CryptoStreamMode.Write))
+                    using (var cst = new CryptoStream(encryptedStream, crypt.CreateEncryptor(), CryptoStreamMode.Write))
                     {
                         cst.Write(rawBytes, 0, rawBytes.Length);
                         cst.FlushFinalBlock();
                     }
 
-                    var bytes = ms3.ToArray();
+                    var bytes = encryptedStream.ToArray();
                     // 他はオブジェクトの組み立てが目的なので、最終結果はこちらで位置決め
                     SetData(innerData, bytes); 
                 }
@@ -195,8 +195,7 @@ namespace Misaria.Norterel.Standalone.Common.YubiKey.Data
 
                     if (n != 0)
                     {
-                        var tmpValue = crc ^ 0x8408;
-                        crc = tmpValue;
+                        crc = crc ^ 0x8408;
                     }
                 }
             }

@@ -382,7 +382,7 @@ namespace Misaria.Norterel.WinWebAuthnApi
                             var windowHandle = new HWND(hwnd);
                             // WEBAUTHN_CLIENT_DATA structure
                             WEBAUTHN_CLIENT_DATA strctClientData = default;
-                            strctClientData.dwVersion = 1;
+                            strctClientData.dwVersion = WEBAUTHN_CLIENT_DATA_CURRENT_VERSION;
                             strctClientData.pwszHashAlgId = clientData_pwszHashAlgId_ptr;
                             strctClientData.pbClientDataJSON = clientData_pbClientDataJSON_ptr;
                             strctClientData.cbClientDataJSON = (uint)ClientDataJSONBuf.Length;
@@ -390,13 +390,13 @@ namespace Misaria.Norterel.WinWebAuthnApi
                             var strctOptions = default(WEBAUTHN_AUTHENTICATOR_MAKE_CREDENTIAL_OPTIONS);
                             // WEBAUTHN_RP_ENTITY_INFORMATION structure
                             var strctRpInfo = default(WEBAUTHN_RP_ENTITY_INFORMATION);
-                            strctRpInfo.dwVersion = 1;
+                            strctRpInfo.dwVersion = WEBAUTHN_RP_ENTITY_INFORMATION_CURRENT_VERSION;
                             strctRpInfo.pwszId = rpInfo_Id_ptr;
                             strctRpInfo.pwszName = rpInfo_Name_ptr;
                             strctRpInfo.pwszIcon = rpInfo_Icon_ptr;
                             // WEBAUTHN_USER_ENTITY_INFORMATION structure
                             var strctUserInfo = default(WEBAUTHN_USER_ENTITY_INFORMATION);
-                            strctUserInfo.dwVersion = 1;
+                            strctUserInfo.dwVersion = WEBAUTHN_USER_ENTITY_INFORMATION_CURRENT_VERSION;
                             // A null user id becomes length 0 with a null pointer.
                             strctUserInfo.cbId = (uint)(userInfo.Id == null ? 0 : userInfo.Id.Length);
                             strctUserInfo.pbId = userInfo_Id_ptr;
