@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Fido2.Tests
 {
-    // Job 2: what the device stack returns decodes; a stored key keeps its algorithm; the ES256 check.
+    // What the device stack returns decodes; a stored key keeps its algorithm; the ES256 check.
     public class DataTests
     {
         [Fact]

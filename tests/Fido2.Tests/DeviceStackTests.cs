@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Fido2.Tests
 {
-    // Job 1: HidUsbDeviceManager -> HidUsbDevice -> Ctap2Commander/PinV1Commander against the software key.
+    // HidUsbDeviceManager -> HidUsbDevice -> Ctap2Commander/PinV1Commander against the software key.
     public class DeviceStackTests
     {
         const string RpId = "localhost";

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Fido2.Tests
 {
-    // Job 3: library surface no program reaches.
+    // Library surface no program reaches.
     public class SurfaceTests
     {
         [Fact]
