@@ -93,7 +93,7 @@ namespace Logon.Tests
         public void RecoveryCode_VerifiedByTheServiceLogsOnAndIsConsumed()
         {
             var client = StandaloneServiceAccessHelper.CreateClient();
-            var codes = client.IssueRecoveryCodes(Sid, 2).PlainCodes;
+            var codes = client.IssueRecoveryCodes(Sid, 2, Misaria.Norterel.FidoStandalone.Common.Security.AdminApiToken.ReadToken()).PlainCodes;
             var tile = Tile(CPUS_LOGON);
             _events.WaitForStatus(S("ConnectFidoKey"), 2);
             tile.CommandLinkClicked(StandaloneCpView.FieldIdAction);

@@ -225,9 +225,11 @@ namespace Service.Tests
                 Assert.Equal("admin", devices.Single(d => d.CredentialId == byAdmin.CredentialIdText).RegisteredBy);
                 Assert.Contains(own.CredentialIdText, StandaloneRegisterParams.Deserialize(client.StartRegister(Sid).RegisterParameterJson).ExcludeCredentials);
 
-                Assert.True(client.DeleteCredential(Sid, own.CredentialIdText));
+                string token = AdminApiToken.ReadToken();
+                Assert.False(client.DeleteCredential(Sid, own.CredentialIdText, null));
+                Assert.True(client.DeleteCredential(Sid, own.CredentialIdText, token));
                 Assert.Equal(new[] { byAdmin.CredentialIdText }, store.GetDevices(User(Sid)).Select(d => d.CredentialId));
-                Assert.False(client.DeleteCredential(Sid, own.CredentialIdText));
+                Assert.False(client.DeleteCredential(Sid, own.CredentialIdText, token));
             }
         }
 
@@ -239,22 +241,26 @@ namespace Service.Tests
                 IStandaloneWcfService client = svc.Client;
                 var keys = new[] { new TestKey(), new TestKey(), new TestKey(), new TestKey() };
                 Func<TestKey, string, StandaloneMasterRegisterResult> finish = (k, json) => client.FinishRegisterForMaster(k.Attest(json), null, AdminSid);
+                string token = AdminApiToken.ReadToken();
+                Assert.False(client.StartRegisterForMaster("not-the-token").Success);
 
-                Assert.True(finish(keys[0], client.StartRegisterForMaster().RegisterParameterJson).Success);
-                Assert.True(finish(keys[1], client.StartRegisterForMaster().RegisterParameterJson).Success);
-                Assert.Equal(MasterRegisterErrorKind.DuplicateCredential, finish(keys[0], client.StartRegisterForMaster().RegisterParameterJson).ErrorKind);
+                Assert.True(finish(keys[0], client.StartRegisterForMaster(token).RegisterParameterJson).Success);
+                Assert.True(finish(keys[1], client.StartRegisterForMaster(token).RegisterParameterJson).Success);
+                Assert.Equal(MasterRegisterErrorKind.DuplicateCredential, finish(keys[0], client.StartRegisterForMaster(token).RegisterParameterJson).ErrorKind);
 
                 // Two registrations started at two keys: the second to finish is the 4th and is refused.
-                string third = client.StartRegisterForMaster().RegisterParameterJson;
-                string fourth = client.StartRegisterForMaster().RegisterParameterJson;
+                string third = client.StartRegisterForMaster(token).RegisterParameterJson;
+                string fourth = client.StartRegisterForMaster(token).RegisterParameterJson;
                 Assert.True(finish(keys[2], third).Success);
                 Assert.Equal(MasterRegisterErrorKind.MaxCountExceeded, finish(keys[3], fourth).ErrorKind);
-                Assert.False(client.StartRegisterForMaster().Success);
+                Assert.False(client.StartRegisterForMaster(token).Success);
 
                 var store = new MasterCredentialStore(StandalonePathConst.MasterCredentialDir);
                 Assert.Equal(new[] { "Master Key", "Master Key (2)", "Master Key (3)" }, store.GetDevices().Select(d => d.DeviceName));
-                Assert.True(client.UpdateMasterDeviceName(keys[1].CredentialIdText, "Backup key", AdminSid));
-                Assert.True(client.RemoveMasterDevice(keys[0].CredentialIdText, AdminSid));
+                Assert.False(client.UpdateMasterDeviceName(keys[1].CredentialIdText, "Backup key", AdminSid, null));
+                Assert.False(client.RemoveMasterDevice(keys[0].CredentialIdText, AdminSid, null));
+                Assert.True(client.UpdateMasterDeviceName(keys[1].CredentialIdText, "Backup key", AdminSid, token));
+                Assert.True(client.RemoveMasterDevice(keys[0].CredentialIdText, AdminSid, token));
                 Assert.Equal(new[] { "Backup key", "Master Key (3)" }, store.GetDevices().Select(d => d.DeviceName));
             }
         }
@@ -265,7 +271,10 @@ namespace Service.Tests
             using (var svc = new RunningService())
             {
                 IStandaloneWcfService client = svc.Client;
-                StandaloneRecoveryCodeIssueResult issued = client.IssueRecoveryCodes(AdminSid, 2);
+                string token = AdminApiToken.ReadToken();
+                Assert.False(client.IssueRecoveryCodes(AdminSid, 2, "not-the-token").Success);
+                Assert.False(client.GetRecoveryCodeStatus().Issued);
+                StandaloneRecoveryCodeIssueResult issued = client.IssueRecoveryCodes(AdminSid, 2, token);
                 Assert.True(issued.Success, issued.ErrorMessage);
                 StandaloneRecoveryCodeStatus status = client.GetRecoveryCodeStatus();
                 Assert.Equal((true, 2, 2), (status.Issued, status.Remaining, status.Total));
@@ -277,7 +286,8 @@ namespace Service.Tests
                 Assert.Equal(RecoveryCodeVerifyStatus.AlreadyUsed, client.VerifyRecoveryCode(issued.PlainCodes[1], "client", Sid).RecoveryCodeStatus);
                 Assert.Equal(1, client.GetRecoveryCodeStatus().Remaining);
 
-                Assert.True(client.RevokeRecoveryCodes(AdminSid));
+                Assert.False(client.RevokeRecoveryCodes(AdminSid, null));
+                Assert.True(client.RevokeRecoveryCodes(AdminSid, token));
                 Assert.False(client.GetRecoveryCodeStatus().Issued);
                 Assert.Equal(RecoveryCodeVerifyStatus.NotIssued, client.VerifyRecoveryCode(issued.PlainCodes[0], "client", Sid).RecoveryCodeStatus);
             }

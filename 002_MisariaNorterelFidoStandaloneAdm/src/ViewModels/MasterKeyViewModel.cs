@@ -10,6 +10,7 @@ using Misaria.Norterel.Fido2.Utils.Encoding;
 using Misaria.Norterel.FidoStandalone.Administrate.Helpers;
 using Misaria.Norterel.FidoStandalone.Administrate.Properties;
 using Misaria.Norterel.FidoStandalone.Common.Define;
+using Misaria.Norterel.FidoStandalone.Common.Security;
 using Misaria.Norterel.FidoStandalone.Common.Store;
 using Misaria.Norterel.FidoStandalone.Common.Wcf;
 using Misaria.Norterel.WinWebAuthnApi;
@@ -200,7 +201,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
                         var client = StandaloneServiceAccessHelper.CreateClient();
                         try
                         {
-                            return client.StartRegisterForMaster();
+                            return client.StartRegisterForMaster(AdminApiToken.ReadToken());
                         }
                         finally
                         {
@@ -425,7 +426,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
                 var client = StandaloneServiceAccessHelper.CreateClient();
                 try
                 {
-                    result = client.UpdateMasterDeviceName(credentialId, uniqueName, operatorSid);
+                    result = client.UpdateMasterDeviceName(credentialId, uniqueName, operatorSid, AdminApiToken.ReadToken());
                 }
                 finally
                 {
@@ -476,7 +477,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
                 var client = StandaloneServiceAccessHelper.CreateClient();
                 try
                 {
-                    result = client.RemoveMasterDevice(credentialId, operatorSid);
+                    result = client.RemoveMasterDevice(credentialId, operatorSid, AdminApiToken.ReadToken());
                 }
                 finally
                 {

@@ -14,6 +14,7 @@ using Misaria.Norterel.FidoStandalone.Administrate.Properties;
 using Misaria.Norterel.FidoStandalone.Common.Define;
 using Misaria.Norterel.FidoStandalone.Common.Environment;
 using Misaria.Norterel.FidoStandalone.Common.Store;
+using Misaria.Norterel.FidoStandalone.Common.Security;
 using Misaria.Norterel.FidoStandalone.Common.Wcf;
 using Misaria.Norterel.FidoStandalone.Common.Logging;
 using Misaria.Norterel.WinWebAuthnApi;
@@ -504,7 +505,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
                     result = await Task.Run(() =>
                     {
                         var c = StandaloneServiceAccessHelper.CreateClient();
-                        try   { return c.DeleteCredential(sid, credentialId); }
+                        try   { return c.DeleteCredential(sid, credentialId, AdminApiToken.ReadToken()); }
                         finally { StandaloneServiceAccessHelper.CloseClient(c); }
                     });
                     logger.Info($"DeleteCredential completed. Success={result}");
@@ -572,7 +573,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
                     resp = await Task.Run(() =>
                     {
                         var c = StandaloneServiceAccessHelper.CreateClient();
-                        try   { return c.IssueRecoveryCodes(issuerSid, count); }
+                        try   { return c.IssueRecoveryCodes(issuerSid, count, AdminApiToken.ReadToken()); }
                         finally { StandaloneServiceAccessHelper.CloseClient(c); }
                     });
                 }
@@ -621,7 +622,7 @@ namespace Misaria.Norterel.FidoStandalone.Administrate.ViewModels
                     ok = await Task.Run(() =>
                     {
                         var c = StandaloneServiceAccessHelper.CreateClient();
-                        try   { return c.RevokeRecoveryCodes(issuerSid); }
+                        try   { return c.RevokeRecoveryCodes(issuerSid, AdminApiToken.ReadToken()); }
                         finally { StandaloneServiceAccessHelper.CloseClient(c); }
                     });
                 }

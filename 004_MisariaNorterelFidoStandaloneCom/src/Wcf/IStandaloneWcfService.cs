@@ -26,25 +26,25 @@ namespace Misaria.Norterel.FidoStandalone.Common.Wcf
         StandaloneRegisterParamResponse StartRegisterForUser(string targetUserId);
 
         [OperationContract]
-        bool DeleteCredential(string userId, string credentialId);
+        bool DeleteCredential(string userId, string credentialId, string adminToken);
 
         [OperationContract]
-        StandaloneRegisterParamResponse StartRegisterForMaster();
+        StandaloneRegisterParamResponse StartRegisterForMaster(string adminToken);
 
         [OperationContract]
         StandaloneMasterRegisterResult FinishRegisterForMaster(StandaloneAttestationData attestationData, string deviceName, string operatorSid);
 
         [OperationContract]
-        bool RemoveMasterDevice(string credentialId, string operatorSid);
+        bool RemoveMasterDevice(string credentialId, string operatorSid, string adminToken);
 
         [OperationContract]
-        bool UpdateMasterDeviceName(string credentialId, string newName, string operatorSid);
+        bool UpdateMasterDeviceName(string credentialId, string newName, string operatorSid, string adminToken);
 
         [OperationContract]
-        StandaloneRecoveryCodeIssueResult IssueRecoveryCodes(string issuerSid, int count);
+        StandaloneRecoveryCodeIssueResult IssueRecoveryCodes(string issuerSid, int count, string adminToken);
 
         [OperationContract]
-        bool RevokeRecoveryCodes(string issuerSid);
+        bool RevokeRecoveryCodes(string issuerSid, string adminToken);
 
         [OperationContract]
         StandaloneRecoveryCodeStatus GetRecoveryCodeStatus();

@@ -501,10 +501,22 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
         }
 
         /// <inheritdoc/>
-        public StandaloneRegisterParamResponse StartRegisterForMaster()
+        public StandaloneRegisterParamResponse StartRegisterForMaster(string adminToken)
         {
             try
             {
+                // Only an elevated administrator (who can read the token) may register a master key; the
+                // finish call needs the challenge issued here.
+                if (!AdminApiToken.Validate(adminToken))
+                {
+                    logger.Warn("StartRegisterForMaster: Rejected because the authorization token is invalid.");
+                    return new StandaloneRegisterParamResponse
+                    {
+                        Success = false,
+                        ErrorMessage = "管理者の権限を確認できません。",
+                    };
+                }
+
                 // Reject new registrations at the server boundary once the upper limit (3) is reached.
                 const int maxMasterKeys = MasterCredentialStore.MaxDeviceCount;
                 int masterCountBefore = _masterCredentialStore.Count;
@@ -675,10 +687,16 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
         }
 
         /// <inheritdoc/>
-        public bool RemoveMasterDevice(string credentialId, string operatorSid)
+        public bool RemoveMasterDevice(string credentialId, string operatorSid, string adminToken)
         {
             try
             {
+                if (!AdminApiToken.Validate(adminToken))
+                {
+                    logger.Warn("RemoveMasterDevice: Rejected because the authorization token is invalid.");
+                    return false;
+                }
+
                 if (string.IsNullOrEmpty(credentialId))
                 {
                     return false;
@@ -724,10 +742,16 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
         }
 
         /// <inheritdoc/>
-        public bool UpdateMasterDeviceName(string credentialId, string newName, string operatorSid)
+        public bool UpdateMasterDeviceName(string credentialId, string newName, string operatorSid, string adminToken)
         {
             try
             {
+                if (!AdminApiToken.Validate(adminToken))
+                {
+                    logger.Warn("UpdateMasterDeviceName: Rejected because the authorization token is invalid.");
+                    return false;
+                }
+
                 if (string.IsNullOrEmpty(credentialId))
                 {
                     return false;
@@ -822,10 +846,20 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
         #region Device recovery code generation/verification/destruction
 
         /// <inheritdoc/>
-        public StandaloneRecoveryCodeIssueResult IssueRecoveryCodes(string issuerSid, int count)
+        public StandaloneRecoveryCodeIssueResult IssueRecoveryCodes(string issuerSid, int count, string adminToken)
         {
             try
             {
+                if (!AdminApiToken.Validate(adminToken))
+                {
+                    logger.Warn("IssueRecoveryCodes: Rejected because the authorization token is invalid.");
+                    return new StandaloneRecoveryCodeIssueResult
+                    {
+                        Success = false,
+                        ErrorMessage = "管理者の権限を確認できません。",
+                    };
+                }
+
                 if (count <= 0)
                 {
                     count = 10;
@@ -874,10 +908,16 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
         }
 
         /// <inheritdoc/>
-        public bool RevokeRecoveryCodes(string issuerSid)
+        public bool RevokeRecoveryCodes(string issuerSid, string adminToken)
         {
             try
             {
+                if (!AdminApiToken.Validate(adminToken))
+                {
+                    logger.Warn("RevokeRecoveryCodes: Rejected because the authorization token is invalid.");
+                    return false;
+                }
+
                 StandaloneRecoveryCodes existing = MachineRecoveryCodeStore.Load();
                 if (existing == null)
                 {
@@ -1027,10 +1067,16 @@ namespace Misaria.Norterel.FidoStandalone.Service.Wcf
         #region Credential deletion
 
         /// <inheritdoc/>
-        public bool DeleteCredential(string userId, string credentialId)
+        public bool DeleteCredential(string userId, string credentialId, string adminToken)
         {
             try
             {
+                if (!AdminApiToken.Validate(adminToken))
+                {
+                    logger.Warn("DeleteCredential: Rejected because the authorization token is invalid.");
+                    return false;
+                }
+
                 var user = new PublicKeyCredentialUserEntity
                 {
                     Id = System.Text.Encoding.UTF8.GetBytes(userId),

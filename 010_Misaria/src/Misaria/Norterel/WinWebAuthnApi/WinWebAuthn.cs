@@ -664,19 +664,11 @@ namespace Misaria.Norterel.WinWebAuthnApi
                     // next call clears it.
                     if (apiRunning)
                     {
-                        try
-                        {
-                            // Makes the pending native call return early; the worker then records
-                            // whatever error code that call reports.
-                            PInvoke.WebAuthNCancelCurrentOperation(currentCancellationId);
-                        }
-                        finally
-                        {
-                            // Cleared here as well as by the worker so a second cancel does not
-                            // reuse a stale id.
-                            currentCancellationId = Guid.Empty;
-                            apiRunning = false;
-                        }
+                        // Makes the pending native call return early; the worker then records
+                        // whatever error code that call reports. apiRunning and the id stay set
+                        // until the worker leaves the native call (EndApiCall), so a new call is
+                        // refused meanwhile and the old worker cannot clear the new call's state.
+                        PInvoke.WebAuthNCancelCurrentOperation(currentCancellationId);
                     }
                 }
             }
